@@ -1,0 +1,50 @@
+// The host's part: loads MelvoDex as BepInEx would, then plays the game's side from commands read
+// on standard input, one a line. It prints the plug-in's log and, on `dump`, the object tree.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{level,-7}:{source.SourceName}] {data}");
+Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
+new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
+Console.WriteLine("Ready. Commands: tick [frames], dump, quit");
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
+    try
+    {
+        switch (words[0])
+        {
+            case "tick":
+                int frames = words.Length > 1 ? int.Parse(words[1]) : 1;
+                for (int i = 0; i < frames; i++) EngineLoop.Tick();
+                Console.WriteLine($"t = {Time.time:0.00} s");
+                break;
+            case "dump":
+                foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects()) Dump(root.transform, 0);
+                break;
+            case "quit": return;
+            default: Console.WriteLine("Unknown command: " + words[0]); break;
+        }
+    }
+    catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
+}
+
+static void Dump(Transform t, int depth)
+{
+    if (!t.gameObject.activeInHierarchy) return;
+    Component[] parts = t.gameObject.GetComponents<Component>();
+    string texts = string.Join(" ", parts.Select(c => c.GetType().GetProperty("text")?.GetValue(c) as string)
+        .Where(s => !string.IsNullOrEmpty(s)).Select(s => "\"" + s + "\""));
+    string kinds = string.Join(",", parts.Where(c => c is not Transform).Select(c => c.GetType().Name));
+    Console.WriteLine(new string(' ', depth * 2) + t.gameObject.name + (kinds.Length > 0 ? " [" + kinds + "]" : "") + (texts.Length > 0 ? " " + texts : ""));
+    for (int i = 0; i < t.childCount; i++) Dump(t.GetChild(i), depth + 1);
+}

@@ -1,0 +1,48 @@
+/*
+ * The plug-in's start: BepInEx creates it, Awake binds the settings and applies every Harmony patch.
+ */
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+
+namespace MelvoDex
+{
+    [BepInPlugin(Guid, Name, Version)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "zenririx.melvodex";
+        public const string Name = "MelvoDex";
+        public const string Version = "1.0.0";
+
+        internal static Plugin Instance { get; private set; }
+        internal static ManualLogSource Log { get; private set; }
+        /// <summary>The plug-in's own log source; null until Awake runs.</summary>
+        internal static ManualLogSource CustomLogger { get; private set; }
+        internal static ConfigEntry<int> SuitPrice { get; private set; }
+        internal static ConfigEntry<int> CosmeticPrice { get; private set; }
+        internal static ConfigEntry<bool> ReduceMenuMotion { get; private set; }
+        internal static ConfigEntry<bool> VerboseLogging { get; private set; }
+        /// <summary>Key names claimed by this plug-in's keybinds.</summary>
+        internal static string[] ReservedKeyNames { get; private set; }
+
+        private void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+            CustomLogger = Logger;
+            SuitPrice = Config.Bind("Purchases", "SuitPrice", 60, "Price of a suit in the purchase menu.");
+            CosmeticPrice = Config.Bind("Purchases", "CosmeticPrice", 40, "Price of a cosmetic in the purchase menu.");
+            ReduceMenuMotion = Config.Bind("Menu", "ReduceMenuMotion", false, "Shortens or skips the menu's motion.");
+            VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
+            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            Log.LogInfo(Name + " " + Version + " loaded.");
+        }
+
+        /// <summary>Writes a detailed log line when extended logging is on.</summary>
+        internal static void ExtendedLogging(string message, LogLevel level = LogLevel.Debug)
+        {
+            if (VerboseLogging?.Value == true) CustomLogger?.Log(level, message);
+        }
+    }
+}
