@@ -28,7 +28,63 @@ namespace UnityEngine
             else if (obj is not null) obj.destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Destroy(obj);
+        public HideFlags hideFlags { get; set; }
+
+        /// <summary>Copies a GameObject with its children and components (their public and private fields).</summary>
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
+            if (t != null) t.SetPositionAndRotation(position, rotation);
+            return copy;
+        }
+        public static Object Instantiate(Object original) => Clone(original, null);
+
+        private static Object Clone(Object original, Transform parent)
+        {
+            switch (original)
+            {
+                case GameObject go:
+                    var map = new Dictionary<Object, Object>();
+                    GameObject copy = go.CloneTree(parent, map);
+                    foreach (var pair in map) if (pair.Key is Component c && c is not Transform) CopyFields(c, (Component)pair.Value, map);
+                    copy.transform.Broadcast(copy.activeInHierarchy, awakeOnly: true);
+                    return copy;
+                case Component comp:
+                    return ((GameObject)Clone(comp.gameObject, parent)).GetComponent(comp.GetType());
+                default:
+                    var o = (Object)original.MemberwiseClone();
+                    o.name = original.name + "(Clone)";
+                    return o;
+            }
+        }
+
+        private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
+        {
+            for (Type t = from.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object v = f.GetValue(from);
+                    f.SetValue(to, v is Object o && map.TryGetValue(o, out Object mapped) ? mapped : v);
+                }
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject root in GameObject.roots.ToArray())
+            {
+                if (root is T self && (includeInactive || root.activeInHierarchy)) found.Add(self);
+                found.AddRange(root.GetComponentsInChildren<Component>(includeInactive).OfType<T>());
+            }
+            return found.ToArray();
+        }
         public static void DontDestroyOnLoad(Object target) { }
     }
 
@@ -99,7 +155,7 @@ namespace UnityEngine
             foreach (Type c in components) AddComponent(c);
         }
 
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
@@ -118,6 +174,11 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (type == typeof(RectTransform) || type == typeof(Transform))
+            {
+                if (transform.GetType() == type || type == typeof(Transform)) return transform;
+                return ReplaceTransform(new RectTransform());
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             c.name = name;
@@ -171,6 +232,54 @@ namespace UnityEngine
             return default;
         }
 
+        private RectTransform ReplaceTransform(RectTransform t)
+        {
+            Transform old = transform;
+            t.gameObject = this;
+            components[components.IndexOf(old)] = t;
+            transform = t;
+            Transform p = old.parent;
+            if (p != null) { int i = p.children.IndexOf(old); p.children[i] = t; t.SetParentField(p); }
+            foreach (Transform c in old.children) { t.children.Add(c); c.SetParentField(t); }
+            t.localPosition = old.localPosition; t.localRotation = old.localRotation; t.localScale = old.localScale;
+            return t;
+        }
+
+        internal GameObject CloneTree(Transform parent, Dictionary<Object, Object> map)
+        {
+            var copy = new GameObject(name + (parent == null || map.Count == 0 ? "(Clone)" : "")) { tag = tag, layer = layer, _activeSelf = _activeSelf };
+            copy.components.Remove(copy.transform);
+            var t = (Transform)Activator.CreateInstance(transform.GetType(), true);
+            t.gameObject = copy;
+            copy.components.Add(t);
+            copy.transform = t;
+            map[this] = copy;
+            map[transform] = t;
+            t.localPosition = transform.localPosition; t.localRotation = transform.localRotation; t.localScale = transform.localScale;
+            if (transform is RectTransform rs && t is RectTransform rt) { rt.anchorMin = rs.anchorMin; rt.anchorMax = rs.anchorMax; rt.pivot = rs.pivot; rt.sizeDelta = rs.sizeDelta; rt.localPosition = rs.localPosition; }
+            roots.Remove(copy);
+            if (parent != null) t.SetParentSilently(parent); else roots.Add(copy);
+            foreach (Component c in components)
+            {
+                if (c is Transform) continue;
+                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                cc.gameObject = copy; cc.name = copy.name; cc.awaitingAwake = true;
+                copy.components.Add(cc);
+                map[c] = cc;
+            }
+            foreach (Transform child in transform.children) child.gameObject.CloneTree(t, map).name = child.gameObject.name;
+            return copy;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().mesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<BoxCollider>();
+            return go;
+        }
+
         public static GameObject Find(string name) => roots.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
     }
 
@@ -208,15 +317,19 @@ namespace UnityEngine
             foreach (Transform c in children.ToArray()) c.Walk(enter, visit);
         }
 
-        internal void Broadcast(bool active)
+        internal void SetParentField(Transform p) => _parent = p;
+        internal void SetParentSilently(Transform p) { _parent = p; p.children.Add(this); }
+
+        internal void Broadcast(bool active, bool awakeOnly = false)
         {
             foreach (Component c in gameObject.components.ToArray())
             {
                 if (c is Behaviour b && !b.enabled) continue;
                 if (active && c.awaitingAwake) { c.awaitingAwake = false; c.Call("Awake"); }
-                c.Call(active ? "OnEnable" : "OnDisable");
+                if (!awakeOnly) c.Call(active ? "OnEnable" : "OnDisable");
+                else if (active) c.Call("OnEnable");
             }
-            foreach (Transform child in children.ToArray()) if (child.gameObject.activeSelf) child.Broadcast(active);
+            foreach (Transform child in children.ToArray()) if (child.gameObject.activeSelf) child.Broadcast(active, awakeOnly);
         }
     }
 

@@ -1,0 +1,80 @@
+// Stand-in for TextMeshPro: text components keep their text, font and layout settings. Sizes are
+// estimated from the text's length and font size; nothing is drawn.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, BaselineLeft = 2049, Baseline = 2050, Justified = 520, Flush = 528 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    public class TMP_FontAsset : UnityEngine.Object
+    {
+        public Material material { get; set; }
+    }
+
+    public class TMP_TextInfo
+    {
+        public int characterCount;
+        public int lineCount;
+    }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        private string _text = "";
+        public virtual string text { get => _text; set => _text = value ?? ""; }
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool richText { get; set; } = true;
+        public bool enableWordWrapping { get; set; } = true;
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public Vector4 margin { get; set; }
+        public int maxVisibleLines { get; set; } = 99999;
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public bool isTextOverflowing => false;
+        public Color faceColor { get => color; set => color = value; }
+        public Color outlineColor { get; set; }
+        public float outlineWidth { get; set; }
+        public bool autoSizeTextContainer { get; set; }
+        public bool extraPadding { get; set; }
+        public bool parseCtrlCharacters { get; set; } = true;
+
+        private string[] Lines => StripTags(text).Split('\n');
+        public float preferredWidth { get { float w = 0; foreach (string l in Lines) w = Math.Max(w, l.Length * fontSize * 0.55f); return w; } }
+        public float preferredHeight => text.Length == 0 ? 0 : Lines.Length * fontSize * 1.2f;
+        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
+        public Vector2 GetPreferredValues(string t) { string old = _text; _text = t ?? ""; var v = GetPreferredValues(); _text = old; return v; }
+        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
+        public Vector2 GetRenderedValues(bool onlyVisibleCharacters = true) => GetPreferredValues();
+        public float renderedWidth => preferredWidth;
+        public float renderedHeight => preferredHeight;
+        public TMP_TextInfo textInfo => new TMP_TextInfo { characterCount = StripTags(text).Length, lineCount = Lines.Length };
+        public void SetText(string t) => text = t;
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
+        public string GetParsedText() => StripTags(text);
+
+        private static string StripTags(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]*>", "");
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
+
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+    }
+}
