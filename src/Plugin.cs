@@ -35,6 +35,7 @@ namespace MelvoDex
             CosmeticPrice = Config.Bind("Purchases", "CosmeticPrice", 40, "Price of a cosmetic in the purchase menu.");
             ReduceMenuMotion = Config.Bind("Menu", "ReduceMenuMotion", false, "Shortens or skips the menu's motion.");
             VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
+            UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo(Name + " " + Version + " loaded.");
         }
