@@ -311,12 +311,19 @@ namespace UnityEngine
     {
         public static readonly Dictionary<string, Dictionary<string, Object>> Files = new Dictionary<string, Dictionary<string, Object>>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, Object> assets;
+        private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
         public static AssetBundle LoadFromFile(string path)
-            => Files.TryGetValue(path, out var a) || System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileName(path), assets = a ?? new Dictionary<string, Object>() } : null;
+        {
+            if (!Files.TryGetValue(path, out var a) && !System.IO.File.Exists(path)) return null;
+            var bundle = new AssetBundle { name = System.IO.Path.GetFileName(path), assets = a ?? new Dictionary<string, Object>() };
+            Loaded.Add(bundle);
+            return bundle;
+        }
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToArray();
         public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out Object o) ? o as T : null;
         public T[] LoadAllAssets<T>() where T : Object => assets.Values.OfType<T>().ToArray();
         public string[] GetAllAssetNames() => assets.Keys.ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { }
+        public void Unload(bool unloadAllLoadedObjects) => Loaded.Remove(this);
     }
 
     public static class Resources
