@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using MelvoDex.Example;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -12,7 +13,8 @@ Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config
 ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{level,-7}:{source.SourceName}] {data}");
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
-Console.WriteLine("Ready. Commands: tick [frames], dump, quit");
+GameWorld.Start();
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -28,6 +30,19 @@ while ((line = Console.ReadLine()) != null)
                 for (int i = 0; i < frames; i++) EngineLoop.Tick();
                 Console.WriteLine($"t = {Time.time:0.00} s");
                 break;
+            case "host": GameWorld.Start(true, 0, words.Length > 1 ? words[1] : "LCSaveFile1"); break;
+            case "client": GameWorld.Start(false, ulong.Parse(words[1]), words.Length > 2 ? words[2] : "LCSaveFile1"); break;
+            case "join": GameWorld.Join(ulong.Parse(words[1])); break;
+            case "leave": GameWorld.Leave(ulong.Parse(words[1])); break;
+            case "suit":
+                UnlockableSuit rack = new GameObject("SuitRack").AddComponent<UnlockableSuit>();
+                rack.suitID = int.Parse(words[1]);
+                rack.SwitchSuitToThis(GameWorld.Local);
+                UnityEngine.Object.Destroy(rack.gameObject);
+                Console.WriteLine($"Local player wears suit {GameWorld.Local.currentSuitID}");
+                break;
+            case "fire": GameWorld.Game.ResetSavedGameValues(); GameWorld.Round.ResetShip(); break;
+            case "reset": GameWorld.Round.ResetShip(); break;
             case "dump":
                 foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects()) Dump(root.transform, 0);
                 break;

@@ -36,6 +36,7 @@ namespace MelvoDex
             ReduceMenuMotion = Config.Bind("Menu", "ReduceMenuMotion", false, "Shortens or skips the menu's motion.");
             VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
             UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);
+            SaveIdentityApi.StoresRepointed += ProgressionSuitSync.OnStoresRepointed;
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo(Name + " " + Version + " loaded.");
         }

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using BepInEx;
 using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelvoDex.Tests
 {

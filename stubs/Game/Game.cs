@@ -271,6 +271,29 @@ public class GameNetworkManager : MonoBehaviour
     public string currentSaveFileName = "LCSaveFile1";
     public ulong steamId;
     public int gameVersionNum = 73;
+
+    /// <summary>The game's wipe of the hosted save's progress when the crew is fired.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetSavedGameValues() => ES3.Save("GroupCredits", 60, currentSaveFileName);
+
+    /// <summary>Leaving the lobby: the network shuts down.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect() => NetworkManager.Singleton?.Shutdown();
+}
+
+/// <summary>Stand-in for the game's key/value save files: values kept per file, in memory.</summary>
+public static class ES3
+{
+    private static readonly Dictionary<string, Dictionary<string, object>> Files = new Dictionary<string, Dictionary<string, object>>();
+
+    public static T Load<T>(string key, string filePath, T defaultValue) =>
+        Files.TryGetValue(filePath, out var file) && file.TryGetValue(key, out object value) ? (T)value : defaultValue;
+
+    public static void Save<T>(string key, T value, string filePath)
+    {
+        if (!Files.TryGetValue(filePath, out var file)) Files[filePath] = file = new Dictionary<string, object>();
+        file[key] = value;
+    }
 }
 
 public class StartOfRound : NetworkBehaviour
@@ -325,6 +348,10 @@ public class StartOfRound : NetworkBehaviour
     public void ClientDisconnected(ulong clientId) { if (ClientPlayerList.TryGetValue(clientId, out int slot)) OnPlayerDC(slot, clientId); }
 
     public void SendChangedWeightEvent() { }
+
+    /// <summary>The ship is reset for a new run, as after the crew is fired.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetShip() { }
 }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new List<Item>(); }
@@ -336,6 +363,14 @@ public class HUDManager : NetworkBehaviour
     public ScrapItemHUDDisplay[] ScrapItemBoxes = new ScrapItemHUDDisplay[0];
     private int nextBoxIndex;
     public List<GrabbableObject> itemsToBeCollected = new List<GrabbableObject>();
+    public TextMeshProUGUI tipsPanelHeader;
+    public TextMeshProUGUI tipsPanelBody;
+
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "")
+    {
+        if (tipsPanelHeader != null) tipsPanelHeader.text = headerText;
+        if (tipsPanelBody != null) tipsPanelBody.text = bodyText;
+    }
 
     private void Awake() => Instance = this;
 

@@ -115,6 +115,7 @@ namespace Unity.Netcode
         public bool IsHost => IsServer && IsClient;
         public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
+        public bool IsConnectedClient => IsClient && IsListening;
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;

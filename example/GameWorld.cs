@@ -1,0 +1,91 @@
+// The game's side of a lobby, built on the stand-ins: the network, the round with its players and
+// suits, and the HUD. The example's commands and the tests play their game events through it.
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace MelvoDex.Example
+{
+    public static class GameWorld
+    {
+        public static readonly string[] SuitNames = { "Orange suit", "Green suit", "Hazard suit", "Pajama suit" };
+        public static NetworkManager Network { get; private set; }
+        public static GameNetworkManager Game { get; private set; }
+        public static StartOfRound Round { get; private set; }
+        public static HUDManager Hud { get; private set; }
+        public static PlayerControllerB Local => Round.localPlayerController;
+
+        /// <summary>Opens a lobby on <paramref name="saveFile"/>, as host, or joined to another machine as <paramref name="clientId"/>.</summary>
+        public static void Start(bool host = true, ulong clientId = 1, string saveFile = "LCSaveFile1", int slots = 4)
+        {
+            Stop();
+            Network = NetworkManager.Singleton = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Game = GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Game.isHostingGame = host;
+            Game.currentSaveFileName = saveFile;
+            Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+            Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+            for (int i = 0; i < SuitNames.Length; i++)
+                Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = SuitNames[i], unlockableType = 0, suitMaterial = new Material((Shader)null) { name = SuitNames[i] }, alreadyUnlocked = i == 0 });
+            Round.allPlayerScripts = new PlayerControllerB[slots];
+            Round.allPlayerObjects = new GameObject[slots];
+            for (int i = 0; i < slots; i++)
+            {
+                GameObject body = new GameObject("Player" + (i == 0 ? "" : " (" + i + ")"));
+                PlayerControllerB player = body.AddComponent<PlayerControllerB>();
+                player.playerClientId = (ulong)i;
+                player.playerUsername = "Player #" + i;
+                player.thisPlayerModel = body.AddComponent<SkinnedMeshRenderer>();
+                Round.allPlayerScripts[i] = player;
+                Round.allPlayerObjects[i] = body;
+            }
+
+            GameObject hud = new GameObject("HUD");
+            Hud = hud.AddComponent<HUDManager>();
+            Hud.tipsPanelHeader = Child(hud, "TipHeader").AddComponent<TextMeshProUGUI>();
+            Hud.tipsPanelBody = Child(hud, "TipBody").AddComponent<TextMeshProUGUI>();
+
+            int localSlot = host ? 0 : (int)clientId;
+            if (host) Network.StartHost();
+            else Network.StartClient(clientId);
+            Round.ClientPlayerList[host ? NetworkManager.ServerClientId : clientId] = localSlot;
+            Round.thisClientPlayerId = localSlot;
+            Round.localPlayerController = Game.localPlayerController = Round.allPlayerScripts[localSlot];
+            Local.actualClientId = Network.LocalClientId;
+            Local.ConnectClientToPlayerObject();
+        }
+
+        /// <summary>On the host, another machine's player joins; on a client, another player is seen joining.</summary>
+        public static void Join(ulong clientId)
+        {
+            if (Network.IsServer) Network.ConnectClient(clientId);
+            Round.ClientConnected(clientId);
+        }
+
+        public static void Leave(ulong clientId)
+        {
+            Round.ClientDisconnected(clientId);
+            if (Network.IsServer) Network.DisconnectClient(clientId);
+        }
+
+        /// <summary>A named message arriving from <paramref name="senderClientId"/>, as its bytes.</summary>
+        public static void Receive(string name, ulong senderClientId, byte[] bytes) =>
+            Network.CustomMessagingManager.Deliver(name, senderClientId, bytes);
+
+        public static void Stop()
+        {
+            if (Game != null) Game.Disconnect();
+            foreach (Object root in new Object[] { Network, Game, Round, Hud })
+                if (root is Component c && c) Object.Destroy(c.gameObject);
+            if (Round != null) foreach (GameObject body in Round.allPlayerObjects) if (body) Object.Destroy(body);
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            GameObject child = new GameObject(name);
+            child.transform.SetParent(parent.transform);
+            return child;
+        }
+    }
+}

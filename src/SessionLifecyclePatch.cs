@@ -1,0 +1,27 @@
+/*
+ * Passes the game's session events to the parts that keep per-round or per-session state: a ship
+ * reset starts a new run and round, leaving the lobby ends the session.
+ */
+using HarmonyLib;
+
+namespace MelvoDex
+{
+    [HarmonyPatch]
+    internal static class SessionLifecyclePatch
+    {
+        [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ResetShip))]
+        [HarmonyPostfix]
+        private static void AfterResetShip()
+        {
+            LogGate.ResetRound();
+            ProgressionSuitSync.OnRunReset();
+        }
+
+        [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.Disconnect))]
+        [HarmonyPostfix]
+        private static void AfterDisconnect()
+        {
+            ProgressionSuitSync.OnDisconnected();
+        }
+    }
+}
