@@ -180,7 +180,7 @@ namespace MelvoDex.Upgrades
                         // Tree bytes up to General's value pass for any layout. Single's value
                         // passes only when the layout is Single; anything else is rejected.
                         if (treeByte > (byte)UpgradeTree.General
-                            && ((LguUpgradeLayout)layoutByte != LguUpgradeLayout.Single || treeByte != (byte)UpgradeTree.Single))
+                            && ((LguUpgradeLayout)layoutByte != LguUpgradeLayout.SingleTree || treeByte != (byte)UpgradeTree.Single))
                         {
                             error = id + " has undefined tree " + treeByte;
                             return false;
