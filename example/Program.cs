@@ -14,7 +14,7 @@ ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{leve
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
 GameWorld.Start();
-Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, fire, reset, dump, quit");
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -40,6 +40,10 @@ while ((line = Console.ReadLine()) != null)
                 rack.SwitchSuitToThis(GameWorld.Local);
                 UnityEngine.Object.Destroy(rack.gameObject);
                 Console.WriteLine($"Local player wears suit {GameWorld.Local.currentSuitID}");
+                break;
+            case "grant":
+                var request = new MelvoDex.ExternalTokenGrantRequest(int.Parse(words[1]), "example", words.Length > 2 ? words[2] : null, null);
+                Console.WriteLine("Grant to connected players: " + (MelvoDex.ExternalTokenGrantApi.TryGrantConnectedPlayers(request) ? "sent" : "refused"));
                 break;
             case "fire": GameWorld.Game.ResetSavedGameValues(); GameWorld.Round.ResetShip(); break;
             case "reset": GameWorld.Round.ResetShip(); break;

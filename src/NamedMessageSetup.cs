@@ -21,6 +21,7 @@ namespace MelvoDex
             {
                 ProgressionSuitSync.RegisterNetworkMessages(network);
                 HostSaveIdentity.RegisterNetworkMessages(network);
+                CompanyQuotaTokenIntegration.RegisterNetworkMessages(network);
                 _registered = messages;
                 return true;
             }

@@ -1,11 +1,12 @@
 /*
- * The local player's progression kept per save: the suits bought in the purchase menu and the suit
- * last worn. Get loads the data of the current save key (SaveKey) from its own file under the
+ * The local player's progression kept per save: the suits bought in the purchase menu, the suit
+ * last worn, the progression tokens, the grants already paid and the upgrade ranks owned. Get loads the data of the current save key (SaveKey) from its own file under the
  * config folder and keeps it until the key changes; Save writes it back atomically. Without a save
  * key Get hands out empty data that Save does not write.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx;
 
@@ -15,12 +16,18 @@ namespace MelvoDex
     {
         public List<string> suits = new List<string>();
         public string equippedSuitName;
+        public int tokens;
+        public List<string> grants = new List<string>();
+        public Dictionary<string, int> levels = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
 
     internal static class PlayerLevelStore
     {
         private const string SuitPrefix = "suit=";
         private const string EquippedPrefix = "equipped=";
+        private const string TokensPrefix = "tokens=";
+        private const string GrantPrefix = "grant=";
+        private const string LevelPrefix = "level=";
         private static string _loadedKey;
         private static PlayerLevelData _data = new PlayerLevelData();
 
@@ -41,6 +48,10 @@ namespace MelvoDex
             var lines = new List<string>();
             if (!string.IsNullOrEmpty(_data.equippedSuitName)) lines.Add(EquippedPrefix + _data.equippedSuitName);
             foreach (string suit in _data.suits) lines.Add(SuitPrefix + suit);
+            lines.Add(TokensPrefix + _data.tokens.ToString(CultureInfo.InvariantCulture));
+            foreach (string grant in _data.grants) lines.Add(GrantPrefix + grant);
+            foreach (KeyValuePair<string, int> level in _data.levels)
+                lines.Add(LevelPrefix + level.Key + "=" + level.Value.ToString(CultureInfo.InvariantCulture));
             try { SaveDataFile.WriteAllLinesAtomic(PathFor(_loadedKey), lines); }
             catch (Exception ex) { Plugin.Log?.LogWarning("[PlayerLevelStore] save failed: " + ex.Message); }
         }
@@ -63,6 +74,13 @@ namespace MelvoDex
             {
                 if (line.StartsWith(SuitPrefix, StringComparison.Ordinal)) data.suits.Add(line.Substring(SuitPrefix.Length));
                 else if (line.StartsWith(EquippedPrefix, StringComparison.Ordinal)) data.equippedSuitName = line.Substring(EquippedPrefix.Length);
+                else if (line.StartsWith(TokensPrefix, StringComparison.Ordinal)) int.TryParse(line.Substring(TokensPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out data.tokens);
+                else if (line.StartsWith(GrantPrefix, StringComparison.Ordinal)) data.grants.Add(line.Substring(GrantPrefix.Length));
+                else if (line.StartsWith(LevelPrefix, StringComparison.Ordinal))
+                {
+                    string[] parts = line.Substring(LevelPrefix.Length).Split('=');
+                    if (parts.Length == 2 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level)) data.levels[parts[0]] = level;
+                }
             }
             return data;
         }
