@@ -46,7 +46,7 @@ namespace MelvoDex.Example
             Hud.tipsPanelHeader = Child(hud, "TipHeader").AddComponent<TextMeshProUGUI>();
             Hud.tipsPanelBody = Child(hud, "TipBody").AddComponent<TextMeshProUGUI>();
 
-            int localSlot = host ? 0 : (int)clientId;
+            int localSlot = host ? 0 : 1;
             if (host) Network.StartHost();
             else Network.StartClient(clientId);
             Round.ClientPlayerList[host ? NetworkManager.ServerClientId : clientId] = localSlot;

@@ -22,6 +22,7 @@ namespace MelvoDex
                 ProgressionSuitSync.RegisterNetworkMessages(network);
                 HostSaveIdentity.RegisterNetworkMessages(network);
                 CompanyQuotaTokenIntegration.RegisterNetworkMessages(network);
+                UpgradeTreeSettingsSync.RegisterNetworkMessages(network);
                 _registered = messages;
                 return true;
             }

@@ -37,6 +37,7 @@ namespace MelvoDex
             VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
             UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);
             SaveIdentityApi.StoresRepointed += ProgressionSuitSync.OnStoresRepointed;
+            SaveIdentityApi.StoresRepointed += Upgrades.ZENRIRIXUpgradeManager.MigrateCurrentSave;
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo(Name + " " + Version + " loaded.");
         }

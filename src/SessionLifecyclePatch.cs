@@ -9,12 +9,20 @@ namespace MelvoDex
     [HarmonyPatch]
     internal static class SessionLifecyclePatch
     {
+        [HarmonyPatch(typeof(StartOfRound), "Update")]
+        [HarmonyPostfix]
+        private static void AfterStartOfRoundUpdate()
+        {
+            UpgradeTreeSettingsSync.Tick();
+        }
+
         [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ResetShip))]
         [HarmonyPostfix]
         private static void AfterResetShip()
         {
             LogGate.ResetRound();
             ProgressionSuitSync.OnRunReset();
+            HostSaveIdentityPatch.OnRunReset();
         }
 
         [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.Disconnect))]
@@ -22,6 +30,7 @@ namespace MelvoDex
         private static void AfterDisconnect()
         {
             ProgressionSuitSync.OnDisconnected();
+            HostSaveIdentityPatch.OnDisconnected();
         }
     }
 }
