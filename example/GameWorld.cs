@@ -14,6 +14,7 @@ namespace MelvoDex.Example
         public static GameNetworkManager Game { get; private set; }
         public static StartOfRound Round { get; private set; }
         public static HUDManager Hud { get; private set; }
+        public static RoundManager Moon { get; private set; }
         public static PlayerControllerB Local => Round.localPlayerController;
 
         /// <summary>Opens a lobby on <paramref name="saveFile"/>, as host, or joined to another machine as <paramref name="clientId"/>.</summary>
@@ -28,6 +29,22 @@ namespace MelvoDex.Example
             Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
             for (int i = 0; i < SuitNames.Length; i++)
                 Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = SuitNames[i], unlockableType = 0, suitMaterial = new Material((Shader)null) { name = SuitNames[i] }, alreadyUnlocked = i == 0 });
+            Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.PlanetName = "41 Experimentation";
+            foreach (string scrap in new[] { "Large axle", "Cash register", "Magnifying glass" })
+            {
+                Item item = ScriptableObject.CreateInstance<Item>();
+                item.itemName = scrap;
+                item.isScrap = true;
+                item.minValue = 40;
+                item.maxValue = 120;
+                Round.allItemsList.itemsList.Add(item);
+                level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = item, rarity = 20 });
+            }
+            Round.levels = new[] { level };
+            Moon = new GameObject("RoundManager").AddComponent<RoundManager>();
+            Moon.currentLevel = level;
             Round.allPlayerScripts = new PlayerControllerB[slots];
             Round.allPlayerObjects = new GameObject[slots];
             for (int i = 0; i < slots; i++)
@@ -37,6 +54,7 @@ namespace MelvoDex.Example
                 player.playerClientId = (ulong)i;
                 player.playerUsername = "Player #" + i;
                 player.thisPlayerModel = body.AddComponent<SkinnedMeshRenderer>();
+                player.itemAudio = body.AddComponent<AudioSource>();
                 Round.allPlayerScripts[i] = player;
                 Round.allPlayerObjects[i] = body;
             }
@@ -45,6 +63,16 @@ namespace MelvoDex.Example
             Hud = hud.AddComponent<HUDManager>();
             Hud.tipsPanelHeader = Child(hud, "TipHeader").AddComponent<TextMeshProUGUI>();
             Hud.tipsPanelBody = Child(hud, "TipBody").AddComponent<TextMeshProUGUI>();
+            Hud.UIAudio = hud.AddComponent<AudioSource>();
+            Hud.ScrapItemBoxes = new ScrapItemHUDDisplay[3];
+            for (int i = 0; i < Hud.ScrapItemBoxes.Length; i++)
+            {
+                GameObject box = Child(hud, "ScrapBox" + i);
+                Hud.ScrapItemBoxes[i] = box.AddComponent<ScrapItemHUDDisplay>();
+                Hud.ScrapItemBoxes[i].headerText = Child(box, "Header").AddComponent<TextMeshProUGUI>();
+                Hud.ScrapItemBoxes[i].valueText = Child(box, "Value").AddComponent<TextMeshProUGUI>();
+            }
+            TextMeshProUGUI cursorTip = Child(hud, "CursorTip").AddComponent<TextMeshProUGUI>();
 
             int localSlot = host ? 0 : 1;
             if (host) Network.StartHost();
@@ -54,6 +82,20 @@ namespace MelvoDex.Example
             Round.localPlayerController = Game.localPlayerController = Round.allPlayerScripts[localSlot];
             Local.actualClientId = Network.LocalClientId;
             Local.ConnectClientToPlayerObject();
+            Local.cursorTip = cursorTip;
+        }
+
+        /// <summary>The ship lands: the moon spawns its scrap.</summary>
+        public static void Land() => Moon.SpawnScrapInLevel();
+
+        /// <summary>The local player walks up to the named object and looks at it.</summary>
+        public static GameObject WalkTo(string name)
+        {
+            GameObject target = System.Array.Find(Object.FindObjectsOfType<GrabbableObject>(), g => g.name.StartsWith(name))?.gameObject;
+            if (target == null) return null;
+            Local.transform.position = target.transform.position - Vector3.forward * 1.5f;
+            Local.transform.rotation = Quaternion.identity;
+            return target;
         }
 
         /// <summary>On the host, another machine's player joins; on a client, another player is seen joining.</summary>
@@ -76,9 +118,10 @@ namespace MelvoDex.Example
         public static void Stop()
         {
             if (Game != null) Game.Disconnect();
-            foreach (Object root in new Object[] { Network, Game, Round, Hud })
+            foreach (Object root in new Object[] { Network, Game, Round, Hud, Moon })
                 if (root is Component c && c) Object.Destroy(c.gameObject);
             if (Round != null) foreach (GameObject body in Round.allPlayerObjects) if (body) Object.Destroy(body);
+            if (Moon != null) foreach (GameObject scrap in Moon.spawnedScrap) if (scrap) Object.Destroy(scrap);
         }
 
         private static GameObject Child(GameObject parent, string name)

@@ -14,7 +14,7 @@ ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{leve
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
 GameWorld.Start();
-Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], fire, reset, dump, quit");
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -45,6 +45,14 @@ while ((line = Console.ReadLine()) != null)
                 var request = new MelvoDex.ExternalTokenGrantRequest(int.Parse(words[1]), "example", words.Length > 2 ? words[2] : null, null);
                 Console.WriteLine("Grant to connected players: " + (MelvoDex.ExternalTokenGrantApi.TryGrantConnectedPlayers(request) ? "sent" : "refused"));
                 break;
+            case "land":
+                GameWorld.Land();
+                foreach (GameObject scrap in GameWorld.Moon.spawnedScrap) Console.WriteLine($"  {scrap.name} at {scrap.transform.position}");
+                break;
+            case "goto":
+                Console.WriteLine(GameWorld.WalkTo(words[1]) != null ? "Local player looks at " + words[1] : "Nothing named " + words[1]);
+                break;
+            case "interact": GameWorld.Local.BeginGrabObject(); break;
             case "fire": GameWorld.Game.ResetSavedGameValues(); GameWorld.Round.ResetShip(); break;
             case "reset": GameWorld.Round.ResetShip(); break;
             case "dump":

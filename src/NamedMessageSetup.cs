@@ -23,6 +23,7 @@ namespace MelvoDex
                 HostSaveIdentity.RegisterNetworkMessages(network);
                 CompanyQuotaTokenIntegration.RegisterNetworkMessages(network);
                 UpgradeTreeSettingsSync.RegisterNetworkMessages(network);
+                TokenCoins.TokenCoinNet.RegisterNetworkMessages(network);
                 _registered = messages;
                 return true;
             }

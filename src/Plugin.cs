@@ -39,6 +39,7 @@ namespace MelvoDex
             SaveIdentityApi.StoresRepointed += ProgressionSuitSync.OnStoresRepointed;
             SaveIdentityApi.StoresRepointed += Upgrades.ZENRIRIXUpgradeManager.MigrateCurrentSave;
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            TokenCoins.TokenCoinRegistry.RegisterAll();
             Log.LogInfo(Name + " " + Version + " loaded.");
         }
 

@@ -39,6 +39,17 @@ namespace GameNetcodeStuff
         public Transform localItemHolder;
         public Transform serverItemHolder;
         public float carryWeight = 1f;
+        public float grabDistance = 3f;
+        public GrabbableObject currentlyGrabbingObject;
+        public bool grabbedObjectValidated;
+        public Coroutine grabObjectCoroutine;
+        public bool twoHanded;
+        public bool queueDiscardObject;
+        public AudioSource itemAudio;
+        public TextMeshProUGUI cursorTip;
+
+        public void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null) =>
+            playerBodyAnimator?.SetBool("GrabSpecial", setTrue);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ConnectClientToPlayerObject() => isPlayerControlled = true;
@@ -52,8 +63,51 @@ namespace GameNetcodeStuff
             isHoldingObject = currentlyHeldObjectServer != null;
         }
 
+        /// <summary>The grabbable the player looks at within grab distance, as the game's interact ray finds it.</summary>
+        public GrabbableObject HoveredGrabbable()
+        {
+            Transform view = gameplayCamera != null ? gameplayCamera.transform : transform;
+            GrabbableObject best = null;
+            float bestSide = 0.5f * 0.5f;
+            foreach (GrabbableObject item in FindObjectsOfType<GrabbableObject>())
+            {
+                if (!item.grabbable || item.isHeld) continue;
+                Vector3 to = item.transform.position - view.position;
+                float along = Vector3.Dot(view.forward, to);
+                float side = (to - view.forward * along).sqrMagnitude;
+                if (along > 0f && along <= grabDistance && side <= bestSide) { best = item; bestSide = side; }
+            }
+            return best;
+        }
+
+        /// <summary>The hover tip: the looked-at item's own tooltip, or the plain grab prompt.</summary>
+        private void Update()
+        {
+            if (cursorTip == null || !isPlayerControlled) return;
+            GrabbableObject hovered = HoveredGrabbable();
+            cursorTip.text = hovered == null ? "" : string.IsNullOrEmpty(hovered.customGrabTooltip) ? "Grab : [E]" : hovered.customGrabTooltip;
+        }
+
+        /// <summary>The interact key: the looked-at item is grabbed once the grab animation has run.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BeginGrabObject() => isGrabbingObjectAnimation = true;
+        public void BeginGrabObject()
+        {
+            GrabbableObject item = HoveredGrabbable();
+            if (item == null) return;
+            isGrabbingObjectAnimation = true;
+            currentlyGrabbingObject = item;
+            grabbedObjectValidated = false;
+            grabObjectCoroutine = StartCoroutine(GrabAfterAnimation(item));
+        }
+
+        private System.Collections.IEnumerator GrabAfterAnimation(GrabbableObject item)
+        {
+            yield return new WaitForSeconds(0.1f);
+            grabbedObjectValidated = true;
+            grabObjectCoroutine = null;
+            currentlyGrabbingObject = null;
+            if (item != null) GrabObject(item);
+        }
 
         /// <summary>Host hook: the player picks <paramref name="item"/> up into the first free slot.</summary>
         public void GrabObject(GrabbableObject item)
@@ -156,7 +210,24 @@ public class Item : ScriptableObject
     public bool saveItemVariable;
     public bool isConductiveMetal;
     public bool requiresBattery;
+    public float verticalOffset;
+    public List<ItemGroup> spawnPositionTypes = new List<ItemGroup>();
+    public bool itemSpawnsOnGround = true;
+    public int creditsWorth;
+    public bool twoHandedAnimation;
+    public bool disallowUtilitySlot;
+    public bool canBeInspected;
+    public bool syncGrabFunction;
+    public bool syncUseFunction;
+    public bool syncDiscardFunction;
+    public bool syncInteractLRFunction;
+    public Mesh[] meshVariants = new Mesh[0];
+    public Material[] materialVariants = new Material[0];
+    public int floorYOffset;
+    public bool meshOffset;
 }
+
+public class ItemGroup : ScriptableObject { public string itemSpawnTypeName = ""; }
 
 public class GrabbableObject : NetworkBehaviour
 {
@@ -172,6 +243,13 @@ public class GrabbableObject : NetworkBehaviour
     public bool itemUsedUp;
     public Transform parentObject;
     public MeshRenderer mainObjectRenderer;
+    public bool grabbableToEnemies = true;
+    public bool reachedFloorTarget;
+    public string customGrabTooltip;
+    public Vector3 originalScale = Vector3.one;
+    public Rigidbody propBody;
+    public Collider[] propColliders;
+    public bool rotateObject;
     public ScanNodeProperties scanNode => GetComponentInChildren<ScanNodeProperties>();
 
     public virtual void Start() { }
@@ -316,6 +394,7 @@ public class StartOfRound : NetworkBehaviour
     public RuntimeAnimatorController localClientAnimatorController;
     public Transform elevatorTransform;
     public Transform playersContainer;
+    public SelectableLevel[] levels = new SelectableLevel[0];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => Instance = this;
@@ -362,7 +441,8 @@ public class HUDManager : NetworkBehaviour
     public TextMeshProUGUI[] controlTipLines = new TextMeshProUGUI[0];
     public ScrapItemHUDDisplay[] ScrapItemBoxes = new ScrapItemHUDDisplay[0];
     private int nextBoxIndex;
-    public List<GrabbableObject> itemsToBeCollected = new List<GrabbableObject>();
+    public List<GrabbableObject> itemsToBeDisplayed = new List<GrabbableObject>();
+    public AudioSource UIAudio;
     public TextMeshProUGUI tipsPanelHeader;
     public TextMeshProUGUI tipsPanelBody;
 
@@ -395,12 +475,28 @@ public class HUDManager : NetworkBehaviour
         for (int i = 0; i < allLines.Length && i < controlTipLines.Length; i++) controlTipLines[i].text = allLines[i];
     }
 
+    /// <summary>Queues an item for the scrap pop-up; the queue holds at most 16.</summary>
+    public void AddNewScrapFoundToDisplay(GrabbableObject item)
+    {
+        if (itemsToBeDisplayed.Count < 16) itemsToBeDisplayed.Add(item);
+    }
+
+    private float nextScrapDisplayAt;
+
+    /// <summary>The scrap pop-up shows one queued item every half second.</summary>
+    private void Update()
+    {
+        if (itemsToBeDisplayed.Count == 0 || Time.time < nextScrapDisplayAt) return;
+        nextScrapDisplayAt = Time.time + 0.5f;
+        DisplayNewScrapFound();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisplayNewScrapFound()
     {
-        if (itemsToBeCollected.Count == 0 || ScrapItemBoxes.Length == 0) return;
-        GrabbableObject item = itemsToBeCollected[0];
-        itemsToBeCollected.RemoveAt(0);
+        if (itemsToBeDisplayed.Count == 0 || ScrapItemBoxes.Length == 0) return;
+        GrabbableObject item = itemsToBeDisplayed[0];
+        itemsToBeDisplayed.RemoveAt(0);
         ScrapItemHUDDisplay box = ScrapItemBoxes[nextBoxIndex];
         box.headerText.text = item.itemProperties?.itemName + " collected!";
         box.valueText.text = "Value: $" + item.scrapValue;
@@ -454,8 +550,10 @@ public class RoundManager : NetworkBehaviour
             if (index < 0) break;
             Item item = currentLevel.spawnableScrap[index].spawnableItem;
             GameObject go = item.spawnPrefab != null ? Instantiate(item.spawnPrefab) : new GameObject(item.itemName);
+            go.transform.position = new Vector3(rng.Next(-20, 21), 0f, rng.Next(-20, 21));
             GrabbableObject g = go.GetComponent<GrabbableObject>() ?? go.AddComponent<PhysicsProp>();
             g.itemProperties = item;
+            g.reachedFloorTarget = true;
             g.SetScrapValue((int)(rng.Next(item.minValue, Math.Max(item.minValue, item.maxValue)) * scrapValueMultiplier));
             go.GetComponent<NetworkObject>()?.Spawn();
             spawnedScrap.Add(go);

@@ -37,6 +37,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void LookAt(Vector3 target) { }
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
     }
@@ -219,6 +220,8 @@ namespace UnityEngine
     }
 
     /// <summary>Plays nothing; the last clip asked for is kept, and <see cref="Played"/> tells the host.</summary>
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
     public class AudioSource : Behaviour
     {
         public static event Action<AudioSource, AudioClip> Played;
@@ -230,6 +233,10 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public bool mute { get; set; }
         public float maxDistance { get; set; } = 500f;
+        public float minDistance { get; set; } = 1f;
+        public float dopplerLevel { get; set; } = 1f;
+        public AudioRolloffMode rolloffMode { get; set; }
+        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; Played?.Invoke(this, clip); }
         public void Stop() => isPlaying = false;
@@ -267,9 +274,14 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.one);
     }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
+    public class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 center { get; set; }
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size));
+    }
     public class Rigidbody : Component { public bool isKinematic { get; set; } public bool useGravity { get; set; } = true; }
 
     public class AnimationClip : Object { public float length { get; set; } }
@@ -368,4 +380,9 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames) => layerNames.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
         public static int NameToLayer(string layerName) => Math.Abs(layerName.GetHashCode()) % 32;
     }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
 }

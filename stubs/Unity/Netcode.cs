@@ -119,6 +119,8 @@ namespace Unity.Netcode
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;
+        public List<GameObject> NetworkPrefabs { get; } = new List<GameObject>();
+        public void AddNetworkPrefab(GameObject prefab) { if (!NetworkPrefabs.Contains(prefab)) NetworkPrefabs.Add(prefab); }
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
@@ -163,6 +165,10 @@ namespace Unity.Netcode
         public bool IsSpawned { get; private set; }
         public ulong OwnerClientId { get; set; }
         public bool DontDestroyWithOwner { get; set; }
+        public bool SynchronizeTransform { get; set; } = true;
+        public bool SceneMigrationSynchronization { get; set; }
+        public bool SpawnWithObservers { get; set; } = true;
+        public bool AutoObjectParentSync { get; set; } = true;
         public void Spawn(bool destroyWithScene = false) { NetworkObjectId = nextId++; IsSpawned = true; }
         public void Despawn(bool destroy = true) { IsSpawned = false; if (destroy) Destroy(gameObject); }
     }
