@@ -14,7 +14,7 @@ ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{leve
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
 GameWorld.Start();
-Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, fire, reset, dump, quit");
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, key <key>, fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -51,6 +51,12 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "goto":
                 Console.WriteLine(GameWorld.WalkTo(words[1]) != null ? "Local player looks at " + words[1] : "Nothing named " + words[1]);
+                break;
+            case "key":
+                string path = "<Keyboard>/" + words[1].ToLowerInvariant();
+                Console.WriteLine($"{path}: {LethalCompanyInputUtils.Api.LcInputActions.PressPath(path)} keybind(s) pressed");
+                EngineLoop.Tick();
+                LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);
                 break;
             case "interact": GameWorld.Local.BeginGrabObject(); break;
             case "fire": GameWorld.Game.ResetSavedGameValues(); GameWorld.Round.ResetShip(); break;

@@ -23,6 +23,7 @@ namespace MelvoDex
         internal static ConfigEntry<int> CosmeticPrice { get; private set; }
         internal static ConfigEntry<bool> ReduceMenuMotion { get; private set; }
         internal static ConfigEntry<bool> VerboseLogging { get; private set; }
+        internal static IngameKeybinds Keybinds { get; private set; }
         /// <summary>Key names claimed by this plug-in's keybinds.</summary>
         internal static string[] ReservedKeyNames { get; private set; }
 
@@ -35,12 +36,15 @@ namespace MelvoDex
             CosmeticPrice = Config.Bind("Purchases", "CosmeticPrice", 40, "Price of a cosmetic in the purchase menu.");
             ReduceMenuMotion = Config.Bind("Menu", "ReduceMenuMotion", false, "Shortens or skips the menu's motion.");
             VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
+            Keybinds = new IngameKeybinds();
+            ReservedKeyNames = Keybinds.KeyNames();
             UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);
             SaveIdentityApi.StoresRepointed += ProgressionSuitSync.OnStoresRepointed;
             SaveIdentityApi.StoresRepointed += Upgrades.ZENRIRIXUpgradeManager.MigrateCurrentSave;
-            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            var harmony = new Harmony(Guid);
+            harmony.PatchAll(typeof(Plugin).Assembly);
             TokenCoins.TokenCoinRegistry.RegisterAll();
-            Log.LogInfo(Name + " " + Version + " loaded.");
+            Log.LogInfo(Name + " " + Version + " loaded; " + System.Linq.Enumerable.Count(harmony.GetPatchedMethods()) + " game methods patched.");
         }
 
         /// <summary>Writes a detailed log line when extended logging is on.</summary>
