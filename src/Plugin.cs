@@ -24,6 +24,9 @@ namespace MelvoDex
         internal static ConfigEntry<bool> ReduceMenuMotion { get; private set; }
         internal static ConfigEntry<bool> VerboseLogging { get; private set; }
         internal static IngameKeybinds Keybinds { get; private set; }
+        internal static ConfigEntry<PlayerNameTagMode> PlayerNameTags { get; private set; }
+        /// <summary>A name-tag mode being tried in the HUD settings, not yet saved.</summary>
+        internal static readonly PlayerNameTagPreviewState NameTagPreview = new PlayerNameTagPreviewState();
         /// <summary>Key names claimed by this plug-in's keybinds.</summary>
         internal static string[] ReservedKeyNames { get; private set; }
 
@@ -36,6 +39,12 @@ namespace MelvoDex
             CosmeticPrice = Config.Bind("Purchases", "CosmeticPrice", 40, "Price of a cosmetic in the purchase menu.");
             ReduceMenuMotion = Config.Bind("Menu", "ReduceMenuMotion", false, "Shortens or skips the menu's motion.");
             VerboseLogging = Config.Bind("Debug", "ExtendedLogging", false, "Writes detailed timing and binding logs.");
+            PlayerNameTags = Config.Bind("Interface", "Player name tags", PlayerNameTagRules.Default,
+                "OrbitRankAndHover, VanillaHoverOnly or Off. Also offered in the core mod's HUD settings when it is installed.");
+            UITheme.OptionalHudSettingsBridge.Warn = message => Log.LogWarning(message);
+            UITheme.OptionalHudSettingsBridge.Install(() => (int)PlayerNameTags.Value,
+                index => { PlayerNameTags.Value = PlayerNameTagRules.Normalize(index); NameTagPreview.Clear(); },
+                index => NameTagPreview.SetPreview(index, PlayerNameTags.Value), PlayerNameTagRules.Options, (int)PlayerNameTagRules.Default);
             Keybinds = new IngameKeybinds();
             ReservedKeyNames = Keybinds.KeyNames();
             UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Logging;
+using MelvoDex.UITheme;
+using Xunit;
+
+namespace ZENRIRIXCompany.Experience.BloodFX
+{
+    public static class BloodFXGibApi
+    {
+        public static bool IsBodyGibbed(int playerSlot) => playerSlot == 2;
+    }
+}
+
+namespace MelvoDex.Tests
+{
+    public class FakeHudControl { }
+
+    public class FakeHudDropdown : FakeHudControl
+    {
+        public readonly Func<int> Read;
+        public readonly Action<int> Commit;
+        public FakeHudDropdown(string id, string label, string description, IReadOnlyList<string> options, int defaultIndex,
+            Func<int> read, Action<int> commit, Action<int> preview) { Read = read; Commit = commit; }
+    }
+
+    public class FakeHudHost
+    {
+        public readonly List<FakeHudControl> Rows = new List<FakeHudControl>();
+        public bool Register(string section, FakeHudControl row) { Rows.Add(row); return true; }
+    }
+
+    public static class FakeCapabilityRegistry
+    {
+        public static FakeHudHost Host;
+        public static T Get<T>(string capabilityId) where T : class => capabilityId == OptionalHudSettingsBridge.CapabilityId ? Host as T : null;
+    }
+
+    public class OptionalBridgesTests
+    {
+        [Fact]
+        public void AbsentModsLeaveTheBridgesQuietAndUnbound()
+        {
+            Host.Load();
+            var warnings = new List<string>();
+            void Listen(ManualLogSource source, LogLevel level, object data) { if (level <= LogLevel.Warning) warnings.Add(data.ToString()); }
+            ManualLogSource.Listeners += Listen;
+            try
+            {
+                Assert.False(OptionalHudSettingsBridge.IsRegistered);
+                Assert.False(OptionalBloodFxBridge.IsBodyGibbed(2));
+                Assert.Null(OptionalBloodFxBridge.BindIsBodyGibbed(typeof(object).Assembly));
+                Assert.False(OptionalHudSettingsBridge.TryRegister());
+                Assert.Empty(warnings);
+            }
+            finally { ManualLogSource.Listeners -= Listen; }
+        }
+
+        [Fact]
+        public void PresentModsAreFoundThroughTheirContracts()
+        {
+            Host.Load();
+            Func<int, bool> gibbed = OptionalBloodFxBridge.BindIsBodyGibbed(typeof(OptionalBridgesTests).Assembly);
+            Assert.True(gibbed(2));
+            Assert.False(gibbed(1));
+
+            OptionalHudSettingsBridge.ResetForTests();
+            OptionalHudSettingsBridge.TypeResolver = name =>
+                name.StartsWith("ZENRIRIXCore.Modules.ModuleCapabilityRegistry") ? typeof(FakeCapabilityRegistry)
+                : name.Contains("IHudSettingsHost") ? typeof(FakeHudHost)
+                : name.Contains("HudSettingsControl") ? typeof(FakeHudControl)
+                : name.Contains("HudSettingsDropdown") ? typeof(FakeHudDropdown) : null;
+            FakeCapabilityRegistry.Host = new FakeHudHost();
+            int saved = 0;
+            try
+            {
+                OptionalHudSettingsBridge.Install(() => saved, index => saved = index, null);
+                Assert.True(OptionalHudSettingsBridge.IsRegistered);
+                var row = Assert.IsType<FakeHudDropdown>(Assert.Single(FakeCapabilityRegistry.Host.Rows));
+                row.Commit(2);
+                Assert.Equal(2, row.Read());
+            }
+            finally { OptionalHudSettingsBridge.ResetForTests(); }
+        }
+    }
+}
