@@ -59,3 +59,30 @@ namespace MelvoDex.Tests
         }
     }
 }
+
+namespace MelvoDex.Tests
+{
+    public class TokenCoinSpawnGuardTests
+    {
+        [Fact]
+        public void ASingleItemDayThatPicksACoinSpawnsNormalScrapInstead()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile9");
+            var logs = new List<string>();
+            void Listen(BepInEx.Logging.ManualLogSource source, BepInEx.Logging.LogLevel level, object data) => logs.Add(data.ToString());
+            BepInEx.Logging.ManualLogSource.Listeners += Listen;
+            try
+            {
+                GameWorld.Moon.singleItemDayChance = 100;
+                foreach (SpawnableItemWithRarity scrap in GameWorld.Moon.currentLevel.spawnableScrap) scrap.rarity = 1;
+                GameWorld.Land();
+                var coins = GameWorld.Moon.spawnedScrap.FindAll(s => s.GetComponent<MelvoDex.TokenCoins.TokenCoin>() != null);
+                Assert.NotEmpty(coins);
+                Assert.True(GameWorld.Moon.spawnedScrap.Count > coins.Count);
+                Assert.Contains(logs, l => l.Contains("Single-item day picked"));
+            }
+            finally { BepInEx.Logging.ManualLogSource.Listeners -= Listen; GameWorld.Stop(); }
+        }
+    }
+}

@@ -38,7 +38,7 @@ internal static class TokenCoinSpawnGuard
 	{
 		// The first ldc.i4.m1 directly followed by any stloc form is taken as the initialiser.
 		var matcher = new CodeMatcher(instructions)
-			.MatchForward(false,
+			.MatchStartForward(
 				new CodeMatch(OpCodes.Ldc_I4_M1),
 				new CodeMatch(instruction => instruction.IsStloc()));
 		if (matcher.IsInvalid) return NotApplied(matcher, "no 'int num3 = -1' store");
@@ -49,7 +49,7 @@ internal static class TokenCoinSpawnGuard
 
 		// The search continues onward from that store. The new code goes right before this
 		// constructor.
-		matcher.MatchForward(false, new CodeMatch(OpCodes.Newobj, ScrapListConstructor));
+		matcher.MatchStartForward(new CodeMatch(OpCodes.Newobj, ScrapListConstructor));
 		if (matcher.IsInvalid) return NotApplied(matcher, "no 'new List<Item>()' after it");
 
 		var from = matcher.Pos;

@@ -537,6 +537,10 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
+    /// <summary>Percent chance that a moon's scrap is all one item (a single-item day).</summary>
+    public int singleItemDayChance;
+
+    /// <summary>Spawns the moon's scrap by weight; on a single-item day every piece is one picked item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnScrapInLevel()
     {
@@ -544,11 +548,15 @@ public class RoundManager : NetworkBehaviour
         var rng = new System.Random(StartOfRound.Instance?.randomMapSeed ?? 0);
         int count = rng.Next(currentLevel.minScrap, currentLevel.maxScrap + 1);
         int[] weights = currentLevel.spawnableScrap.ConvertAll(s => s.rarity).ToArray();
+        int singleItemIndex = -1;
+        if (rng.Next(0, 100) < singleItemDayChance) singleItemIndex = GetRandomWeightedIndex(weights, rng);
+        List<Item> spawnedItems = new List<Item>();
         for (int i = 0; i < count; i++)
         {
-            int index = GetRandomWeightedIndex(weights, rng);
+            int index = singleItemIndex != -1 ? singleItemIndex : GetRandomWeightedIndex(weights, rng);
             if (index < 0) break;
             Item item = currentLevel.spawnableScrap[index].spawnableItem;
+            spawnedItems.Add(item);
             GameObject go = item.spawnPrefab != null ? Instantiate(item.spawnPrefab) : new GameObject(item.itemName);
             go.transform.position = new Vector3(rng.Next(-20, 21), 0f, rng.Next(-20, 21));
             GrabbableObject g = go.GetComponent<GrabbableObject>() ?? go.AddComponent<PhysicsProp>();
