@@ -43,7 +43,12 @@ namespace UnityEngine.EventSystems
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 
-    public class UIBehaviour : MonoBehaviour { }
+    public class UIBehaviour : MonoBehaviour
+    {
+        public virtual void OnEnable() { }
+        public virtual void OnDestroy() { }
+        public bool IsActive() => isActiveAndEnabled;
+    }
 
     public class BaseEventData { public BaseEventData(EventSystem eventSystem) { } }
 
