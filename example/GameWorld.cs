@@ -64,6 +64,8 @@ namespace MelvoDex.Example
             Hud.tipsPanelHeader = Child(hud, "TipHeader").AddComponent<TextMeshProUGUI>();
             Hud.tipsPanelBody = Child(hud, "TipBody").AddComponent<TextMeshProUGUI>();
             Hud.UIAudio = hud.AddComponent<AudioSource>();
+            Hud.controlTipLines = new TextMeshProUGUI[4];
+            for (int i = 0; i < Hud.controlTipLines.Length; i++) Hud.controlTipLines[i] = Child(hud, "ControlTip" + i).AddComponent<TextMeshProUGUI>();
             Hud.ScrapItemBoxes = new ScrapItemHUDDisplay[3];
             for (int i = 0; i < Hud.ScrapItemBoxes.Length; i++)
             {

@@ -53,7 +53,23 @@ namespace MelvoDex
             var harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
             TokenCoins.TokenCoinRegistry.RegisterAll();
+            Gui.PlayerMenuHint.Initialize(this);
             Log.LogInfo(Name + " " + Version + " loaded; " + System.Linq.Enumerable.Count(harmony.GetPatchedMethods()) + " game methods patched.");
+        }
+
+        /// <summary>
+        /// Whether the local player may open the player menu now; when not, <paramref name="reason"/>
+        /// says why.
+        /// </summary>
+        internal static bool CanOpenPurchaseMenu(out string reason)
+        {
+            GameNetcodeStuff.PlayerControllerB player = StartOfRound.Instance != null ? StartOfRound.Instance.localPlayerController : null;
+            reason = player == null ? "no local player"
+                : player.isTypingChat ? "typing in chat"
+                : player.inTerminalMenu ? "using the terminal"
+                : player.quickMenuManager != null && player.quickMenuManager.isMenuOpen ? "the quick menu is open"
+                : null;
+            return reason == null;
         }
 
         /// <summary>Writes a detailed log line when extended logging is on.</summary>

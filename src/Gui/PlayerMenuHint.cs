@@ -9,6 +9,7 @@
 using System;
 using BepInEx.Logging;
 using HarmonyLib;
+using MelvoDex.UpgradeRuntime;
 using TMPro;
 using UnityEngine;
 
