@@ -296,7 +296,13 @@ namespace UnityEngine
         public void SetSiblingIndex(int index) { if (_parent == null) return; _parent.children.Remove(this); _parent.children.Insert(Math.Max(0, Math.Min(index, _parent.children.Count)), this); }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
+        public Transform Find(string n)
+        {
+            Transform at = this;
+            foreach (string part in n.Split('/'))
+                if ((at = at?.children.FirstOrDefault(c => c.gameObject.name == part)) == null) return null;
+            return at;
+        }
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
