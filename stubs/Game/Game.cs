@@ -329,6 +329,9 @@ public class UnlockableSuit : NetworkBehaviour
     public static void SwitchSuitForPlayer(PlayerControllerB player, int suitID, bool playAudio = true) => player.currentSuitID = suitID;
 }
 
+/// <summary>The ship's terminal: its screen text is a TextMeshPro child.</summary>
+public class Terminal : NetworkBehaviour { }
+
 public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;

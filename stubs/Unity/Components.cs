@@ -120,8 +120,15 @@ namespace UnityEngine
         public void SetFloat(string n, float f) => values[n] = f;
         public float GetFloat(string n) => values.TryGetValue(n, out object v) ? (float)v : 0f;
         public void SetTexture(string n, Texture t) => values[n] = t;
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
+        public bool HasProperty(int id) => values.ContainsKey("#" + id);
+        public void SetFloat(int id, float f) => values["#" + id] = f;
+        public float GetFloat(int id) => values.TryGetValue("#" + id, out object v) ? (float)v : 0f;
+        public void SetColor(int id, Color c) => values["#" + id] = c;
+        public Color GetColor(int id) => values.TryGetValue("#" + id, out object v) ? (Color)v : Color.white;
+        private readonly HashSet<string> keywords = new HashSet<string>();
+        public void EnableKeyword(string k) => keywords.Add(k);
+        public void DisableKeyword(string k) => keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Texture : Object
@@ -166,6 +173,8 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, int meshType = 1, Vector4 border = default)
             => new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border };
     }
+
+    public class Font : Object { }
 
     public class Mesh : Object
     {

@@ -1,6 +1,7 @@
 // Stand-in for TextMeshPro: text components keep their text, font and layout settings. Sizes are
 // estimated from the text's length and font size; nothing is drawn.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,9 +12,40 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
+    public enum AtlasPopulationMode { Static, Dynamic }
+
+    public struct FaceInfo { public float pointSize { get; set; } }
+
+    public class Glyph { public uint index { get; set; } }
+
+    /// <summary>A font asset: its atlas, glyphs and the characters it covers.</summary>
     public class TMP_FontAsset : UnityEngine.Object
     {
         public Material material { get; set; }
+        public FaceInfo faceInfo { get; set; } = new FaceInfo { pointSize = 90f };
+        public UnityEngine.TextCore.LowLevel.GlyphRenderMode atlasRenderMode { get; set; } = UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA;
+        public Texture2D[] atlasTextures { get; set; } = new Texture2D[0];
+        public List<Glyph> glyphTable { get; set; } = new List<Glyph>();
+        public AtlasPopulationMode atlasPopulationMode { get; set; }
+        public Font sourceFontFile { get; set; }
+        public HashSet<uint> characters { get; } = new HashSet<uint>();
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => characters.Contains(character);
+    }
+
+    public static class ShaderUtilities
+    {
+        public const string Keyword_Underlay = "UNDERLAY_ON";
+        public static int ID_GradientScale, ID_UnderlayColor, ID_UnderlayDilate, ID_UnderlayOffsetX, ID_UnderlayOffsetY, ID_UnderlaySoftness, ID_FaceDilate;
+        public static void GetShaderPropertyIDs()
+        {
+            ID_GradientScale = Shader.PropertyToID("_GradientScale");
+            ID_UnderlayColor = Shader.PropertyToID("_UnderlayColor");
+            ID_UnderlayDilate = Shader.PropertyToID("_UnderlayDilate");
+            ID_UnderlayOffsetX = Shader.PropertyToID("_UnderlayOffsetX");
+            ID_UnderlayOffsetY = Shader.PropertyToID("_UnderlayOffsetY");
+            ID_UnderlaySoftness = Shader.PropertyToID("_UnderlaySoftness");
+            ID_FaceDilate = Shader.PropertyToID("_FaceDilate");
+        }
     }
 
     public class TMP_TextInfo
@@ -77,4 +109,9 @@ namespace TMPro
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
     }
+}
+
+namespace UnityEngine.TextCore.LowLevel
+{
+    public enum GlyphRenderMode { SMOOTH_HINTED, SMOOTH, RASTER_HINTED, RASTER, SDF, SDFAA_HINTED, SDFAA }
 }

@@ -188,10 +188,20 @@ namespace UnityEngine.UI
         public float value { get; set; }
         public float size { get; set; } = 0.2f;
         public RectTransform handleRect { get; set; }
+        public ScrollEvent onValueChanged { get; } = new ScrollEvent();
+        public class ScrollEvent : UnityEngine.Events.UnityEvent<float> { }
     }
 
-    public class ScrollRect : UIBehaviour
+    public class ScrollRect : UIBehaviour, IScrollHandler
     {
+        public float horizontalScrollbarSpacing { get; set; }
+        public float verticalScrollbarSpacing { get; set; }
+        /// <summary>A wheel notch moves the content by the scroll sensitivity, as a share of its height.</summary>
+        public virtual void OnScroll(PointerEventData data)
+        {
+            float height = content != null ? Mathf.Max(1f, content.rect.height) : 1f;
+            verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + data.scrollDelta.y * scrollSensitivity / height);
+        }
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content { get; set; }

@@ -367,6 +367,7 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "SampleScene";
+        public int handle => 1;
         public GameObject[] GetRootGameObjects() => GameObject.roots.ToArray();
     }
 
