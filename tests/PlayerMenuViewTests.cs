@@ -24,5 +24,21 @@ namespace MelvoDex.Tests
             }
             finally { Object.Destroy(root); }
         }
+
+        [Fact]
+        public void ValidationReportsEveryMissingPrefabAndPartInOnePass()
+        {
+            var tab = new GameObject("TreeTab");
+            try
+            {
+                var errors = new System.Collections.Generic.List<string> { "earlier" };
+                PlayerMenuViews.ValidateAll(address => address == "TreeTab" ? tab : null, errors);
+                Assert.Equal("earlier", errors[0]);
+                Assert.Contains("PlayerMenuShell: prefab missing", errors);
+                Assert.Contains("TreeTab: Label (TextMeshProUGUI) is missing", errors);
+                Assert.DoesNotContain("TreeTab: prefab missing", errors);
+            }
+            finally { Object.Destroy(tab); }
+        }
     }
 }
