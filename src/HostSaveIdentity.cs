@@ -93,7 +93,8 @@ namespace MelvoDex
             CrewRunNetwork.Lobby.Reset();
         }
 
-        private static bool IsJoinedRemoteClient(NetworkManager network) =>
+        /// <summary>Whether this machine is a client joined to another machine's lobby.</summary>
+        internal static bool IsJoinedRemoteClient(NetworkManager network) =>
             HostSaveHandshakeState.IsJoinedRemoteClient(network != null, network != null && network.IsListening,
                 network != null && network.ShutdownInProgress, network != null && network.IsClient, network != null && network.IsServer);
 

@@ -46,10 +46,7 @@ namespace MelvoDex
 
         private static string Resolve()
         {
-            NetworkManager network = NetworkManager.Singleton;
-            bool joined = HostSaveHandshakeState.IsJoinedRemoteClient(network != null, network != null && network.IsListening,
-                network != null && network.ShutdownInProgress, network != null && network.IsClient, network != null && network.IsServer);
-            if (joined && !HostSaveIdentity.UsingLocalSave) return _appliedHostKey;
+            if (HostSaveIdentity.IsJoinedRemoteClient(NetworkManager.Singleton) && !HostSaveIdentity.UsingLocalSave) return _appliedHostKey;
             string slot = GameNetworkManager.Instance?.currentSaveFileName;
             return SaveIdentityCleanupPolicy.TryGetManagedSlotName(slot, out string name) ? name : null;
         }

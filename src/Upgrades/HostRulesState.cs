@@ -26,7 +26,7 @@ namespace MelvoDex.Upgrades
         internal UpgradeTreeSettings Active { get; private set; }
         internal event Action ActiveSettingsChanged;
 
-        internal bool PurchasesWaitingForHost => Source != UpgradeRulesSource.Host && IsJoinedRemoteClient();
+        internal bool PurchasesWaitingForHost => Source != UpgradeRulesSource.Host && HostSaveIdentity.IsJoinedRemoteClient(NetworkManager.Singleton);
 
         /// <summary>The host's snapshot while one is held, else this machine's own capture.</summary>
         internal UpgradeTreeSettings Select(UpgradeTreeSettings localCapture)
@@ -68,13 +68,6 @@ namespace MelvoDex.Upgrades
             if (!changed) return;
             ActiveSettingsChanged?.Invoke();
             if (notify) _upgradesChanged?.Invoke();
-        }
-
-        private static bool IsJoinedRemoteClient()
-        {
-            NetworkManager network = NetworkManager.Singleton;
-            return HostSaveHandshakeState.IsJoinedRemoteClient(network != null, network != null && network.IsListening,
-                network != null && network.ShutdownInProgress, network != null && network.IsClient, network != null && network.IsServer);
         }
     }
 }
