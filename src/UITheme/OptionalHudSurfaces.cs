@@ -22,11 +22,21 @@ namespace MelvoDex.UITheme
             return ex == null ? "unknown error" : ex.GetType().Name + ": " + ex.Message;
         }
 
+        /// <summary>A HUD surface slot at a sort order, for a screen that the core mod's theme may dress.</summary>
+        internal static OptionalHudSurfaceSlot CreateSlot(int order) => new OptionalHudSurfaceSlot(order);
+
         /// <summary>True when the core mod's assembly answers the lookup; a throwing lookup counts as absent.</summary>
         internal static bool CoreIsPresent(Func<string, Type> resolve)
         {
             try { return resolve?.Invoke(CoreProbeTypeName) != null; }
             catch (Exception) { return false; }
         }
+    }
+
+    internal sealed class OptionalHudSurfaceSlot
+    {
+        internal OptionalHudSurfaceSlot(int order) => Order = order;
+
+        internal int Order { get; }
     }
 }
