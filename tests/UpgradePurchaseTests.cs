@@ -36,6 +36,26 @@ namespace MelvoDex.Tests
         }
 
         [Fact]
+        public void TheMenuPricesTheNextRankAndShowsNoPriceOnceMaxed()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile10");
+            try
+            {
+                ExternalTokenGrantApi.TryGrantConnectedPlayers(new ExternalTokenGrantRequest(20, "test", "pricing", null));
+                ZENRIRIXUpgradeNode node = Node("chameleon");
+                Assert.Equal(1, PurchaseMenu.ComputeEffectivePrice(node));
+                Assert.False(PurchaseMenu.TryDeductCurrency(PurchaseMenu.SafeCurrency() + 1));
+                for (int rank = 0; rank <= node.MaxUpgrade; rank++)
+                    Assert.Equal(ZENRIRIXUpgradePurchaseResult.Purchased, UpgradeApi.TriggerUpgradeRankup(Node("chameleon"), PurchaseMenu.ComputeEffectivePrice(Node("chameleon"))));
+                Assert.Equal(int.MaxValue, PurchaseMenu.ComputeEffectivePrice(Node("chameleon")));
+                Assert.Equal(ZENRIRIXUpgradePurchaseResult.MaxLevel, UpgradeApi.TriggerUpgradeRankup(Node("chameleon")));
+                Assert.Equal("FREE", PurchaseMenu.FormatPurchasePrice(0));
+            }
+            finally { GameWorld.Stop(); }
+        }
+
+        [Fact]
         public void AJoinedClientWaitsForTheHostsRulesBeforeBuying()
         {
             Host.Load();
