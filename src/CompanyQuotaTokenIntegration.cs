@@ -13,22 +13,18 @@ namespace MelvoDex
     internal static class CompanyQuotaTokenIntegration
     {
         private const string MsgGrantClient = "MelvoDex.TokenGrant.GrantClientRpc";
-        private static CustomMessagingManager _registered;
-
         internal static bool IsCompanyProviderRegistered
         {
             get
             {
                 NetworkManager network = NetworkManager.Singleton;
-                return network != null && network.IsServer && !network.ShutdownInProgress
-                    && NamedMessageSetup.EnsureRegistered() && ReferenceEquals(_registered, network.CustomMessagingManager);
+                return network != null && network.IsServer && !network.ShutdownInProgress && NamedMessageSetup.EnsureRegistered();
             }
         }
 
         internal static void RegisterNetworkMessages(NetworkManager network)
         {
             network.CustomMessagingManager.RegisterNamedMessageHandler(MsgGrantClient, OnGrantClientRpc);
-            _registered = network.CustomMessagingManager;
         }
 
         internal static bool TryGrantConnectedPlayers(ExternalTokenGrantRequest request)

@@ -55,8 +55,7 @@ namespace MelvoDex.Patches
 
         internal static void Tick()
         {
-            NetworkManager network = NetworkManager.Singleton;
-            if (network == null || network.IsServer || !network.IsConnectedClient) return;
+            if (!HostSaveIdentity.IsJoinedRemoteClient(NetworkManager.Singleton)) return;
             SaveKey.TryGetCurrent(out _);
             string hostKey = SaveKey.AppliedHostKey;
             if (hostKey != null && Lobby.Stash.TryTake(hostKey.Substring(5), out int run, out _)) Apply(hostKey, run);
