@@ -40,12 +40,22 @@ namespace MelvoDex
         [InputAction("<Keyboard>/tab", Name = "Inspector", GamepadPath = "<Gamepad>/buttonNorth")]
         public InputAction PlayerMenuInspector { get; set; }
 
+        [InputAction("<Keyboard>/g", Name = "Ping gesture")]
+        public InputAction ForemanPing { get; set; }
+
+        [InputAction("<Keyboard>/h", Name = "Inspire gesture")]
+        public InputAction ForemanInspire { get; set; }
+
+        [InputAction("<Keyboard>/t", Name = "Throw worklight beacon")]
+        public InputAction WorklightBeaconThrow { get; set; }
+
         /// <summary>The keys these binds claim, by their shown names, each once.</summary>
         internal string[] KeyNames()
         {
             var names = new System.Collections.Generic.List<string>();
             foreach (InputAction action in new[] { PurchaseMenu, PlayerMenuCompareSuit, PlayerMenuUp, PlayerMenuDown, PlayerMenuLeft,
-                         PlayerMenuRight, PlayerMenuPreviousSection, PlayerMenuNextSection, PlayerMenuSelect, PlayerMenuInspector })
+                         PlayerMenuRight, PlayerMenuPreviousSection, PlayerMenuNextSection, PlayerMenuSelect, PlayerMenuInspector,
+                         ForemanPing, ForemanInspire, WorklightBeaconThrow })
             {
                 string name = UpgradeRuntime.UpgradeInput.DisplayLabel(action);
                 if (name != null && !names.Contains(name)) names.Add(name);

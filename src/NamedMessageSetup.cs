@@ -24,6 +24,8 @@ namespace MelvoDex
                 CompanyQuotaTokenIntegration.RegisterNetworkMessages(network);
                 UpgradeTreeSettingsSync.RegisterNetworkMessages(network);
                 TokenCoins.TokenCoinNet.RegisterNetworkMessages(network);
+                Patches.ForemanPingPatch.RegisterNetworkMessages(network);
+                Patches.WorklightBeaconPatch.RegisterNetworkMessages(network);
                 _registered = messages;
                 return true;
             }

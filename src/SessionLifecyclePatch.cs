@@ -1,6 +1,7 @@
 /*
  * Passes the game's session events to the parts that keep per-round or per-session state: a ship
- * reset starts a new run and round, leaving the lobby ends the session.
+ * reset starts a new run and round, leaving the lobby ends the session; each frame ticks the
+ * settings sync, the gestures, the walkie pose and the beacon throw.
  */
 using HarmonyLib;
 
@@ -14,6 +15,9 @@ namespace MelvoDex
         private static void AfterStartOfRoundUpdate()
         {
             UpgradeTreeSettingsSync.Tick();
+            Patches.ForemanPingPatch.Tick();
+            Patches.CommandNetPatch.Tick(StartOfRound.Instance);
+            Patches.WorklightBeaconPatch.Tick();
         }
 
         [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ResetShip))]
@@ -31,6 +35,9 @@ namespace MelvoDex
         {
             ProgressionSuitSync.OnDisconnected();
             HostSaveIdentityPatch.OnDisconnected();
+            Patches.ForemanPingPatch.Reset();
+            Patches.SupervisorWalkiePose.Clear();
+            Patches.WorklightBeaconPatch.Reset();
         }
     }
 }

@@ -239,7 +239,7 @@ internal static class SupervisorWalkiePose
 			InteractionAnimationHandle handle = default(InteractionAnimationHandle);
 			string error = default(string);
 			// If the start is refused, the slot stays empty and the next frame tries again.
-			if (!LCInteractionAnimationAPI.TryPlayClip(player, options, ref handle, ref error))
+			if (!LCInteractionAnimationAPI.TryPlayClip(player, options, out handle, out error))
 			{
 				return;
 			}
@@ -322,7 +322,7 @@ internal static class SupervisorWalkiePose
 		// on. The query with kind 1 fills the bodySession parameter and the one with kind 0 fills
 		// firstPersonSession.
 		InteractionAnimationHandle handle = default(InteractionAnimationHandle);
-		return SupervisorWalkiePoseRules.ArmUse(player.twoHanded, player.twoHandedAnimation, player.inShockingMinigame, FieldOperationsTabletPatch.IsTabletActiveForPlayer(player), player.isClimbingLadder, CommandNetPatch.IsTransmittingOnRealWalkie(player), player.performingEmote, player.doingUpperBodyEmote > 0f, ForemanGesturePack.IsActive(player), MelvoDex.Effects.SlideAnimationBridge.IsActive(player), player.inSpecialInteractAnimation, (Object)player.inAnimationWithEnemy != (Object)null, player.inVehicleAnimation, LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)1, ref handle), LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)0, ref handle));
+		return SupervisorWalkiePoseRules.ArmUse(player.twoHanded, player.twoHandedAnimation, player.inShockingMinigame, FieldOperationsTabletPatch.IsTabletActiveForPlayer(player), player.isClimbingLadder, CommandNetPatch.IsTransmittingOnRealWalkie(player), player.performingEmote, player.doingUpperBodyEmote > 0f, ForemanGesturePack.IsActive(player), MelvoDex.Effects.SlideAnimationBridge.IsActive(player), player.inSpecialInteractAnimation, (Object)player.inAnimationWithEnemy != (Object)null, player.inVehicleAnimation, LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)1, out handle), LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)0, out handle));
 	}
 
 	private static bool EnsureLoaded()

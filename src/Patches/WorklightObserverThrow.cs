@@ -104,7 +104,7 @@ namespace MelvoDex.Patches
                 InteractionAnimationPackDefinition pack =
                     new RuntimeInteractionPackBuilder(
                             WorklightBeaconThrowRules.PackId,
-                            PluginInfo.PLUGIN_VERSION)
+                            Plugin.Version)
                         .AddOverlayClip(
                             WorklightBeaconThrowRules.InteractionId,
                             clip,

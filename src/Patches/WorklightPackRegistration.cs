@@ -94,7 +94,7 @@ internal sealed class WorklightPackRegistration
         InteractionAnimationPackDefinition pack = new()
         {
             PackId = _packId,
-            Version = PluginInfo.PLUGIN_VERSION,
+            Version = Plugin.Version,
             AssetRootPath = deployDir ?? string.Empty,
             Interactions = new[]
             {

@@ -44,6 +44,17 @@ namespace GameNetcodeStuff
         public bool grabbedObjectValidated;
         public Coroutine grabObjectCoroutine;
         public bool twoHanded;
+        public bool twoHandedAnimation;
+        public bool inShockingMinigame;
+        public bool isClimbingLadder;
+        public float doingUpperBodyEmote;
+        public EnemyAI inAnimationWithEnemy;
+        public bool inVehicleAnimation;
+        public bool isHostPlayerObject;
+        public bool isTestingPlayer;
+        public float timeSinceStartingEmote = 1f;
+        public bool holdingWalkieTalkie;
+        public bool speakingToWalkieTalkie;
         public bool queueDiscardObject;
         public AudioSource itemAudio;
         public TextMeshProUGUI cursorTip;
@@ -151,6 +162,9 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
         }
+
+        /// <summary>An emote may start while the player stands free: not typing, in a menu, a special animation or holding two hands full.</summary>
+        public bool CheckConditionsForEmote() => !isTypingChat && !inTerminalMenu && !inSpecialInteractAnimation && !twoHanded && !isClimbingLadder && !isPlayerDead;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PerformEmote(UnityEngine.InputSystem.InputAction.CallbackContext context, int emoteID)

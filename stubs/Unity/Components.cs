@@ -321,7 +321,9 @@ namespace UnityEngine
         public void SetTrigger(int id) => parameters[id] = true;
         public void ResetTrigger(string n) => parameters.Remove(StringToHash(n));
         public void ResetTrigger(int id) => parameters.Remove(id);
-        public void SetLayerWeight(int layer, float weight) { }
+        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+        public void SetLayerWeight(int layer, float weight) => layerWeights[layer] = weight;
+        public float GetLayerWeight(int layer) => layerWeights.TryGetValue(layer, out float w) ? w : 0f;
         public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
         public void Rebind() { }
         public void Update(float deltaTime) { }

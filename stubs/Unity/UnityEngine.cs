@@ -350,6 +350,12 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Logged?.Invoke(exception?.ToString());
     }
 
+    /// <summary>Reads public fields, as Unity's serializer does, through System.Text.Json.</summary>
+    public static class JsonUtility
+    {
+        public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+    }
+
     public static class Time
     {
         public static float time { get; set; }
