@@ -55,6 +55,14 @@ namespace MelvoDex.Example
                 player.playerUsername = "Player #" + i;
                 player.thisPlayerModel = body.AddComponent<SkinnedMeshRenderer>();
                 player.itemAudio = body.AddComponent<AudioSource>();
+                player.isHostPlayerObject = i == 0;
+                player.playerBodyAnimator = Child(body, "metarig").AddComponent<Animator>();
+                GameObject chest = Child(Child(Child(Child(player.playerBodyAnimator.gameObject, "spine"), "spine.001"), "spine.002"), "spine.003");
+                foreach (string side in new[] { "L", "R" })
+                {
+                    GameObject bone = Child(chest, "shoulder." + side);
+                    foreach (string part in new[] { "arm." + side + "_upper", "arm." + side + "_lower", "hand." + side }) bone = Child(bone, part);
+                }
                 Round.allPlayerScripts[i] = player;
                 Round.allPlayerObjects[i] = body;
             }
@@ -84,6 +92,8 @@ namespace MelvoDex.Example
             Round.localPlayerController = Game.localPlayerController = Round.allPlayerScripts[localSlot];
             Local.actualClientId = Network.LocalClientId;
             Local.ConnectClientToPlayerObject();
+            Local.IsOwner = true;
+            SeedAnimationBundles();
             Local.cursorTip = cursorTip;
         }
 
@@ -124,6 +134,25 @@ namespace MelvoDex.Example
                 if (root is Component c && c) Object.Destroy(c.gameObject);
             if (Round != null) foreach (GameObject body in Round.allPlayerObjects) if (body) Object.Destroy(body);
             if (Moon != null) foreach (GameObject scrap in Moon.spawnedScrap) if (scrap) Object.Destroy(scrap);
+        }
+
+        /// <summary>The plug-in's animation bundles beside its DLL, with the clips Unity would load from them.</summary>
+        private static void SeedAnimationBundles()
+        {
+            string directory = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+            foreach (string[] bundle in new[]
+            {
+                new[] { "zenririx-foreman-gestures.animationbundle", "ZENRIRIX_Foreman_Point", "ZENRIRIX_Foreman_Inspire" },
+                new[] { "zenririx-supervisor-walkie.bundle", "ZENRIRIX_Walkie_Body", "ZENRIRIX_Walkie_FirstPerson" },
+                new[] { "y4ngz-worklightbeacon-thirdperson.bundle", "Y4NGZ_WorklightThrow_TP" },
+            })
+            {
+                var clips = new System.Collections.Generic.Dictionary<string, Object>();
+                for (int i = 1; i < bundle.Length; i++) clips[bundle[i]] = new AnimationClip { name = bundle[i], length = 1f };
+                string path = System.IO.Path.Combine(directory, bundle[0]);
+                if (!System.IO.File.Exists(path)) System.IO.File.WriteAllBytes(path, new byte[0]);
+                AssetBundle.Files[path] = clips;
+            }
         }
 
         private static GameObject Child(GameObject parent, string name)

@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using GameNetcodeStuff;
 using MelvoDex.Example;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -14,7 +16,7 @@ ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{leve
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
 GameWorld.Start();
-Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, key <key>, fire, reset, dump, quit");
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, key <key>, talk <slot> [on|off] [hand], gesture <id> point|inspire|cancel [tier], throw <id>, rankup <upgrade>, fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -59,6 +61,31 @@ while ((line = Console.ReadLine()) != null)
                 LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);
                 break;
             case "interact": GameWorld.Local.BeginGrabObject(); break;
+            case "talk":
+                PlayerControllerB talker = GameWorld.Round.allPlayerScripts[int.Parse(words[1])];
+                talker.speakingToWalkieTalkie = words.Length < 3 || words[2] != "off";
+                talker.holdingWalkieTalkie = talker.speakingToWalkieTalkie && words.Length > 3 && words[3] == "hand";
+                Console.WriteLine($"{talker.playerUsername} {(talker.speakingToWalkieTalkie ? "speaks" : "stops speaking")} on the walkie channel" + (talker.holdingWalkieTalkie ? " into a held walkie" : ""));
+                break;
+            case "gesture":
+                ulong gestureSender = ulong.Parse(words[1]);
+                GameWorld.Receive("MelvoDex.ForemanGesture.ServerRpc", gestureSender, Message(w =>
+                {
+                    w.WriteValueSafe((byte)Array.IndexOf(new[] { "point", "inspire", "cancel" }, words[2]));
+                    w.WriteValueSafe(GameWorld.Round.ClientPlayerList[gestureSender]);
+                    w.WriteValueSafe(words.Length > 3 ? int.Parse(words[3]) : 1);
+                }));
+                break;
+            case "throw":
+                ulong thrower = ulong.Parse(words[1]);
+                GameWorld.Receive("MelvoDex.WorklightBeacon.ThrowServerRpc", thrower, Message(w => w.WriteValueSafe(GameWorld.Round.ClientPlayerList[thrower])));
+                break;
+            case "rankup":
+                // As another mod reaches the plug-in's upgrade API: by reflection.
+                Type upgradeApi = typeof(MelvoDex.Plugin).Assembly.GetType("MelvoDex.Gui.UpgradeApi");
+                var node = ((System.Collections.IEnumerable)upgradeApi.GetMethod("GetUpgradeNodes").Invoke(null, null)).Cast<MelvoDex.Upgrades.ZENRIRIXUpgradeNode>().FirstOrDefault(n => n.Id == words[1]);
+                Console.WriteLine(node == null ? "No upgrade " + words[1] : words[1] + ": " + upgradeApi.GetMethod("TriggerUpgradeRankup").Invoke(null, new object[] { node, -1 }));
+                break;
             case "fire": GameWorld.Game.ResetSavedGameValues(); GameWorld.Round.ResetShip(); break;
             case "reset": GameWorld.Round.ResetShip(); break;
             case "dump":
@@ -69,6 +96,13 @@ while ((line = Console.ReadLine()) != null)
         }
     }
     catch (Exception e) { Console.WriteLine("Error: " + e.Message); }
+}
+
+static byte[] Message(Action<FastBufferWriter> write)
+{
+    using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+    write(writer);
+    return writer.ToArray();
 }
 
 static void Dump(Transform t, int depth)

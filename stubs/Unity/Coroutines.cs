@@ -101,6 +101,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in live) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Call("Start"); }
             foreach (MonoBehaviour b in live) if (b && b.isActiveAndEnabled) b.Call("Update");
             Coroutine.StepAll();
+            foreach (var due in Object.DelayedDestroys.FindAll(d => Time.time >= d.At)) { Object.DelayedDestroys.Remove(due); Object.Destroy(due.Target); }
             foreach (MonoBehaviour b in live) if (b && b.isActiveAndEnabled) b.Call("LateUpdate");
         }
 

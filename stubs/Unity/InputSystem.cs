@@ -39,8 +39,8 @@ namespace UnityEngine.InputSystem
         public void AddBinding(string path) => bindingList.Add(new InputBinding { path = path });
 
         /// <summary>Host hooks: the bound key goes down or up this frame.</summary>
-        public void Press() { held = true; pressedFrame = Time.frameCount; if (enabled) { started?.Invoke(new CallbackContext(this)); performed?.Invoke(new CallbackContext(this)); } }
-        public void Release() { held = false; releasedFrame = Time.frameCount; if (enabled) canceled?.Invoke(new CallbackContext(this)); }
+        public void Press() { held = true; pressedFrame = Time.frameCount + 1; if (enabled) { started?.Invoke(new CallbackContext(this)); performed?.Invoke(new CallbackContext(this)); } }
+        public void Release() { held = false; releasedFrame = Time.frameCount + 1; if (enabled) canceled?.Invoke(new CallbackContext(this)); }
 
         public readonly struct CallbackContext
         {

@@ -10,7 +10,13 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; } = "";
+        private string _name = "";
+        /// <summary>A component is named by its GameObject.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : _name;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else _name = value; }
+        }
         internal bool destroyed;
 
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -21,9 +27,13 @@ namespace UnityEngine
         public int GetInstanceID() => base.GetHashCode();
         public override string ToString() => name;
 
+        /// <summary>Objects whose destruction waits for a time, which EngineLoop.Tick reaches.</summary>
+        internal static readonly List<(Object Target, float At)> DelayedDestroys = new List<(Object, float)>();
+
         public static void Destroy(Object obj, float t = 0f)
         {
-            if (obj is GameObject go) go.DestroyTree();
+            if (t > 0f) DelayedDestroys.Add((obj, Time.time + t));
+            else if (obj is GameObject go) go.DestroyTree();
             else if (obj is Component c && c) c.gameObject.RemoveComponent(c);
             else if (obj is not null) obj.destroyed = true;
         }
