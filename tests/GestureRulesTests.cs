@@ -14,6 +14,9 @@ namespace MelvoDex.Tests
             Assert.Equal(InspireGestureVerdict.Relay, ForemanGestureRelayRules.EvaluateHostInspireGesture(true, true, 1, 1, 1));
             Assert.Equal(GestureCancelVerdict.Relay, ForemanGestureRelayRules.EvaluateHostGestureCancel(true, 4, 4));
             Assert.Equal(0.5f, ForemanPingGestureMath.Evaluate(0f, 1f, 0.5f, 1f), 3);
+            Assert.False(ForemanGestureCancelRules.CancelsForVanillaEmote(true, true, true, 0.4f));
+            Assert.False(ForemanGestureCancelRules.CancelsForVanillaEmote(true, false, true, 2f));
+            Assert.True(ForemanGestureCancelRules.CancelsForVanillaEmote(true, true, true, 0.5f));
         }
 
         [Fact]
