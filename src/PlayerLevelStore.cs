@@ -18,6 +18,7 @@ namespace MelvoDex
         public string equippedSuitName;
         public int tokens;
         public List<string> grants = new List<string>();
+        public List<string> cosmetics = new List<string>();
         public Dictionary<string, int> levels = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -28,6 +29,7 @@ namespace MelvoDex
         private const string TokensPrefix = "tokens=";
         private const string GrantPrefix = "grant=";
         private const string LevelPrefix = "level=";
+        private const string CosmeticPrefix = "cosmetic=";
         private static string _loadedKey;
         private static PlayerLevelData _data = new PlayerLevelData();
 
@@ -50,6 +52,7 @@ namespace MelvoDex
             foreach (string suit in _data.suits) lines.Add(SuitPrefix + suit);
             lines.Add(TokensPrefix + _data.tokens.ToString(CultureInfo.InvariantCulture));
             foreach (string grant in _data.grants) lines.Add(GrantPrefix + grant);
+            foreach (string cosmetic in _data.cosmetics) lines.Add(CosmeticPrefix + cosmetic);
             foreach (KeyValuePair<string, int> level in _data.levels)
                 lines.Add(LevelPrefix + level.Key + "=" + level.Value.ToString(CultureInfo.InvariantCulture));
             try { SaveDataFile.WriteAllLinesAtomic(PathFor(_loadedKey), lines); }
@@ -76,6 +79,7 @@ namespace MelvoDex
                 else if (line.StartsWith(EquippedPrefix, StringComparison.Ordinal)) data.equippedSuitName = line.Substring(EquippedPrefix.Length);
                 else if (line.StartsWith(TokensPrefix, StringComparison.Ordinal)) int.TryParse(line.Substring(TokensPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out data.tokens);
                 else if (line.StartsWith(GrantPrefix, StringComparison.Ordinal)) data.grants.Add(line.Substring(GrantPrefix.Length));
+                else if (line.StartsWith(CosmeticPrefix, StringComparison.Ordinal)) data.cosmetics.Add(line.Substring(CosmeticPrefix.Length));
                 else if (line.StartsWith(LevelPrefix, StringComparison.Ordinal))
                 {
                     string[] parts = line.Substring(LevelPrefix.Length).Split('=');

@@ -54,6 +54,7 @@ namespace MelvoDex
             harmony.PatchAll(typeof(Plugin).Assembly);
             TokenCoins.TokenCoinRegistry.RegisterAll();
             Gui.PlayerMenuHint.Initialize(this);
+            Gui.MenuController.Initialize(this);
             Log.LogInfo(Name + " " + Version + " loaded; " + System.Linq.Enumerable.Count(harmony.GetPatchedMethods()) + " game methods patched.");
         }
 

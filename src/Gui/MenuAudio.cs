@@ -19,6 +19,8 @@ namespace MelvoDex.Gui
 
         internal static void PlayDeny() => Play(MenuSound.Refused);
 
+        internal static void PlayClose() => Play(MenuSound.Close);
+
         internal static void PlayPurchase() => Play(MenuSound.Buy);
 
         private static void Play(MenuSound sound)

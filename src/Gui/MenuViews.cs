@@ -19,6 +19,7 @@ namespace MelvoDex.Gui
 
     internal sealed class ListRowView : PlayerMenuView
     {
+        internal RectTransform Rect => Root != null ? Root.GetComponent<RectTransform>() : null;
         /// <summary>
         /// The row's own node carries a Button, an Image and an Animator together. Each is resolved
         /// separately from the "." path, which these constructors use for the view's root node.
@@ -99,6 +100,7 @@ namespace MelvoDex.Gui
     /// </summary>
     internal sealed class GroupHeaderView : PlayerMenuView
     {
+        internal RectTransform Rect => Root != null ? Root.GetComponent<RectTransform>() : null;
         internal readonly Button RootButton;
         internal readonly Image RootImage;
         internal readonly Animator RootAnimator;
@@ -134,6 +136,7 @@ namespace MelvoDex.Gui
     /// </summary>
     internal sealed class CosmeticCardView : PlayerMenuView
     {
+        internal RectTransform Rect => Root != null ? Root.GetComponent<RectTransform>() : null;
         internal readonly Button RootButton;
         internal readonly Image RootImage;
         internal readonly Animator RootAnimator;
@@ -174,6 +177,7 @@ namespace MelvoDex.Gui
 
     internal sealed class InspectorView : PlayerMenuView
     {
+        internal RectTransform Rect => Root != null ? Root.GetComponent<RectTransform>() : null;
         /// <summary>
         /// The inspector binds four regions: the player preview, the name and status header, two
         /// scroll areas (DescScroll and EmployeeFileScroll), and the purchase button with its

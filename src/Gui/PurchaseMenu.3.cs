@@ -22,6 +22,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using MelvoDex.Patches;
 using MelvoDex.UITheme;
+using MelvoDex.UpgradeRuntime;
 
 namespace MelvoDex.Gui;
 
@@ -336,7 +337,7 @@ public partial class PurchaseMenu
     /// A target with a null rect is ignored. Row and Col are the grid coordinates the Find methods
     /// search, and any Animator on the rect drives the ring visual.
     /// </summary>
-    static void RegisterFocusTarget(string key, RectTransform rect, Button button, int row, int col, ScrollRect scroller,
+    static void RegisterFocusTarget(string key, RectTransform rect, Button button, int row, int col, ScrollRect scroller = null,
         Action<bool> onFocusChanged = null)
     {
         if (rect == null) return;
@@ -774,8 +775,8 @@ public partial class PurchaseMenu
         // A 200×90 node box gives the Required bar at top 87, 190 wide and 3 high, and the Edge
         // bar at left 1, 3 wide and 80 high.
         SkillTreeNodeBox box = layout.Layout.Nodes[index];
-        float width = box.Width;
-        float height = box.Height;
+        float width = (float)box.Width;
+        float height = (float)box.Height;
         PerkEmphasis marks = new() { Node = node, View = view };
         // Both bars are recorded in PerkMarks and left hidden by PerkInk.
         PerkMarks.Add(marks);

@@ -144,7 +144,7 @@ namespace MelvoDex.Gui
         /// This is the single redraw path for the page; every click handler below ends by calling
         /// it. The call does nothing until the shell has been built.
         /// </summary>
-        public static void showPlayerLevel(bool resetScroll = false)
+        public static void showPlayerLevel(bool freshOpen = false)
         {
             if (_shell == null)
             {
@@ -153,7 +153,7 @@ namespace MelvoDex.Gui
 
             // The current scroll is kept only when no reset was asked for and the same category is
             // being drawn again. A category switch or an explicit reset uses 1f.
-            float restoreScroll = !resetScroll && _renderedCosCategory == _activeCosCategory
+            float restoreScroll = !freshOpen && _renderedCosCategory == _activeCosCategory
                 ? ScrollPosition(_cosScrollRect)
                 : 1f;
             // A fresh snapshot is taken on every pass, so the owned and equipped checks in
@@ -162,7 +162,7 @@ namespace MelvoDex.Gui
 
             currentSelection = null;
             location = "showPlayerLevel";
-            // The stored delegate omits resetScroll, so redraws made through it keep the scroll
+            // The stored delegate omits freshOpen, so redraws made through it keep the scroll
             // position.
             _activeView = () => showPlayerLevel();
             ShowView(_playerLevelView);

@@ -17,7 +17,7 @@ namespace MelvoDex.Gui
         internal readonly RectTransform TreeArea;
         internal readonly Transform DimLineTemplate;
         internal readonly Transform LitLineTemplate;
-        internal readonly LayoutElement UpgradesPage;
+        internal readonly RectTransform UpgradesPage;
         internal readonly TextMeshProUGUI UpgradesHeadingText;
         internal readonly TextMeshProUGUI GeneralHeading;
         internal readonly RectTransform UpgradesContent;
@@ -28,15 +28,31 @@ namespace MelvoDex.Gui
         internal readonly RectTransform CosScrollContent;
         internal readonly RectTransform CardGrid;
         internal readonly RowPlateView[] RowPlates;
+        internal readonly RectTransform Panel;
+        internal readonly RectTransform Rail;
+        internal readonly TextMeshProUGUI Currency;
+        internal readonly Button EmployeeFileButton;
+        internal readonly TextMeshProUGUI FooterHint;
+        internal readonly RectTransform ListView;
+        internal readonly RectTransform DetailSlot;
+        internal readonly ScrollRect PlayerLevelScroll;
 
         internal ShellView(Transform root) : base(root, "PlayerMenuShell", null)
         {
             var r = Resolver;
+            Panel = r.Get<RectTransform>("Panel");
+            Rail = r.Get<RectTransform>("Panel/Rail");
+            Currency = r.Get<TextMeshProUGUI>("Panel/Header/Currency");
+            EmployeeFileButton = r.Get<Button>("Panel/Header/EmployeeFile");
+            FooterHint = r.Get<TextMeshProUGUI>("Panel/Footer/Hint");
+            ListView = r.Get<RectTransform>("Panel/BodyShell/ListView");
+            DetailSlot = r.Get<RectTransform>("Panel/BodyShell/DetailSlot");
+            PlayerLevelScroll = r.Get<ScrollRect>(Body + "PlayerLevelView");
             TreeTabs = r.Get<RectTransform>(Body + "TreeTabs");
             TreeArea = r.Get<RectTransform>(Body + "TreeArea");
             DimLineTemplate = r.Node(Body + "TreeArea/LinesDim/Line_");
             LitLineTemplate = r.Node(Body + "TreeArea/LinesLit/Line_");
-            UpgradesPage = r.Get<LayoutElement>(Body + "UpgradesPage");
+            UpgradesPage = r.Get<RectTransform>(Body + "UpgradesPage");
             UpgradesHeadingText = r.Get<TextMeshProUGUI>(Body + "UpgradesPage/Heading");
             GeneralHeading = r.Get<TextMeshProUGUI>(Body + "UpgradesPage/GeneralHeading");
             UpgradesContent = r.Get<RectTransform>(Body + "UpgradesPage/Viewport/Content");

@@ -87,7 +87,7 @@ internal struct SuitComparison
     /// held while the comparison was unavailable must be released before it
     /// counts again.
     /// </summary>
-    internal bool Update(bool available, bool keyDown, bool pointerDown)
+    internal bool Update(bool available, bool keyDown = false, bool pointerDown = false)
     {
         if (!available || !keyDown)
         {

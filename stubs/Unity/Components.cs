@@ -97,7 +97,11 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, UpperChest = 54, LastBone = 55 }
+    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftToes, RightToes,
+        LeftThumbProximal = 24, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal, LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal,
+        LeftRingProximal, LeftRingIntermediate, LeftRingDistal, LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal, RightThumbProximal, RightThumbIntermediate, RightThumbDistal,
+        RightIndexProximal, RightIndexIntermediate, RightIndexDistal, RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
+        RightLittleProximal, RightLittleIntermediate, RightLittleDistal, UpperChest = 54, LastBone = 55 }
 
     public class Shader : Object
     {
@@ -151,6 +155,16 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        /// <summary>Takes a PNG's size from its header; the pixels are not decoded, since nothing is drawn.</summary>
+        public bool LoadImage(byte[] data)
+        {
+            byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
+            if (data == null || data.Length < 24 || !signature.SequenceEqual(data.Take(8))) return false;
+            width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            pixels = new Color[width * height];
+            return true;
+        }
     }
 
     public class RenderTexture : Texture
@@ -200,8 +214,8 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Bounds bounds => new Bounds(transform.position, localBounds.size);
         public Bounds localBounds { get; set; }
-        public int shadowCastingMode { get; set; }
-        public int renderingLayerMask { get; set; }
+        public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public uint renderingLayerMask { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
 
@@ -396,4 +410,9 @@ namespace UnityEngine
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }

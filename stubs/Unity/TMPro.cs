@@ -52,10 +52,19 @@ namespace TMPro
     {
         public int characterCount;
         public int lineCount;
+        public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[0];
+    }
+
+    public struct TMP_MeshInfo
+    {
+        public int vertexCount;
+        public Color32[] colors32;
     }
 
     public abstract class TMP_Text : MaskableGraphic
     {
+        public event Action<TMP_TextInfo> OnPreRenderText;
+        public bool havePropertiesChanged { get; set; }
         private string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }

@@ -120,10 +120,13 @@ namespace UnityEngine.UI
 
     public class VertexHelper
     {
-        public int currentVertCount { get; private set; }
-        public void Clear() => currentVertCount = 0;
-        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => currentVertCount++;
+        private readonly List<UIVertex> verts = new List<UIVertex>();
+        public int currentVertCount => verts.Count;
+        public void Clear() => verts.Clear();
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int i0, int i1, int i2) { }
+        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
+        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -285,6 +288,8 @@ namespace UnityEngine.UI
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 
     public class GraphicRaycaster : UIBehaviour { }
@@ -299,12 +304,15 @@ namespace UnityEngine.UI
     {
         public static float GetPreferredHeight(RectTransform rect) => rect.rect.height;
         public static float GetPreferredWidth(RectTransform rect) => rect.rect.width;
+        /// <summary>A layout element's minimum, else nothing.</summary>
+        public static float GetMinHeight(RectTransform rect) => rect.GetComponent<LayoutElement>() is LayoutElement e && e.minHeight > 0f ? e.minHeight : 0f;
     }
 }
 
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public struct UIVertex { public Vector3 position; public Color32 color; public Vector2 uv0; }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public struct Vector2Int

@@ -108,6 +108,9 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         internal void Call(string method)
@@ -234,6 +237,11 @@ namespace UnityEngine
             transform.Walk(go => includeInactive || go.activeInHierarchy, go => found.AddRange(go.components.OfType<T>()));
             return found.ToArray();
         }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
+        /// <summary>The loaded scene holds every object; one that was never placed (a prefab) has none.</summary>
+        public UnityEngine.SceneManagement.Scene scene => new UnityEngine.SceneManagement.Scene(transform.root != null && roots.Contains(transform.root.gameObject));
 
         public T GetComponentInParent<T>()
         {
@@ -360,6 +368,12 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Logged?.Invoke(exception?.ToString());
     }
 
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color) =>
+            ((int)(Mathf.Clamp01(color.r) * 255f + 0.5f)).ToString("X2") + ((int)(Mathf.Clamp01(color.g) * 255f + 0.5f)).ToString("X2") + ((int)(Mathf.Clamp01(color.b) * 255f + 0.5f)).ToString("X2");
+    }
+
     /// <summary>Reads public fields, as Unity's serializer does, through System.Text.Json.</summary>
     public static class JsonUtility
     {
@@ -382,6 +396,9 @@ namespace UnityEngine.SceneManagement
     /// <summary>Stand-in for the loaded scene: its roots are every live root GameObject.</summary>
     public struct Scene
     {
+        private readonly bool valid;
+        internal Scene(bool valid) { this.valid = valid; }
+        public bool IsValid() => valid;
         public string name => "SampleScene";
         public int handle => 1;
         public GameObject[] GetRootGameObjects() => GameObject.roots.ToArray();
@@ -389,6 +406,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene();
+        public static Scene GetActiveScene() => new Scene(true);
     }
 }
