@@ -94,6 +94,7 @@ namespace MelvoDex.Example
             Local.ConnectClientToPlayerObject();
             Local.IsOwner = true;
             SeedAnimationBundles();
+            MenuBundle.Seed();
             Local.cursorTip = cursorTip;
         }
 

@@ -13,11 +13,6 @@ namespace MelvoDex.Tests
         public void MenuEventsPlayTheirBundledClipsOnTheHudAndMovesAlternate()
         {
             Host.Load();
-            string path = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), PlayerMenuBundle.BundleName);
-            File.WriteAllText(path, "");
-            var assets = new Dictionary<string, Object>();
-            foreach (string name in new[] { "menu01", "menu02", "click", "buy" }) assets[name] = new AudioClip { name = name };
-            AssetBundle.Files[path] = assets;
             GameWorld.Start();
             var heard = new List<string>();
             void Listen(AudioSource source, AudioClip clip) { if (source == GameWorld.Hud.UIAudio) heard.Add(clip.name); }
@@ -34,8 +29,6 @@ namespace MelvoDex.Tests
             {
                 AudioSource.Played -= Listen;
                 GameWorld.Stop();
-                AssetBundle.Files.Remove(path);
-                File.Delete(path);
             }
         }
     }
