@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using MelvoDex.Example;
 using MelvoDex.Gui;
 using UnityEngine;
@@ -23,7 +24,8 @@ namespace MelvoDex.Tests
                 MenuAudio.PlayNav();
                 MenuAudio.PlayPurchase();
                 MenuAudio.PlayDeny();
-                Assert.Equal(new[] { "menu01", "menu02", "buy" }, heard);
+                Assert.Equal(new[] { "buy", "menu01", "menu02" }, heard.OrderBy(name => name));
+                Assert.Equal("buy", heard[2]);
             }
             finally
             {

@@ -73,12 +73,20 @@ namespace UnityEngine
             }
         }
 
+        private static bool IsEvent(Type type)
+        {
+            for (; type != null; type = type.BaseType) if (type.Namespace == "UnityEngine.Events") return true;
+            return false;
+        }
+
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     object v = f.GetValue(from);
+                    // Listeners added at run time stay with the original: the copy keeps its own empty event.
+                    if (IsEvent(v?.GetType())) continue;
                     f.SetValue(to, v is Object o && map.TryGetValue(o, out Object mapped) ? mapped : v);
                 }
         }

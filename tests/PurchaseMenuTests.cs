@@ -1,0 +1,96 @@
+using System.Linq;
+using LethalCompanyInputUtils.Api;
+using MelvoDex.Example;
+using MelvoDex.Gui;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MelvoDex.Tests
+{
+    public class PurchaseMenuTests
+    {
+        private static void Press(string key)
+        {
+            LcInputActions.PressPath("<Keyboard>/" + key);
+            EngineLoop.Tick();
+            LcInputActions.PressPath("<Keyboard>/" + key, false);
+        }
+
+        private static Button ButtonNamed(string name) => Object.FindObjectsOfType<Button>().First(b => b.gameObject.name == name);
+
+        private static string Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == name).text;
+
+        [Fact]
+        public void MenuKeyOpensTheShellKeysMoveThroughItsSectionsAndTheKeyClosesIt()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile10");
+            try
+            {
+                EngineLoop.Tick();
+                Press("p");
+                Assert.True(MenuController.IsOpen);
+                Assert.Contains("[ESC] CLOSE", Text("Hint"));
+                Assert.Equal("showUpgrades", PurchaseMenu.location);
+                Press("e");
+                Assert.Equal("showPlayerLevel", PurchaseMenu.location);
+                Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
+                Press("p");
+                Assert.False(MenuController.IsOpen);
+                Assert.DoesNotContain(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
+
+        [Fact]
+        public void SuitIsRefusedWithoutTokensThenBoughtAtItsPriceThenWorn()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile11");
+            try
+            {
+                EngineLoop.Tick();
+                Press("p");
+                ButtonNamed("RailItem_suits").onClick.Invoke();
+                ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
+                Assert.False(ButtonNamed("SuitAction").interactable);
+
+                ProgressionApi.AddTokens(75 - ProgressionApi.AvailableTokens);
+                ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
+                ButtonNamed("SuitAction").onClick.Invoke();
+                Assert.Equal(0, ProgressionApi.AvailableTokens);
+                Assert.Contains("Green suit", PlayerLevelStore.Get().suits);
+
+                ButtonNamed("SuitAction").onClick.Invoke();
+                Assert.Equal(1, GameWorld.Local.currentSuitID);
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
+
+        [Fact]
+        public void UpgradeNodeShowsItsRankAndBuysTheNextRankThroughTheRules()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile12");
+            try
+            {
+                EngineLoop.Tick();
+                ProgressionApi.AddTokens(50);
+                Press("p");
+                ButtonNamed("TreeNode_adrenaline_rush").onClick.Invoke();
+                Assert.Equal("adrenaline_rush", PurchaseMenu.currentSelection.Id);
+                Assert.Equal("REQUIRES UPGRADES", Text("UpgradeInspectorMessage"));
+                Assert.False(ButtonNamed("UpgradeAction").interactable);
+
+                ButtonNamed("TreeNode_pallbearer").onClick.Invoke();
+                int before = ProgressionApi.AvailableTokens;
+                ButtonNamed("UpgradeAction").onClick.Invoke();
+                Assert.Equal(1, Upgrades.ZENRIRIXUpgradeManager.GetLevel("pallbearer"));
+                Assert.True(ProgressionApi.AvailableTokens < before);
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
+    }
+}
