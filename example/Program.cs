@@ -16,7 +16,7 @@ ManualLogSource.Listeners += (source, level, data) => Console.WriteLine($"[{leve
 Debug.Logged += line => Console.WriteLine("[Unity  ] " + line);
 new GameObject("BepInEx_Manager").AddComponent<MelvoDex.Plugin>();
 GameWorld.Start();
-Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, key <key>, talk <slot> [on|off] [hand], gesture <id> point|inspire|cancel [tier], throw <id>, rankup <upgrade>, fire, reset, dump, quit");
+Console.WriteLine("Hosting LCSaveFile1. Commands: tick [frames], host [save], client <id> [save], join <id>, leave <id>, suit <id>, grant <n> [milestone], land, goto <name>, interact, key <key>, talk <slot> [on|off] [hand], gesture <id> point|inspire|cancel [tier], throw <id>, click <button>, rankup <upgrade>, fire, reset, dump, quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -79,6 +79,11 @@ while ((line = Console.ReadLine()) != null)
             case "throw":
                 ulong thrower = ulong.Parse(words[1]);
                 GameWorld.Receive("MelvoDex.WorklightBeacon.ThrowServerRpc", thrower, Message(w => w.WriteValueSafe(GameWorld.Round.ClientPlayerList[thrower])));
+                break;
+            case "click":
+                var button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.name == line.Substring(6).Trim());
+                if (button == null) Console.WriteLine("No button " + line.Substring(6).Trim());
+                else { button.onClick.Invoke(); Console.WriteLine("Clicked " + button.gameObject.name); }
                 break;
             case "rankup":
                 // As another mod reaches the plug-in's upgrade API: by reflection.
