@@ -18,8 +18,6 @@ namespace MelvoDex.Gui
 {
     public partial class PurchaseMenu
     {
-        private static readonly List<TextMeshProUGUI> _inspectorMetrics = new List<TextMeshProUGUI>();
-
         private static void ResetInspector()
         {
             InspectorView inspector = _inspector;
@@ -42,7 +40,6 @@ namespace MelvoDex.Gui
             inspector.PurchaseBtn.onClick.RemoveAllListeners();
             inspector.PurchaseNotice.text = string.Empty;
             inspector.PlayerPreview.gameObject.SetActive(false);
-            _inspectorMetrics.Clear();
             _hotbarCells = null;
         }
 

@@ -21,7 +21,6 @@ namespace MelvoDex.Gui
         private const float MenuScale = 1f;
         private static float ReflowK => PlayerMenuReflow.K(_reflowWidth);
         private static CanvasGroup _rootGroup;
-        private static GameObject _tooltip;
 
         /// <summary>A themed HUD surface, handed in by the optional core mod, draws the menu itself.</summary>
         internal static bool IsHudSurfaceThemed => _hudSurfaceRoot != null;
@@ -352,10 +351,8 @@ namespace MelvoDex.Gui
             _popupModal = false;
         }
 
-        private static void HideTooltip()
-        {
-            if (_tooltip != null) _tooltip.SetActive(false);
-        }
+        /// <summary>The menu shows no tooltip in this build, so there is none to hide.</summary>
+        private static void HideTooltip() { }
 
         /// <summary>Plays the purchase cue on the tile or node just bought.</summary>
         private static void FlashPurchased(string focusKey)

@@ -123,7 +123,7 @@ namespace MelvoDex.Patches
                 reader.ReadValueSafe(out byte gesture);
                 reader.ReadValueSafe(out int playerId);
                 reader.ReadValueSafe(out int tier);
-                var found = round.ClientPlayerList.TryGetValue(senderClientId, out var slot) && slot >= 0 && slot < round.allPlayerScripts.Length;
+                var found = ProgressionSuitRules.TryMapSenderToPlayerSlot(round.ClientPlayerList, round.allPlayerScripts.Length, senderClientId, out var slot);
                 var sender = found ? round.allPlayerScripts[slot] : null;
                 // Ping and the cancel need only the sender to be the gesture's player; Inspire also
                 // a living sender who owns it.

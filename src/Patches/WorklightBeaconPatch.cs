@@ -71,7 +71,7 @@ namespace MelvoDex.Patches
             try
             {
                 reader.ReadValueSafe(out int playerId);
-                var found = round.ClientPlayerList.TryGetValue(senderClientId, out var slot) && slot == playerId && slot >= 0 && slot < round.allPlayerScripts.Length;
+                var found = ProgressionSuitRules.TryMapSenderToPlayerSlot(round.ClientPlayerList, round.allPlayerScripts.Length, senderClientId, out var slot) && slot == playerId;
                 ThrowDueAt.TryGetValue(senderClientId, out var dueAt);
                 if (!found || round.allPlayerScripts[slot].isPlayerDead || !WorklightBeaconThrowRules.HostAcceptsThrow(Time.time, dueAt, out var nextDueAt))
                 {

@@ -68,7 +68,7 @@ internal static class TokenCoinNet
 			reader.ReadValueSafe(out ulong coinId);
 			reader.ReadValueSafe(out uint request);
 			var coin = Find(coinId);
-			var picker = round.ClientPlayerList.TryGetValue(senderClientId, out var slot) && slot >= 0 && slot < round.allPlayerScripts.Length
+			var picker = ProgressionSuitRules.TryMapSenderToPlayerSlot(round.ClientPlayerList, round.allPlayerScripts.Length, senderClientId, out var slot)
 				? round.allPlayerScripts[slot] : null;
 			var facts = new TokenCoinFacts
 			{
