@@ -1,6 +1,7 @@
 // The game's side of a lobby, built on the stand-ins: the network, the round with its players and
 // suits, and the HUD. The example's commands and the tests play their game events through it.
 using GameNetcodeStuff;
+using MoreCompany.Cosmetics;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -29,6 +30,11 @@ namespace MelvoDex.Example
             Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
             for (int i = 0; i < SuitNames.Length; i++)
                 Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = SuitNames[i], unlockableType = 0, suitMaterial = new Material((Shader)null) { name = SuitNames[i] }, alreadyUnlocked = i == 0 });
+            // The cosmetics mod has loaded its cosmetics; none is selected yet.
+            CosmeticRegistry.cosmeticInstances.Clear();
+            CosmeticRegistry.locallySelectedCosmetics.Clear();
+            foreach (string[] cosmetic in new[] { new[] { "top_hat", "HAT" }, new[] { "wrist_watch", "WRIST" }, new[] { "scarf", "CHEST" } })
+                CosmeticRegistry.cosmeticInstances[cosmetic[0]] = new CosmeticInstance { cosmeticId = cosmetic[0], cosmeticType = cosmetic[1] };
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.PlanetName = "41 Experimentation";

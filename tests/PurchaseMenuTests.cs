@@ -92,5 +92,32 @@ namespace MelvoDex.Tests
             }
             finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
         }
+
+        [Fact]
+        public void CosmeticIsListedBoughtAtItsPriceThenEquippedAndUnequipped()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile13");
+            try
+            {
+                EngineLoop.Tick();
+                ProgressionApi.AddTokens(Plugin.CosmeticPrice.Value - ProgressionApi.AvailableTokens);
+                Press("p");
+                ButtonNamed("RailItem_cosmetics").onClick.Invoke();
+                Assert.Equal(new[] { "Scarf  [Chest]", "Top Hat  [Hat]", "Wrist Watch  [Wrist]" },
+                    Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.gameObject.name == "Name" && t.transform.parent.name.StartsWith("CosCard_")).Select(t => t.text));
+                ButtonNamed("CosCard_top_hat").onClick.Invoke();
+                ButtonNamed("CosmeticAction").onClick.Invoke();
+                Assert.Equal(0, ProgressionApi.AvailableTokens);
+                Assert.Contains("top_hat", PlayerLevelStore.Get().cosmetics);
+
+                ButtonNamed("CosmeticAction").onClick.Invoke();
+                Assert.Equal(new[] { "top_hat" }, MoreCompany.Cosmetics.CosmeticRegistry.locallySelectedCosmetics);
+                Assert.Equal("UNEQUIP", ButtonNamed("CosmeticAction").GetComponentInChildren<TextMeshProUGUI>().text);
+                ButtonNamed("CosmeticAction").onClick.Invoke();
+                Assert.Empty(MoreCompany.Cosmetics.CosmeticRegistry.locallySelectedCosmetics);
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
     }
 }
