@@ -55,7 +55,7 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(GameWorld.WalkTo(words[1]) != null ? "Local player looks at " + words[1] : "Nothing named " + words[1]);
                 break;
             case "key":
-                string path = "<Keyboard>/" + words[1].ToLowerInvariant();
+                string path = words[1].StartsWith("<") ? words[1] : "<Keyboard>/" + words[1].ToLowerInvariant();
                 Console.WriteLine($"{path}: {LethalCompanyInputUtils.Api.LcInputActions.PressPath(path)} keybind(s) pressed");
                 EngineLoop.Tick();
                 LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);

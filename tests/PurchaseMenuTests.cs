@@ -13,9 +13,10 @@ namespace MelvoDex.Tests
     {
         private static void Press(string key)
         {
-            LcInputActions.PressPath("<Keyboard>/" + key);
+            string path = key.StartsWith("<") ? key : "<Keyboard>/" + key;
+            LcInputActions.PressPath(path);
             EngineLoop.Tick();
-            LcInputActions.PressPath("<Keyboard>/" + key, false);
+            LcInputActions.PressPath(path, false);
         }
 
         private static Button ButtonNamed(string name) => Object.FindObjectsOfType<Button>().First(b => b.gameObject.name == name);
@@ -23,7 +24,7 @@ namespace MelvoDex.Tests
         private static string Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == name).text;
 
         [Fact]
-        public void MenuKeyOpensTheShellKeysMoveThroughItsSectionsAndTheKeyClosesIt()
+        public void MenuKeyOpensTheShellKeysAndPadMoveThroughItsSectionsHintsFollowTheDeviceAndTheKeyCloses()
         {
             Host.Load();
             GameWorld.Start(saveFile: "LCSaveFile10");
@@ -32,10 +33,13 @@ namespace MelvoDex.Tests
                 EngineLoop.Tick();
                 Press("p");
                 Assert.True(MenuController.IsOpen);
-                Assert.Contains("[ESC] CLOSE", Text("Hint"));
                 Assert.Equal("showUpgrades", PurchaseMenu.location);
-                Press("e");
+                ButtonNamed("RailItem_upgrades").onClick.Invoke();
+                Assert.StartsWith("[LMB] SELECT", Text("Hint"));
+                Assert.EndsWith("[ESC] CLOSE", Text("Hint"));
+                Press("<Gamepad>/rightShoulder");
                 Assert.Equal("showPlayerLevel", PurchaseMenu.location);
+                Assert.StartsWith("[W/A/S/D] MOVE", Text("Hint"));
                 Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
                 Press("p");
                 Assert.False(MenuController.IsOpen);

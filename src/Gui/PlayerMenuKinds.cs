@@ -41,7 +41,11 @@ namespace MelvoDex.Gui
 
     internal enum PlayerMenuCardPicture { Pending, Picture, Icon, NoIconLabel, Missing }
 
-    internal enum PlayerMenuInputDevice { Mouse, Keyboard, MouseKeyboard }
+    /// <summary>
+    /// Pointer input is Mouse to the focus code and MouseKeyboard to the footer hints: one value.
+    /// Keys and the keybinds' gamepad buttons are Keyboard.
+    /// </summary>
+    internal enum PlayerMenuInputDevice { Mouse, Keyboard, MouseKeyboard = Mouse }
 
     internal enum PlayerMenuFooterPage { Landing, EmployeeFile, Suits, Cosmetics, Emotes, Perks, Upgrades }
 

@@ -56,6 +56,7 @@ namespace MelvoDex.Gui
             _cosScrollContent = _shell.CosScrollContent;
             _currencyText = _shell.Currency;
             _footerHint = _shell.FooterHint;
+            _lastFooterText = null;
             _modeRail = _shell.Rail.gameObject;
             _dimLines = new TemplateList<TreeLineView>(_shell.DimLineTemplate);
             _litLines = new TemplateList<TreeLineView>(_shell.LitLineTemplate);
