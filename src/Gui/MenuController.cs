@@ -40,6 +40,7 @@ namespace MelvoDex.Gui
             PurchaseMenu.SetRootAlpha(Fade.Alpha);
             PurchaseMenu.HandleKeyboardNavigation();
             PurchaseMenu.TickAppearanceState();
+            PurchaseMenu.StepTierBarrier();
         }
 
         internal static bool Open()

@@ -210,6 +210,7 @@ namespace MelvoDex.Gui
             {
                 if (!canAct || _purchasing) { MenuAudio.PlayDeny(); return; }
                 _purchasing = true;
+                _pendingBarrierBefore = _augmentsActive ? null : _barrierLayout;
                 ZENRIRIXUpgradePurchaseResult result;
                 try { result = ZENRIRIXUpgradeManager.Purchase(upgradeId, price); }
                 finally { _purchasing = false; }

@@ -8,7 +8,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using MelvoDex.Upgrades;
 
 namespace MelvoDex.Gui
@@ -21,6 +23,12 @@ namespace MelvoDex.Gui
             _treeNodeLargePool.ReturnUnder(_shell.TreeArea);
             _treeNodeLargePool.ReturnUnder(_shell.UpgradesContent);
             _treeNodeSmallPool.ReturnUnder(_shell.TreeArea);
+            Transform nodes = _shell.TreeArea.Find("Nodes");
+            if (nodes != null)
+            {
+                _treeNodeLargePool.ReturnUnder(nodes);
+                _treeNodeSmallPool.ReturnUnder(nodes);
+            }
             _dimLines.Show(0, t => new TreeLineView(t, null));
             _litLines.Show(0, t => new TreeLineView(t, null));
             if (_barrier != null) UnityEngine.Object.Destroy(_barrier.Root.gameObject);
@@ -98,6 +106,15 @@ namespace MelvoDex.Gui
             int Gate(int tier) => nodes.Where(n => n.Tier == tier).Select(n => n.GateRequirement).DefaultIfEmpty(0).Max();
             int Have(int tier) => SingleUpgradeTree.InvestmentBelowTier(allNodes, tree.Tree, single ? tier : int.MaxValue, ZENRIRIXUpgradeManager.GetLevel);
             _barrierLayout = new TierBarrierLayout(inputs, single, 1.0, Have, Gate);
+            // A purchase that opened the barrier's tier on this same tree plays the opening from
+            // the layout before it; any other redraw ends a running one.
+            TierBarrierLayout before = _pendingBarrierBefore;
+            _pendingBarrierBefore = null;
+            BarrierNodes.Clear();
+            _barrierBefore = before != null && before.Frontier != 0 && before.Frontier != _barrierLayout.Frontier &&
+                before.Layout.Nodes.Select(n => n.Id).SequenceEqual(nodes.Select(n => n.UpgradeId)) ? before : null;
+            if (_barrierBefore != null) BarrierTime.Begin(Plugin.ReduceMenuMotion?.Value == true, _barrierLayout.Frontier == 0);
+            else BarrierTime.Snap();
             _treeNav = new SkillTreeNav(_barrierLayout.Layout.NavPoints);
             _treeKeyRule = TreeKeyRule.Cone;
 
@@ -117,30 +134,122 @@ namespace MelvoDex.Gui
                 view.Rect.localScale = new Vector3(scale, scale, 1f);
                 BindTierTreeMarks(view, look, box.NameLines.Length > 0 ? box.NameLines : new[] { node.DisplayName.ToUpperInvariant() }, single);
                 RegisterFocusTarget(NodeFocusKey(node.UpgradeId), view.Rect, view.RootButton, node.Tier * 10 + node.Row, (int)box.X);
+                if (_barrierBefore != null && _barrierBefore.Scale(i) != _barrierLayout.Scale(i))
+                {
+                    TierNodeInk.Bind(view, Palette.Locked);
+                    BarrierNodes.Add((view, view.Root.GetComponentsInChildren<Graphic>(true), view.Root.GetComponentsInChildren<TMP_Text>(true)));
+                }
                 shownIds.Add(node.UpgradeId);
             }
 
             LineLayers lines = SkillTreeLayout.LineRects(_barrierLayout.Layout, id => ZENRIRIXUpgradeManager.GetLevel(id) > 0);
-            BindLines(_litLines, lines.Lit);
-            BindLines(_dimLines, lines.Dim);
-            if (_barrierLayout.Frontier != 0)
+            BindLines(_litLines, lines.Lit, lines.LitExtra);
+            BindLines(_dimLines, lines.Dim, lines.DimExtra);
+            TierBarrierLayout counted = _barrierBefore ?? _barrierLayout;
+            if (counted.Frontier != 0)
             {
                 _barrier = new TierBarrierView(_shell.TreeArea, Palette.Locked, 1f);
-                _barrier.Place(_barrierLayout.RailY);
+                _barrier.Count.text = counted.Have + "/" + counted.Gate;
+                _barrier.Place(counted.RailY);
             }
+            if (_barrierBefore != null) ApplyTierBarrierFrame();
             EndUpgradeView(shownIds, PlayerMenuFooterPage.Perks);
         }
 
-        private static void BindLines(TemplateList<TreeLineView> list, IReadOnlyList<TagRect> rects)
+        /// <summary>
+        /// Rectangles are placed as they are; whole connector lines become strips from their start
+        /// point, turned to their end. Under <see cref="_barrierBefore"/> a line the old layout did
+        /// not have shows at the opening's connector alpha.
+        /// </summary>
+        private static void BindLines(TemplateList<TreeLineView> list, IReadOnlyList<TagRect> rects, IReadOnlyList<SkillTreeLine> extras)
         {
-            IReadOnlyList<TreeLineView> shown = list.Show(rects.Count, t => new TreeLineView(t, null));
+            IReadOnlyList<TreeLineView> shown = list.Show(rects.Count + extras.Count, t => new TreeLineView(t, null));
             for (int i = 0; i < shown.Count; i++)
             {
                 list.Name(i, (i + 1).ToString());
-                TagRect rect = rects[i];
-                SetTreePart(shown[i].Rect, (float)rect.Left - 430f, (float)rect.Top - 236f, (float)rect.Width, (float)rect.Height);
+                RectTransform part = shown[i].Rect;
+                part.localRotation = Quaternion.identity;
+                Color color = shown[i].Line.color;
+                color.a = 1f;
+                if (i < rects.Count)
+                {
+                    TagRect rect = rects[i];
+                    SetTreePart(part, (float)rect.Left - 430f, (float)rect.Top - 236f, (float)rect.Width, (float)rect.Height);
+                }
+                else
+                {
+                    SkillTreeLine line = extras[i - rects.Count];
+                    double dx = line.X1 - line.X0, dy = line.Y1 - line.Y0;
+                    SetTreePart(part, (float)line.X0 - 430f, (float)line.Y0 - 236f, (float)Math.Sqrt(dx * dx + dy * dy), 3f);
+                    part.pivot = new Vector2(0f, 0.5f);
+                    part.localRotation = Quaternion.Euler(0f, 0f, (float)(-Math.Atan2(dy, dx) * 180.0 / Math.PI));
+                    if (_barrierBefore != null && !_barrierBefore.Layout.Lines.Any(l => l.RequirementId == line.RequirementId && l.DependentId == line.DependentId))
+                        color.a = BarrierTime.Connectors;
+                }
+                shown[i].Line.color = color;
             }
         }
+
+        /// <summary>
+        /// Advances a running tier opening by the frame's unscaled time; the menu calls it every
+        /// frame while open.
+        /// </summary>
+        internal static void StepTierBarrier()
+        {
+            if (_barrierBefore == null || !BarrierTime.Active) return;
+            BarrierTime.Advance(Time.unscaledDeltaTime);
+            ApplyTierBarrierFrame();
+        }
+
+        /// <summary>
+        /// One frame of the opening: the old lock lifts its shackle, tilts and falls away, the gold
+        /// rail travels down to the next locked tier (or fades on the final one) and its new lock
+        /// fades in, the opened tier's nodes grow from the locked scale and the connectors reaching
+        /// them fade in. The end leaves the layout as a plain redraw would.
+        /// </summary>
+        private static void ApplyTierBarrierFrame()
+        {
+            TierBarrierLayout before = _barrierBefore, after = _barrierLayout;
+            float travel = BarrierTime.Travel;
+            foreach ((TreeNodeView view, Graphic[] graphics, TMP_Text[] texts) in BarrierNodes)
+            {
+                int i = after.Layout.Nodes.ToList().FindIndex(n => "TreeNode_" + n.Id == view.Root.name);
+                if (i < 0) continue;
+                SkillTreeNodeBox from = before.Layout.Nodes[i], to = after.Layout.Nodes[i];
+                float scale = (float)(before.Scale(i) + (after.Scale(i) - before.Scale(i)) * travel);
+                double y = from.Y + (to.Y - from.Y) * travel;
+                Vector2 topLeft = TreeAreaPoint(to.X - to.Width * scale / 2, y - to.Height * scale / 2);
+                view.Rect.anchoredPosition = topLeft;
+                view.Rect.localScale = new Vector3(scale, scale, 1f);
+                foreach (Graphic graphic in graphics) graphic.SetVerticesDirty();
+                foreach (TMP_Text text in texts) text.ForceMeshUpdate();
+            }
+            // The tier layout's connectors are all whole lines, lit where the requirement is owned.
+            ILookup<bool, SkillTreeLine> connectors = after.ConnectorsAt(before, travel).ToLookup(l => ZENRIRIXUpgradeManager.GetLevel(l.RequirementId) > 0);
+            BindLines(_litLines, Array.Empty<TagRect>(), connectors[true].ToList());
+            BindLines(_dimLines, Array.Empty<TagRect>(), connectors[false].ToList());
+            if (_barrier != null)
+            {
+                bool oldLock = BarrierTime.OldLock > 0f;
+                double railY = after.Frontier == 0 ? before.RailY : before.RailY + (after.RailY - before.RailY) * travel;
+                _barrier.Place(railY, oldLock ? BarrierTime.Fall * BarrierFallDistance : 0f, oldLock ? BarrierTime.Fall * BarrierFallTilt : 0f, BarrierTime.Shackle);
+                if (!oldLock) _barrier.Count.text = after.Have + "/" + after.Gate;
+                _barrier.LockGroup.alpha = oldLock ? 1f : BarrierTime.NewLock;
+                _barrier.RailGroup.alpha = BarrierTime.Rail;
+                _barrier.GlowGroup.alpha = oldLock ? 0f : 1f - Math.Abs(2f * travel - 1f);
+            }
+            if (BarrierTime.Active) return;
+            _barrierBefore = null;
+            BarrierNodes.Clear();
+            if (after.Frontier == 0 && _barrier != null)
+            {
+                UnityEngine.Object.Destroy(_barrier.Root.gameObject);
+                _barrier = null;
+            }
+        }
+
+        private const float BarrierFallDistance = 120f;
+        private const float BarrierFallTilt = 18f;
 
         private static void showAugments(bool resetScroll)
         {
