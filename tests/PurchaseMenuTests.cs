@@ -83,6 +83,7 @@ namespace MelvoDex.Tests
                 EngineLoop.Tick();
                 ProgressionApi.AddTokens(50);
                 Press("p");
+                ButtonNamed("TreeTab_Enforcer").onClick.Invoke();
                 ButtonNamed("TreeNode_adrenaline_rush").onClick.Invoke();
                 Assert.Equal("adrenaline_rush", PurchaseMenu.currentSelection.Id);
                 Assert.Equal("REQUIRES UPGRADES", Text("UpgradeInspectorMessage"));

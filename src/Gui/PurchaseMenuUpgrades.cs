@@ -132,7 +132,9 @@ namespace MelvoDex.Gui
                 Vector2 topLeft = TreeAreaPoint(box.X - box.Width * scale / 2, box.Y - box.Height * scale / 2);
                 BindTreeNode(view, node, upgrade, look, topLeft, (float)box.Width, (float)box.Height, true);
                 view.Rect.localScale = new Vector3(scale, scale, 1f);
-                BindTierTreeMarks(view, look, box.NameLines.Length > 0 ? box.NameLines : new[] { node.DisplayName.ToUpperInvariant() }, single);
+                string[] names = box.NameLines.Length > 0 ? box.NameLines : new[] { node.DisplayName.ToUpperInvariant() };
+                BindLargeMarks(view, look, names, (float)box.Width, NextRankPrice(upgrade));
+                BindTierTreeMarks(view, look, names, single);
                 RegisterFocusTarget(NodeFocusKey(node.UpgradeId), view.Rect, view.RootButton, node.Tier * 10 + node.Row, (int)box.X);
                 if (_barrierBefore != null && _barrierBefore.Scale(i) != _barrierLayout.Scale(i))
                 {
