@@ -55,10 +55,12 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(GameWorld.WalkTo(words[1]) != null ? "Local player looks at " + words[1] : "Nothing named " + words[1]);
                 break;
             case "key":
+                // "down" holds the key until "up" releases it; without either it is tapped for one frame.
                 string path = words[1].StartsWith("<") ? words[1] : "<Keyboard>/" + words[1].ToLowerInvariant();
-                Console.WriteLine($"{path}: {LethalCompanyInputUtils.Api.LcInputActions.PressPath(path)} keybind(s) pressed");
+                string hold = words.Length > 2 ? words[2] : null;
+                if (hold != "up") Console.WriteLine($"{path}: {LethalCompanyInputUtils.Api.LcInputActions.PressPath(path)} keybind(s) pressed");
                 EngineLoop.Tick();
-                LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);
+                if (hold != "down") LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);
                 break;
             case "interact": GameWorld.Local.BeginGrabObject(); break;
             case "talk":

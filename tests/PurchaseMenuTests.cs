@@ -124,5 +124,43 @@ namespace MelvoDex.Tests
             }
             finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
         }
+
+        private static Material PreviewSuit() =>
+            Object.FindObjectsOfType<SkinnedMeshRenderer>().Single(r => r.gameObject.name == "EmployeePreviewModel").sharedMaterial;
+
+        [Fact]
+        public void SuitCardsGetCachedPicturesAndThePreviewComparesTheInspectedSuitWithTheWornOne()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile14");
+            try
+            {
+                for (int frame = 0; frame < 60; frame++) EngineLoop.Tick();
+                Press("p");
+                ButtonNamed("RailItem_suits").onClick.Invoke();
+                for (int frame = 0; frame < 5; frame++) EngineLoop.Tick();
+                Texture[] pictures = Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.name == "Icon" && i.transform.parent.parent.name.StartsWith("CosCard_Suit_")).Select(i => i.texture).ToArray();
+                Assert.Equal(4, pictures.Distinct().Count(t => t is RenderTexture));
+
+                ButtonNamed("CosCard_Suit_Hazard suit").onClick.Invoke();
+                EngineLoop.Tick();
+                Assert.Equal("Hazard suit", PreviewSuit().name);
+                Camera camera = Object.FindObjectsOfType<Camera>().Single(c => c.gameObject.name == "PreviewCamera");
+                Assert.Equal(30f, camera.fieldOfView);
+                Assert.InRange(camera.transform.localPosition.z, -6.1f, -5.8f);
+                LcInputActions.PressPath("<Keyboard>/c");
+                EngineLoop.Tick();
+                Assert.Equal("Orange suit", PreviewSuit().name);
+                Assert.Equal("COMPARING", ButtonNamed("SuitAction").GetComponentInChildren<TextMeshProUGUI>().text);
+                LcInputActions.PressPath("<Keyboard>/c", false);
+                EngineLoop.Tick();
+                Assert.Equal("Hazard suit", PreviewSuit().name);
+
+                ButtonNamed("RailItem_cosmetics").onClick.Invoke();
+                ButtonNamed("RailItem_suits").onClick.Invoke();
+                Assert.Equal(pictures, Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.name == "Icon" && i.transform.parent.parent.name.StartsWith("CosCard_Suit_")).Select(i => i.texture));
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
     }
 }

@@ -39,7 +39,11 @@ namespace MelvoDex.Gui
 
     internal enum PlayerMenuCardPlate { ForSale, Owned, Equipped }
 
-    internal enum PlayerMenuCardPicture { Pending, Picture, Icon, NoIconLabel, Missing }
+    /// <summary>
+    /// The card faces name a shown image Icon and an absent one Missing; the card binder names
+    /// them Picture and NoIconLabel. Pending waits for a suit picture.
+    /// </summary>
+    internal enum PlayerMenuCardPicture { Pending, Icon, Missing, Picture = Icon, NoIconLabel = Missing }
 
     /// <summary>
     /// Pointer input is Mouse to the focus code and MouseKeyboard to the footer hints: one value.

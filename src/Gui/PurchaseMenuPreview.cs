@@ -41,9 +41,8 @@ namespace MelvoDex.Gui
             _employeePreviewRoot.transform.position = EmployeePreviewOrigin;
             var cameraObject = new GameObject("PreviewCamera");
             cameraObject.transform.SetParent(_employeePreviewRoot.transform, false);
-            cameraObject.transform.localPosition = new Vector3(0f, 1.2f, 3f);
-            cameraObject.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             _employeePreviewCamera = cameraObject.AddComponent<Camera>();
+            _employeePreviewCamera.aspect = 1f;
             _employeePreviewCamera.enabled = false;
             _employeePreviewCamera.cullingMask = 1 << EmployeePreviewLayer;
             _employeePreviewTexture = new RenderTexture(PreviewTextureSide, PreviewTextureSide, 24);
@@ -65,6 +64,24 @@ namespace MelvoDex.Gui
             _employeePreviewModelStale = false;
             figure.Release();
             BuildFigure(figure, player, suitId, _employeePreviewRoot.transform);
+            FrameEmployeePreview(figure, Vector3.zero);
+        }
+
+        /// <summary>
+        /// Puts the camera and the spotlight in front of a figure standing at stageOffset in the
+        /// preview rig, at the distance and height its measured bounds need.
+        /// </summary>
+        private static void FrameEmployeePreview(PreviewFigure figure, Vector3 stageOffset)
+        {
+            if (_employeePreviewCamera == null) return;
+            PreviewCameraFrame frame = PlayerPreviewFraming.SolveCameraFrame(figure.FramingBounds, _employeePreviewCamera.aspect);
+            _employeePreviewCamera.fieldOfView = frame.FieldOfView;
+            _employeePreviewCamera.nearClipPlane = frame.NearClip;
+            _employeePreviewCamera.farClipPlane = frame.FarClip;
+            _employeePreviewCamera.transform.localPosition = stageOffset + new Vector3(frame.CameraX, frame.CameraY, frame.CameraZ);
+            _employeePreviewCamera.transform.localRotation = Quaternion.identity;
+            if (_employeePreviewSpotlight != null)
+                _employeePreviewSpotlight.transform.localPosition = stageOffset + new Vector3(frame.SpotlightX, frame.SpotlightY, frame.SpotlightZ);
         }
 
         private static void BuildFigure(PreviewFigure figure, PlayerControllerB player, int suitId, Transform stage)
@@ -273,7 +290,8 @@ namespace MelvoDex.Gui
             return new SuitPictureKey(_cosmeticState?.Signature ?? string.Empty, backdrop.r, backdrop.g, backdrop.b);
         }
 
-        private static bool IsSuitPictureSlotLive(SuitPictureSlot slot) => slot.Icon != null && slot.Icon.gameObject.activeInHierarchy;
+        // The icon stays hidden until its picture arrives, so the slot is live while its card's pane shows.
+        private static bool IsSuitPictureSlotLive(SuitPictureSlot slot) => slot.Icon != null && slot.IconPane != null && slot.IconPane.gameObject.activeInHierarchy;
 
         /// <summary>Renders at most one due suit picture per frame, on the suit card stage.</summary>
         private static void RenderNextSuitPictureIfDue()
@@ -290,11 +308,15 @@ namespace MelvoDex.Gui
             var picture = new RenderTexture(PreviewTextureSide / 2, PreviewTextureSide / 2, 24);
             RenderTexture previous = _employeePreviewCamera.targetTexture;
             _employeePreviewCamera.targetTexture = picture;
+            FrameEmployeePreview(_suitCardFigure, SuitCardStageOffset);
             _employeePreviewCamera.Render();
             _employeePreviewCamera.targetTexture = previous;
+            FrameEmployeePreview(_employeePreviewFigure, Vector3.zero);
             Object.Destroy(stage.gameObject);
             _suitPictures.Store(suitId, picture, in key, watch.Elapsed.TotalMilliseconds, Time.frameCount);
-            if (slot.Icon != null) slot.Icon.texture = picture;
+            if (slot.Icon == null) return;
+            slot.Icon.texture = picture;
+            slot.Icon.gameObject.SetActive(true);
         }
     }
 }
