@@ -17,6 +17,7 @@ namespace MelvoDex.Example
         public static HUDManager Hud { get; private set; }
         public static RoundManager Moon { get; private set; }
         public static PlayerControllerB Local => Round.localPlayerController;
+        public static TMP_FontAsset TerminalFont { get; private set; }
 
         /// <summary>Opens a lobby on <paramref name="saveFile"/>, as host, or joined to another machine as <paramref name="clientId"/>.</summary>
         public static void Start(bool host = true, ulong clientId = 1, string saveFile = "LCSaveFile1", int slots = 4)
@@ -73,6 +74,13 @@ namespace MelvoDex.Example
                 Round.allPlayerObjects[i] = body;
             }
 
+            // The game's terminal font is loaded with its scenes: a distance-field asset covering printable ASCII.
+            if (TerminalFont == null)
+            {
+                TerminalFont = new TMP_FontAsset { name = "3270-Regular SDF", material = new Material((Shader)null) { name = "3270-Regular SDF Material" } };
+                TerminalFont.atlasTextures = new[] { new Texture2D(512, 512) };
+                for (uint c = 32; c < 127; c++) { TerminalFont.glyphTable.Add(new Glyph { index = c }); TerminalFont.characters.Add(c); }
+            }
             GameObject hud = new GameObject("HUD");
             Hud = hud.AddComponent<HUDManager>();
             Hud.tipsPanelHeader = Child(hud, "TipHeader").AddComponent<TextMeshProUGUI>();

@@ -48,6 +48,9 @@ namespace MelvoDex
             Keybinds = new IngameKeybinds();
             ReservedKeyNames = Keybinds.KeyNames();
             UITheme.OptionalHudSurfaces.Warn = message => Log.LogWarning(message);
+            Gui.TerminalFontLookup.Info = message => Log.LogInfo(message);
+            Gui.TerminalFontLookup.Warn = message => Log.LogWarning(message);
+            Gui.TerminalFontLookup.MissingFontFallback = "the menu looks for the terminal's font instead.";
             SaveIdentityApi.StoresRepointed += ProgressionSuitSync.OnStoresRepointed;
             SaveIdentityApi.StoresRepointed += Upgrades.ZENRIRIXUpgradeManager.MigrateCurrentSave;
             var harmony = new Harmony(Guid);

@@ -33,6 +33,7 @@ namespace MelvoDex.Tests
                 EngineLoop.Tick();
                 Press("p");
                 Assert.True(MenuController.IsOpen);
+                Assert.Same(GameWorld.TerminalFont, Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == "Hint").font);
                 Assert.Equal("showUpgrades", PurchaseMenu.location);
                 ButtonNamed("RailItem_upgrades").onClick.Invoke();
                 Assert.StartsWith("[LMB] SELECT", Text("Hint"));

@@ -51,6 +51,7 @@ namespace MelvoDex.Gui
                 Plugin.ExtendedLogging("[PlayerMenu] not opened: " + reason);
                 return false;
             }
+            long started = PlayerMenuTiming.Start();
             try
             {
                 if (!PlayerMenuPrewarm.CompleteForOpen(out bool prewarmed) || !PurchaseMenu.HasPreparedShell)
@@ -61,7 +62,9 @@ namespace MelvoDex.Gui
                 }
                 IsOpen = true;
                 _openedFrame = Time.frameCount;
+                long attach = PlayerMenuTiming.Start();
                 PurchaseMenu.ShowPrepared();
+                PlayerMenuTiming.FirstOpen(started, prewarmed, PlayerMenuTiming.Elapsed(attach));
                 bool reduce = Plugin.ReduceMenuMotion?.Value == true;
                 Fade.Begin(true, 0f, reduce, Time.frameCount);
                 PurchaseMenu.SetRootAlpha(Fade.Alpha);

@@ -365,7 +365,8 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
+            Object.FindObjectsOfType<T>(true).Concat(TMPro.TMP_FontAsset.Loaded.Where(f => f).OfType<T>()).ToArray();
         public static T Load<T>(string path) where T : Object => null;
     }
 

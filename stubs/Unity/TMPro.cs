@@ -21,6 +21,9 @@ namespace TMPro
     /// <summary>A font asset: its atlas, glyphs and the characters it covers.</summary>
     public class TMP_FontAsset : UnityEngine.Object
     {
+        /// <summary>Every font asset created, which Resources.FindObjectsOfTypeAll reports as loaded.</summary>
+        internal static readonly List<TMP_FontAsset> Loaded = new List<TMP_FontAsset>();
+        public TMP_FontAsset() { Loaded.Add(this); }
         public Material material { get; set; }
         public FaceInfo faceInfo { get; set; } = new FaceInfo { pointSize = 90f };
         public UnityEngine.TextCore.LowLevel.GlyphRenderMode atlasRenderMode { get; set; } = UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA;
