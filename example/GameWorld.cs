@@ -70,6 +70,9 @@ namespace MelvoDex.Example
                     GameObject bone = Child(chest, "shoulder." + side);
                     foreach (string part in new[] { "arm." + side + "_upper", "arm." + side + "_lower", "hand." + side }) bone = Child(bone, part);
                 }
+                player.quickMenuManager = body.AddComponent<QuickMenuManager>();
+                player.quickMenuManager.menuContainer = Child(body, "QuickMenu");
+                player.quickMenuManager.menuContainer.SetActive(false);
                 Round.allPlayerScripts[i] = player;
                 Round.allPlayerObjects[i] = body;
             }

@@ -63,6 +63,10 @@ while ((line = Console.ReadLine()) != null)
                 if (hold != "down") LethalCompanyInputUtils.Api.LcInputActions.PressPath(path, false);
                 break;
             case "interact": GameWorld.Local.BeginGrabObject(); break;
+            case "menu":
+                GameWorld.Local.PressMenuKey();
+                Console.WriteLine("Quick menu " + (GameWorld.Local.quickMenuManager.isMenuOpen ? "open" : "closed"));
+                break;
             case "talk":
                 PlayerControllerB talker = GameWorld.Round.allPlayerScripts[int.Parse(words[1])];
                 talker.speakingToWalkieTalkie = words.Length < 3 || words[2] != "off";

@@ -163,5 +163,27 @@ namespace MelvoDex.Tests
             }
             finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
         }
+
+        [Fact]
+        public void EscapeClosesTheMenuWithoutTheQuickMenuAndTheMenuStaysShutWhileTheQuickMenuIsOpen()
+        {
+            Host.Load();
+            GameWorld.Start(saveFile: "LCSaveFile15");
+            try
+            {
+                EngineLoop.Tick();
+                Press("p");
+                EngineLoop.Tick();
+                GameWorld.Local.PressMenuKey();
+                Assert.False(MenuController.IsOpen);
+                Assert.False(GameWorld.Local.quickMenuManager.isMenuOpen);
+
+                GameWorld.Local.PressMenuKey();
+                Assert.True(GameWorld.Local.quickMenuManager.isMenuOpen);
+                Press("p");
+                Assert.False(MenuController.IsOpen);
+            }
+            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+        }
     }
 }
