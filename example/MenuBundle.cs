@@ -58,6 +58,8 @@ namespace MelvoDex.Example
             }
             Prefabs["InspectorPanel"].AddComponent<VerticalLayoutGroup>();
             Ensure(Prefabs["PlayerMenuShell"].transform, "Panel/BodyShell/ListView/TreeArea/Nodes");
+            // The shell's panel is authored 1500 x 900.
+            Prefabs["PlayerMenuShell"].transform.Find("Panel").GetComponent<RectTransform>().sizeDelta = new Vector2(1500f, 900f);
         }
 
         private static Transform Ensure(Transform root, string path)

@@ -24,7 +24,7 @@ namespace MelvoDex.Tests
         private static string Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == name).text;
 
         [Fact]
-        public void MenuKeyOpensTheShellKeysAndPadMoveThroughItsSectionsHintsFollowTheDeviceAndTheKeyCloses()
+        public void MenuKeyOpensTheFittedShellFadingInKeysAndPadMoveThroughItsSectionsHintsFollowTheDeviceAndTheKeyFadesItOut()
         {
             Host.Load();
             GameWorld.Start(saveFile: "LCSaveFile10");
@@ -33,6 +33,11 @@ namespace MelvoDex.Tests
                 EngineLoop.Tick();
                 Press("p");
                 Assert.True(MenuController.IsOpen);
+                Transform panel = Object.FindObjectsOfType<RectTransform>().First(r => r.gameObject.name == "Panel");
+                Assert.InRange(panel.localScale.x, 0.98f * UITheme.OptionalPlayerMenuSizing.NormalFactor, 0.999f * UITheme.OptionalPlayerMenuSizing.NormalFactor);
+                for (int frame = 0; frame < 12; frame++) EngineLoop.Tick();
+                Assert.Equal(UITheme.OptionalPlayerMenuSizing.NormalFactor, panel.localScale.x, 4);
+                Assert.Equal(1f, panel.parent.GetComponent<CanvasGroup>().alpha);
                 Assert.Same(GameWorld.TerminalFont, Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == "Hint").font);
                 Assert.Equal("showUpgrades", PurchaseMenu.location);
                 ButtonNamed("RailItem_upgrades").onClick.Invoke();
@@ -44,6 +49,9 @@ namespace MelvoDex.Tests
                 Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
                 Press("p");
                 Assert.False(MenuController.IsOpen);
+                EngineLoop.Tick();
+                Assert.True(panel.gameObject.activeInHierarchy && panel.parent.GetComponent<CanvasGroup>().alpha < 1f);
+                for (int frame = 0; frame < 10; frame++) EngineLoop.Tick();
                 Assert.DoesNotContain(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
             }
             finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }

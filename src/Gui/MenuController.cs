@@ -1,8 +1,9 @@
 /*
  * Opens and closes the player menu. Each frame the menu keybind toggles it: opening asks
  * Plugin.CanOpenPurchaseMenu, completes the prepared build (PlayerMenuPrewarm) and shows the
- * shell on its last section; while open, the menu's keys are handled and its root fades in;
- * closing fades it out, hides it and lets preparation resume. The game's own menu key (Escape)
+ * shell on its last section, scaled to fit; while open, the menu's keys are handled, its root fades
+ * in and its panel settles to full size; closing fades it out, then hides it and lets preparation
+ * resume. The game's own menu key (Escape)
  * closes it too, since QuickMenuPatch keeps the quick menu from opening meanwhile.
  */
 using GameNetcodeStuff;
@@ -17,6 +18,19 @@ namespace MelvoDex.Gui
     {
         private static MenuController _instance;
         private static readonly PlayerMenuRootFade Fade = new PlayerMenuRootFade();
+        private static readonly PlayerMenuSettle Settle = new PlayerMenuSettle();
+        private static bool _closing;
+
+        private static bool ReduceMotion => Plugin.ReduceMenuMotion?.Value == true;
+
+        /// <summary>One frame of the root's fade and the panel's settle.</summary>
+        private static void StepMotion()
+        {
+            Fade.Advance(Time.unscaledDeltaTime, Time.frameCount, ReduceMotion);
+            Settle.Advance(Time.unscaledDeltaTime);
+            PurchaseMenu.SetRootAlpha(Fade.Alpha);
+            PurchaseMenu.SetPanelSettle(Settle.Scale);
+        }
         private static int _openedFrame = -1;
 
         internal static bool IsOpen { get; private set; }
@@ -34,10 +48,14 @@ namespace MelvoDex.Gui
                 else Open();
                 return;
             }
+            if (_closing)
+            {
+                StepMotion();
+                if (!Fade.Running) FinishClose();
+                return;
+            }
             if (!IsOpen) return;
-            bool reduce = Plugin.ReduceMenuMotion?.Value == true;
-            Fade.Advance(Time.unscaledDeltaTime, Time.frameCount, reduce);
-            PurchaseMenu.SetRootAlpha(Fade.Alpha);
+            StepMotion();
             PurchaseMenu.HandleKeyboardNavigation();
             PurchaseMenu.TickAppearanceState();
             PurchaseMenu.StepTierBarrier();
@@ -65,9 +83,13 @@ namespace MelvoDex.Gui
                 long attach = PlayerMenuTiming.Start();
                 PurchaseMenu.ShowPrepared();
                 PlayerMenuTiming.FirstOpen(started, prewarmed, PlayerMenuTiming.Elapsed(attach));
-                bool reduce = Plugin.ReduceMenuMotion?.Value == true;
-                Fade.Begin(true, 0f, reduce, Time.frameCount);
+                // A menu reopened while it fades out fades back in from where it is.
+                Fade.Begin(true, _closing ? Fade.Alpha : 0f, ReduceMotion, Time.frameCount);
+                _closing = false;
+                if (PlayerMenuSettle.Enabled(ReduceMotion, PurchaseMenu.IsHudSurfaceThemed)) Settle.Begin(true);
+                else Settle.Rest();
                 PurchaseMenu.SetRootAlpha(Fade.Alpha);
+                PurchaseMenu.SetPanelSettle(Settle.Scale);
                 UITheme.OptionalStationHudHold.Observe(true);
                 Plugin.Log?.LogInfo("[PlayerMenu] opened" + (prewarmed ? " (prewarmed)." : "."));
                 return true;
@@ -85,8 +107,19 @@ namespace MelvoDex.Gui
         {
             if (!IsOpen) return;
             IsOpen = false;
-            PurchaseMenu.HidePrepared();
             MenuAudio.PlayClose();
+            Fade.Begin(false, Fade.Alpha, ReduceMotion, Time.frameCount);
+            if (PlayerMenuSettle.Enabled(ReduceMotion, PurchaseMenu.IsHudSurfaceThemed)) Settle.Begin(false);
+            _closing = Fade.Running;
+            if (!_closing) FinishClose();
+        }
+
+        /// <summary>Hides the faded-out menu and lets preparation resume.</summary>
+        private static void FinishClose()
+        {
+            _closing = false;
+            Settle.Rest();
+            PurchaseMenu.HidePrepared();
             UITheme.OptionalStationHudHold.Observe(false);
             PlayerMenuPrewarm.AfterClose();
             Plugin.Log?.LogInfo("[PlayerMenu] closed.");

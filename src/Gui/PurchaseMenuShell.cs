@@ -157,6 +157,7 @@ namespace MelvoDex.Gui
         {
             _prewarmRoot.SetActive(true);
             _root.SetActive(true);
+            _panelFit = FittedMenuScale(_root.GetComponent<RectTransform>(), _shell.Panel);
             RebuildModeRail();
             SectionDef section = _visibleSections.Find(s => s.IsActive(_activeSectionView)) ?? (_visibleSections.Count > 0 ? _visibleSections[0] : null);
             if (section != null) section.Show();
@@ -176,6 +177,14 @@ namespace MelvoDex.Gui
         internal static void SetRootAlpha(float alpha)
         {
             if (_rootGroup != null) _rootGroup.alpha = alpha;
+        }
+
+        private static float _panelFit = 1f;
+
+        /// <summary>Scales the panel to its fitted size times the open or close settle.</summary>
+        internal static void SetPanelSettle(float settle)
+        {
+            if (_shell?.Panel != null) _shell.Panel.localScale = new Vector3(_panelFit * settle, _panelFit * settle, 1f);
         }
 
         // ---------------------------------------------------------------- views and sections

@@ -64,6 +64,9 @@ namespace UnityEngine
         {
             get
             {
+                // A root canvas covers the screen.
+                if (!(parent is RectTransform) && GetComponent<Canvas>() != null)
+                    return new Rect(-Vector2.Scale(new Vector2(Screen.width, Screen.height), pivot), new Vector2(Screen.width, Screen.height));
                 Vector2 parentSize = parent is RectTransform p ? p.rect.size : new Vector2(1920, 1080);
                 Vector2 size = Vector2.Scale(parentSize, anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-Vector2.Scale(size, pivot), size);
