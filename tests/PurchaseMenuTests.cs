@@ -74,6 +74,7 @@ namespace MelvoDex.Tests
                 ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
                 ButtonNamed("SuitAction").onClick.Invoke();
                 Assert.Equal(0, ProgressionApi.AvailableTokens);
+                Assert.Equal("0 TOKENS", Text("Currency"));
                 Assert.Contains("Green suit", PlayerLevelStore.Get().suits);
 
                 ButtonNamed("SuitAction").onClick.Invoke();
