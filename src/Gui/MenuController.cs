@@ -108,6 +108,7 @@ namespace MelvoDex.Gui
             if (!IsOpen) return;
             IsOpen = false;
             MenuAudio.PlayClose();
+            PurchaseMenu.FireRootClose();
             Fade.Begin(false, Fade.Alpha, ReduceMotion, Time.frameCount);
             if (PlayerMenuSettle.Enabled(ReduceMotion, PurchaseMenu.IsHudSurfaceThemed)) Settle.Begin(false);
             _closing = Fade.Running;

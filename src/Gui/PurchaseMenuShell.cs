@@ -162,8 +162,11 @@ namespace MelvoDex.Gui
             SectionDef section = _visibleSections.Find(s => s.IsActive(_activeSectionView)) ?? (_visibleSections.Count > 0 ? _visibleSections[0] : null);
             if (section != null) section.Show();
             else showEmployeeFile();
+            PlayerMenuBinder.SetReduceMotion(_root.GetComponent<Animator>(), Plugin.ReduceMenuMotion?.Value == true);
             PlayerMenuBinder.FireOpen(_root.GetComponent<Animator>());
         }
+
+        internal static void FireRootClose() => PlayerMenuBinder.FireClose(_root != null ? _root.GetComponent<Animator>() : null);
 
         internal static void HidePrepared()
         {
