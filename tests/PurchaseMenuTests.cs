@@ -6,36 +6,22 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static MelvoDex.Tests.MenuDriver;
 
 namespace MelvoDex.Tests
 {
     public class PurchaseMenuTests
     {
-        private static void Press(string key)
-        {
-            string path = key.StartsWith("<") ? key : "<Keyboard>/" + key;
-            LcInputActions.PressPath(path);
-            EngineLoop.Tick();
-            LcInputActions.PressPath(path, false);
-        }
-
-        private static Button ButtonNamed(string name) => Object.FindObjectsOfType<Button>().First(b => b.gameObject.name == name);
-
-        private static string Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == name).text;
-
         [Fact]
         public void MenuKeyOpensTheFittedShellFadingInKeysAndPadMoveThroughItsSectionsHintsFollowTheDeviceAndTheKeyFadesItOut()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile10");
-            try
+            InLobby("LCSaveFile10", () =>
             {
-                EngineLoop.Tick();
                 Press("p");
                 Assert.True(MenuController.IsOpen);
                 Transform panel = Object.FindObjectsOfType<RectTransform>().First(r => r.gameObject.name == "Panel");
                 Assert.InRange(panel.localScale.x, 0.98f * UITheme.OptionalPlayerMenuSizing.NormalFactor, 0.999f * UITheme.OptionalPlayerMenuSizing.NormalFactor);
-                for (int frame = 0; frame < 12; frame++) EngineLoop.Tick();
+                Ticks(12);
                 Assert.Equal(UITheme.OptionalPlayerMenuSizing.NormalFactor, panel.localScale.x, 4);
                 Assert.Equal(1f, panel.parent.GetComponent<CanvasGroup>().alpha);
                 Assert.Same(GameWorld.TerminalFont, Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == "Hint").font);
@@ -51,20 +37,16 @@ namespace MelvoDex.Tests
                 Assert.False(MenuController.IsOpen);
                 EngineLoop.Tick();
                 Assert.True(panel.gameObject.activeInHierarchy && panel.parent.GetComponent<CanvasGroup>().alpha < 1f);
-                for (int frame = 0; frame < 10; frame++) EngineLoop.Tick();
+                Ticks(10);
                 Assert.DoesNotContain(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         [Fact]
         public void SuitIsRefusedWithoutTokensThenBoughtAtItsPriceThenWorn()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile11");
-            try
+            InLobby("LCSaveFile11", () =>
             {
-                EngineLoop.Tick();
                 Press("p");
                 ButtonNamed("RailItem_suits").onClick.Invoke();
                 ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
@@ -79,18 +61,14 @@ namespace MelvoDex.Tests
 
                 ButtonNamed("SuitAction").onClick.Invoke();
                 Assert.Equal(1, GameWorld.Local.currentSuitID);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         [Fact]
         public void UpgradeNodeShowsItsRankAndBuysTheNextRankThroughTheRules()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile12");
-            try
+            InLobby("LCSaveFile12", () =>
             {
-                EngineLoop.Tick();
                 ProgressionApi.AddTokens(50);
                 Press("p");
                 ButtonNamed("TreeTab_Enforcer").onClick.Invoke();
@@ -104,18 +82,14 @@ namespace MelvoDex.Tests
                 ButtonNamed("UpgradeAction").onClick.Invoke();
                 Assert.Equal(1, Upgrades.ZENRIRIXUpgradeManager.GetLevel("pallbearer"));
                 Assert.True(ProgressionApi.AvailableTokens < before);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         [Fact]
         public void CosmeticIsListedBoughtAtItsPriceThenEquippedAndUnequipped()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile13");
-            try
+            InLobby("LCSaveFile13", () =>
             {
-                EngineLoop.Tick();
                 ProgressionApi.AddTokens(Plugin.CosmeticPrice.Value - ProgressionApi.AvailableTokens);
                 Press("p");
                 ButtonNamed("RailItem_cosmetics").onClick.Invoke();
@@ -131,8 +105,7 @@ namespace MelvoDex.Tests
                 Assert.Equal("UNEQUIP", ButtonNamed("CosmeticAction").GetComponentInChildren<TextMeshProUGUI>().text);
                 ButtonNamed("CosmeticAction").onClick.Invoke();
                 Assert.Empty(MoreCompany.Cosmetics.CosmeticRegistry.locallySelectedCosmetics);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         private static Material PreviewSuit() =>
@@ -141,14 +114,12 @@ namespace MelvoDex.Tests
         [Fact]
         public void SuitCardsGetCachedPicturesAndThePreviewComparesTheInspectedSuitWithTheWornOne()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile14");
-            try
+            InLobby("LCSaveFile14", () =>
             {
-                for (int frame = 0; frame < 60; frame++) EngineLoop.Tick();
+                Ticks(60);
                 Press("p");
                 ButtonNamed("RailItem_suits").onClick.Invoke();
-                for (int frame = 0; frame < 5; frame++) EngineLoop.Tick();
+                Ticks(5);
                 Texture[] pictures = Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.name == "Icon" && i.transform.parent.parent.name.StartsWith("CosCard_Suit_")).Select(i => i.texture).ToArray();
                 Assert.Equal(4, pictures.Distinct().Count(t => t is RenderTexture));
 
@@ -169,18 +140,14 @@ namespace MelvoDex.Tests
                 ButtonNamed("RailItem_cosmetics").onClick.Invoke();
                 ButtonNamed("RailItem_suits").onClick.Invoke();
                 Assert.Equal(pictures, Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.name == "Icon" && i.transform.parent.parent.name.StartsWith("CosCard_Suit_")).Select(i => i.texture));
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         [Fact]
         public void EscapeClosesTheMenuWithoutTheQuickMenuAndTheMenuStaysShutWhileTheQuickMenuIsOpen()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile15");
-            try
+            InLobby("LCSaveFile15", () =>
             {
-                EngineLoop.Tick();
                 Press("p");
                 EngineLoop.Tick();
                 GameWorld.Local.PressMenuKey();
@@ -191,8 +158,7 @@ namespace MelvoDex.Tests
                 Assert.True(GameWorld.Local.quickMenuManager.isMenuOpen);
                 Press("p");
                 Assert.False(MenuController.IsOpen);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
     }
 }

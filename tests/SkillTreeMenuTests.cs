@@ -6,32 +6,17 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static MelvoDex.Tests.MenuDriver;
 
 namespace MelvoDex.Tests
 {
     public class SkillTreeMenuTests
     {
-        private static Button ButtonNamed(string name) => Object.FindObjectsOfType<Button>().First(b => b.gameObject.name == name);
-
-        private static string Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.gameObject.name == name).text;
-
-        private static void Press(string key)
-        {
-            LcInputActions.PressPath("<Keyboard>/" + key);
-            EngineLoop.Tick();
-            LcInputActions.PressPath("<Keyboard>/" + key, false);
-        }
-
-        private static void Ticks(int frames) { for (int i = 0; i < frames; i++) EngineLoop.Tick(); }
-
         [Fact]
         public void BuyingTheGateOpensTheTierBarrierGrowsItsNodesAndLightsTheirLine()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile20");
-            try
+            InLobby("LCSaveFile20", () =>
             {
-                EngineLoop.Tick();
                 ProgressionApi.AddTokens(500);
                 Press("p");
                 ButtonNamed("TreeTab_Enforcer").onClick.Invoke();
@@ -49,18 +34,14 @@ namespace MelvoDex.Tests
                 Assert.Equal(1f, ButtonNamed("TreeNode_extra_inventory_slot").transform.localScale.x);
                 Assert.Equal(1f, line.color.a);
                 Assert.Equal(1f, Object.FindObjectsOfType<CanvasGroup>().Single(g => g.gameObject.name == "TierBarrierLock").alpha);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         [Fact]
         public void MenuKeysWalkUpTheTreeToItsTabAndAcrossToTheNextTree()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile21");
-            try
+            InLobby("LCSaveFile21", () =>
             {
-                EngineLoop.Tick();
                 Press("p");
                 ButtonNamed("TreeTab_Enforcer").onClick.Invoke();
                 ButtonNamed("TreeNode_pallbearer").onClick.Invoke();
@@ -75,8 +56,7 @@ namespace MelvoDex.Tests
                 Press("enter");
                 Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "TreeNode_sixth_sense");
                 Assert.DoesNotContain(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "TreeNode_pallbearer");
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
 
         private static string[] Marks(string node) =>
@@ -86,11 +66,8 @@ namespace MelvoDex.Tests
         [Fact]
         public void EachNodeShowsItsStateMarksAndPriceAsRanksAreBought()
         {
-            Host.Load();
-            GameWorld.Start(saveFile: "LCSaveFile22");
-            try
+            InLobby("LCSaveFile22", () =>
             {
-                EngineLoop.Tick();
                 ProgressionApi.AddTokens(500);
                 Press("p");
                 ButtonNamed("TreeTab_Enforcer").onClick.Invoke();
@@ -107,8 +84,7 @@ namespace MelvoDex.Tests
                 Assert.Contains("Check", Marks("TreeNode_pallbearer"));
                 Assert.DoesNotContain(Marks("TreeNode_pallbearer"), m => m.StartsWith("Chip"));
                 Assert.Equal("MAXED", ButtonNamed("UpgradeAction").GetComponentInChildren<TextMeshProUGUI>().text);
-            }
-            finally { if (MenuController.IsOpen) MenuController.Close(); GameWorld.Stop(); }
+            });
         }
     }
 }
