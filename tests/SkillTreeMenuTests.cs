@@ -38,7 +38,7 @@ namespace MelvoDex.Tests
         }
 
         [Fact]
-        public void MenuKeysWalkUpTheTreeToItsTabAndAcrossToTheNextTree()
+        public void MenuKeysWalkUpTheTreeMarkingFocusAndRequirementsToItsTabAndAcrossToTheNextTree()
         {
             InLobby("LCSaveFile21", () =>
             {
@@ -51,6 +51,9 @@ namespace MelvoDex.Tests
                 Press("w");
                 Press("enter");
                 Assert.Equal("adrenaline_rush", PurchaseMenu.currentSelection.Id);
+                Assert.Contains("PerkEdge", Marks("TreeNode_adrenaline_rush"));
+                Assert.DoesNotContain("PerkEdge", Marks("TreeNode_deathbound"));
+                Assert.Contains("PerkRequired", Marks("TreeNode_lethal_hands_training"));
                 Press("w");
                 Press("d");
                 Press("enter");

@@ -167,6 +167,7 @@ namespace MelvoDex.Gui
             if (node == null) return;
             _selectedSkillTreeNodeId = node.UpgradeId;
             currentSelection = upgrade;
+            EmphasizeRequirements(node.UpgradeId);
             ResetInspector();
             SetInspectorName(node.DisplayName);
             int owned = upgrade?.GetCurrentLevel() ?? 0;

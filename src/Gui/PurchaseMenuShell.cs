@@ -99,7 +99,7 @@ namespace MelvoDex.Gui
             _treeNodeSmallPool = new PlayerMenuPool<TreeNodeSmallView>("TreeNodeSmall", holder, t => new TreeNodeSmallView(t));
             _treeTabPool = new PlayerMenuPool<TreeTabView>("TreeTab", holder, t => new TreeTabView(t));
             _listRowPool = new PlayerMenuPool<ListRowView>("ListRow", holder, t => new ListRowView(t));
-            _cosmeticCardPool = new PlayerMenuPool<CosmeticCardView>("CosmeticCard", holder, t => new CosmeticCardView(t));
+            _cosmeticCardPool = new PlayerMenuPool<CosmeticCardView>("CosmeticCard", holder, NewCosmeticCard);
         }
 
         /// <summary>One rail item per section that has something to show, in the rail's order.</summary>

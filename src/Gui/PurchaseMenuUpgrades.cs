@@ -33,6 +33,20 @@ namespace MelvoDex.Gui
             _litLines.Show(0, t => new TreeLineView(t, null));
             if (_barrier != null) UnityEngine.Object.Destroy(_barrier.Root.gameObject);
             _barrier = null;
+            PerkMarks.Clear();
+            HideTrace();
+        }
+
+        /// <summary>
+        /// Lights the Required bars of the selected tree node's prerequisites (and its connector when
+        /// both have side labels), clearing the previous selection's.
+        /// </summary>
+        private static void EmphasizeRequirements(string selectedId)
+        {
+            HideTrace();
+            foreach (PerkEmphasis mark in PerkMarks) mark.Required.gameObject.SetActive(false);
+            PerkEmphasis selected = PerkMarks.Find(m => m.Node.UpgradeId == selectedId);
+            if (selected != null) HighlightRequirements(selected);
         }
 
         private static void BeginUpgradeView(bool augments, string name, Action redraw)
@@ -135,7 +149,10 @@ namespace MelvoDex.Gui
                 string[] names = box.NameLines.Length > 0 ? box.NameLines : new[] { node.DisplayName.ToUpperInvariant() };
                 BindLargeMarks(view, look, names, (float)box.Width, NextRankPrice(upgrade));
                 BindTierTreeMarks(view, look, names, single);
-                RegisterFocusTarget(NodeFocusKey(node.UpgradeId), view.Rect, view.RootButton, node.Tier * 10 + node.Row, (int)box.X);
+                BindPerkEmphasis(view, node, _barrierLayout, i, NextRankPrice(upgrade));
+                PerkEmphasis mark = PerkMarks[PerkMarks.Count - 1];
+                RegisterFocusTarget(NodeFocusKey(node.UpgradeId), view.Rect, view.RootButton, node.Tier * 10 + node.Row, (int)box.X,
+                    onFocusChanged: on => SetPerkFocus(mark, on));
                 if (_barrierBefore != null && _barrierBefore.Scale(i) != _barrierLayout.Scale(i))
                 {
                     TierNodeInk.Bind(view, Palette.Locked);
