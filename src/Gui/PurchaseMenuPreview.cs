@@ -305,7 +305,9 @@ namespace MelvoDex.Gui
             stage.SetParent(_employeePreviewRoot.transform, false);
             stage.localPosition = SuitCardStageOffset;
             BuildFigure(_suitCardFigure, player, suitId, stage);
-            var picture = new RenderTexture(PreviewTextureSide / 2, PreviewTextureSide / 2, 24);
+            Canvas canvas = _root != null ? _root.GetComponent<Canvas>() : null;
+            int side = PlayerPreviewFraming.SuitCardPictureSide(slot.Icon != null ? slot.Icon.rectTransform.rect.height : 0f, canvas != null ? canvas.scaleFactor : 1f);
+            var picture = new RenderTexture(side, side, 24);
             RenderTexture previous = _employeePreviewCamera.targetTexture;
             _employeePreviewCamera.targetTexture = picture;
             FrameEmployeePreview(_suitCardFigure, SuitCardStageOffset);
