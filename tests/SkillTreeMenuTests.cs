@@ -33,7 +33,7 @@ namespace MelvoDex.Tests
                 Assert.Equal("3/7", Text("TierBarrierCount"));
                 Assert.Equal(1f, ButtonNamed("TreeNode_extra_inventory_slot").transform.localScale.x);
                 Assert.Equal(1f, line.color.a);
-                Assert.Equal(1f, Object.FindObjectsOfType<CanvasGroup>().Single(g => g.gameObject.name == "TierBarrierLock").alpha);
+                Assert.InRange(Object.FindObjectsOfType<CanvasGroup>().Single(g => g.gameObject.name == "TierBarrierLock").alpha, 0.72f, 1f);
             });
         }
 

@@ -210,11 +210,14 @@ namespace MelvoDex.Gui
         }
 
         /// <summary>
-        /// Advances a running tier opening by the frame's unscaled time; the menu calls it every
-        /// frame while open.
+        /// Advances a running tier opening by the frame's unscaled time, or breathes the resting
+        /// lock; the menu calls it every frame while open.
         /// </summary>
         internal static void StepTierBarrier()
         {
+            // At rest the lock breathes.
+            if (_barrierBefore == null && _barrier != null)
+                _barrier.LockGroup.alpha = TierBarrierAnimation.IdleAlpha(Time.unscaledTime, Plugin.ReduceMenuMotion?.Value == true);
             if (_barrierBefore == null || !BarrierTime.Active) return;
             BarrierTime.Advance(Time.unscaledDeltaTime);
             ApplyTierBarrierFrame();
