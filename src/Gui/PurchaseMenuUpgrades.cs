@@ -147,9 +147,10 @@ namespace MelvoDex.Gui
                 BindTreeNode(view, node, upgrade, look, topLeft, (float)box.Width, (float)box.Height, true);
                 view.Rect.localScale = new Vector3(scale, scale, 1f);
                 string[] names = box.NameLines.Length > 0 ? box.NameLines : new[] { node.DisplayName.ToUpperInvariant() };
-                BindLargeMarks(view, look, names, (float)box.Width, NextRankPrice(upgrade));
+                int price = NextRankPrice(upgrade);
+                BindLargeMarks(view, look, names, (float)box.Width, price);
                 BindTierTreeMarks(view, look, names, single);
-                BindPerkEmphasis(view, node, _barrierLayout, i, NextRankPrice(upgrade));
+                BindPerkEmphasis(view, node, _barrierLayout, i, price);
                 PerkEmphasis mark = PerkMarks[PerkMarks.Count - 1];
                 RegisterFocusTarget(NodeFocusKey(node.UpgradeId), view.Rect, view.RootButton, node.Tier * 10 + node.Row, (int)box.X,
                     onFocusChanged: on => SetPerkFocus(mark, on));
@@ -233,9 +234,10 @@ namespace MelvoDex.Gui
         {
             TierBarrierLayout before = _barrierBefore, after = _barrierLayout;
             float travel = BarrierTime.Travel;
+            List<string> nodeNames = after.Layout.Nodes.Select(n => "TreeNode_" + n.Id).ToList();
             foreach ((TreeNodeView view, Graphic[] graphics, TMP_Text[] texts) in BarrierNodes)
             {
-                int i = after.Layout.Nodes.ToList().FindIndex(n => "TreeNode_" + n.Id == view.Root.name);
+                int i = nodeNames.IndexOf(view.Root.name);
                 if (i < 0) continue;
                 SkillTreeNodeBox from = before.Layout.Nodes[i], to = after.Layout.Nodes[i];
                 float scale = (float)(before.Scale(i) + (after.Scale(i) - before.Scale(i)) * travel);
