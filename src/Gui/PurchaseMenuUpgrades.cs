@@ -17,18 +17,14 @@ namespace MelvoDex.Gui
 {
     public partial class PurchaseMenu
     {
+        /// <summary>Where tree nodes are placed: the tree area's Nodes layer, above its lines and barrier.</summary>
+        private static Transform TreeNodeParent => _shell.TreeArea.Find("Nodes") ?? _shell.TreeArea;
+
         private static void ReturnUpgradeViews()
         {
             _treeTabPool.ReturnUnder(_shell.TreeTabs);
-            _treeNodeLargePool.ReturnUnder(_shell.TreeArea);
+            _treeNodeLargePool.ReturnUnder(TreeNodeParent);
             _treeNodeLargePool.ReturnUnder(_shell.UpgradesContent);
-            _treeNodeSmallPool.ReturnUnder(_shell.TreeArea);
-            Transform nodes = _shell.TreeArea.Find("Nodes");
-            if (nodes != null)
-            {
-                _treeNodeLargePool.ReturnUnder(nodes);
-                _treeNodeSmallPool.ReturnUnder(nodes);
-            }
             _dimLines.Show(0, t => new TreeLineView(t, null));
             _litLines.Show(0, t => new TreeLineView(t, null));
             if (_barrier != null) UnityEngine.Object.Destroy(_barrier.Root.gameObject);
@@ -134,7 +130,7 @@ namespace MelvoDex.Gui
 
             Dictionary<string, ZENRIRIXUpgradeNode> upgradesById = UpgradesById();
             int wallet = SafeCurrency();
-            Transform nodeParent = _shell.TreeArea.Find("Nodes") ?? _shell.TreeArea;
+            Transform nodeParent = TreeNodeParent;
             for (int i = 0; i < nodes.Count; i++)
             {
                 ZENRIRIXSkillTreeNodeDefinition node = nodes[i];
