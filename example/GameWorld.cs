@@ -27,6 +27,7 @@ namespace MelvoDex.Example
             Game = GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             Game.isHostingGame = host;
             Game.currentSaveFileName = saveFile;
+            EngineLoop.Tick(); // the game's network manager starts before the lobby's network does
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
             for (int i = 0; i < SuitNames.Length; i++)

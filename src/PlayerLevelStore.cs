@@ -1,6 +1,6 @@
 /*
  * The local player's progression kept per save: the suits bought in the purchase menu, the suit
- * last worn, the progression tokens, the grants already paid and the upgrade ranks owned. Get loads the data of the current save key (SaveKey) from its own file under the
+ * last worn, the progression tokens, the grants already paid, the upgrade ranks owned and the unique ranks of older versions. Get loads the data of the current save key (SaveKey) from its own file under the
  * config folder and keeps it until the key changes; Save writes it back atomically. Without a save
  * key Get hands out empty data that Save does not write.
  */
@@ -20,6 +20,7 @@ namespace MelvoDex
         public List<string> grants = new List<string>();
         public List<string> cosmetics = new List<string>();
         public Dictionary<string, int> levels = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, int> uniqueLevels = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
 
     internal static class PlayerLevelStore
@@ -30,6 +31,7 @@ namespace MelvoDex
         private const string GrantPrefix = "grant=";
         private const string LevelPrefix = "level=";
         private const string CosmeticPrefix = "cosmetic=";
+        private const string UniquePrefix = "unique=";
         private static string _loadedKey;
         private static PlayerLevelData _data = new PlayerLevelData();
 
@@ -55,6 +57,8 @@ namespace MelvoDex
             foreach (string cosmetic in _data.cosmetics) lines.Add(CosmeticPrefix + cosmetic);
             foreach (KeyValuePair<string, int> level in _data.levels)
                 lines.Add(LevelPrefix + level.Key + "=" + level.Value.ToString(CultureInfo.InvariantCulture));
+            foreach (KeyValuePair<string, int> unique in _data.uniqueLevels)
+                lines.Add(UniquePrefix + unique.Key + "=" + unique.Value.ToString(CultureInfo.InvariantCulture));
             try { SaveDataFile.WriteAllLinesAtomic(PathFor(_loadedKey), lines); }
             catch (Exception ex) { Plugin.Log?.LogWarning("[PlayerLevelStore] save failed: " + ex.Message); }
         }
@@ -80,13 +84,16 @@ namespace MelvoDex
                 else if (line.StartsWith(TokensPrefix, StringComparison.Ordinal)) int.TryParse(line.Substring(TokensPrefix.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out data.tokens);
                 else if (line.StartsWith(GrantPrefix, StringComparison.Ordinal)) data.grants.Add(line.Substring(GrantPrefix.Length));
                 else if (line.StartsWith(CosmeticPrefix, StringComparison.Ordinal)) data.cosmetics.Add(line.Substring(CosmeticPrefix.Length));
-                else if (line.StartsWith(LevelPrefix, StringComparison.Ordinal))
-                {
-                    string[] parts = line.Substring(LevelPrefix.Length).Split('=');
-                    if (parts.Length == 2 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level)) data.levels[parts[0]] = level;
-                }
+                else if (line.StartsWith(LevelPrefix, StringComparison.Ordinal)) ReadRank(line.Substring(LevelPrefix.Length), data.levels);
+                else if (line.StartsWith(UniquePrefix, StringComparison.Ordinal)) ReadRank(line.Substring(UniquePrefix.Length), data.uniqueLevels);
             }
             return data;
+        }
+
+        private static void ReadRank(string entry, Dictionary<string, int> ranks)
+        {
+            string[] parts = entry.Split('=');
+            if (parts.Length == 2 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level)) ranks[parts[0]] = level;
         }
     }
 }

@@ -22,11 +22,14 @@ namespace MelvoDex.Tests
                 GameWorld.Start(saveFile: "LCSaveFile7");
                 EngineLoop.Tick();
                 GameWorld.Join(4);
+                ProgressionApi.AddTokens(7);
                 GameWorld.Game.ResetSavedGameValues();
                 GameWorld.Round.ResetShip();
                 Assert.Equal(2, toClient.Count);
+                Assert.Equal(0, ProgressionApi.AvailableTokens);
 
                 GameWorld.Start(host: false, clientId: 4);
+                Assert.Contains(GameWorld.Network.NetworkPrefabs, prefab => prefab.GetComponent<TokenCoins.TokenCoin>() != null);
                 EngineLoop.Tick();
                 GameWorld.Receive(IdentityMessage, 0, toClient[0]);
                 EngineLoop.Tick();

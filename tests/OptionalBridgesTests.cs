@@ -12,8 +12,30 @@ namespace ZENRIRIXCompany.Experience.BloodFX
     }
 }
 
+namespace MelvoDex.Weapons
+{
+    public static class PortalSentryRegistry
+    {
+        public static ulong Sentry;
+        public static bool IsSentry(ulong networkObjectId) => networkObjectId == Sentry;
+    }
+}
+
 namespace MelvoDex.Tests
 {
+    public static class FakeReportPresenter
+    {
+        public const int ProtocolVersion = 1;
+        public static bool Pending;
+        public static bool IsReportWritePending() => Pending;
+        public static bool IsReportApplied() => false;
+    }
+
+    public static class FakeReportPresenterV2
+    {
+        public const int ProtocolVersion = 2;
+    }
+
     public class FakeHudControl { }
 
     public class FakeHudDropdown : FakeHudControl
@@ -81,6 +103,52 @@ namespace MelvoDex.Tests
                 Assert.Equal(2, row.Read());
             }
             finally { OptionalHudSettingsBridge.ResetForTests(); }
+        }
+
+        [Fact]
+        public void OnlyASpawnedTurretThePortalRegistryNamesIsASentry()
+        {
+            Host.Load();
+            var body = new UnityEngine.GameObject("Turret");
+            Unity.Netcode.NetworkObject network = body.AddComponent<Unity.Netcode.NetworkObject>();
+            Turret turret = body.AddComponent<Turret>();
+            try
+            {
+                Assert.False(PortalSentryBridge.IsSentry(turret));
+                network.Spawn();
+                Weapons.PortalSentryRegistry.Sentry = turret.NetworkObjectId;
+                Assert.True(PortalSentryBridge.IsSentry(turret));
+                Weapons.PortalSentryRegistry.Sentry = turret.NetworkObjectId + 1;
+                Assert.False(PortalSentryBridge.IsSentry(turret));
+            }
+            finally { UnityEngine.Object.Destroy(body); }
+        }
+
+        [Fact]
+        public void TheReportWriterLinkWaitsOnlyForAWriterItCanAsk()
+        {
+            var warnings = new List<string>();
+            CompanyReportWriterLink Link(bool loaded, Type presenter) => new CompanyReportWriterLink(() => loaded, () => presenter, () => "Company", warnings.Add, _ => { });
+            int frames = 2;
+            Assert.False(Link(false, null).KeepWaiting(ref frames));
+            Assert.Equal(CompanyReportWriterLink.RowWriter.Upgrades, Link(false, null).DecideRowWriter(true));
+
+            CompanyReportWriterLink bound = Link(true, typeof(FakeReportPresenter));
+            FakeReportPresenter.Pending = true;
+            Assert.Equal(CompanyReportWriterLink.RowWriter.ContractedPending, bound.DecideRowWriter(true));
+            Assert.Equal(CompanyReportWriterLink.RowWriter.Upgrades, bound.DecideRowWriter(false));
+            Assert.True(bound.KeepWaiting(ref frames));
+            FakeReportPresenter.Pending = false;
+            Assert.False(bound.KeepWaiting(ref frames));
+            Assert.Equal(CompanyReportWriterLink.RowWriter.Upgrades, bound.DecideRowWriter(true));
+            Assert.Empty(warnings);
+
+            CompanyReportWriterLink newer = Link(true, typeof(FakeReportPresenterV2));
+            frames = 1;
+            Assert.True(newer.KeepWaiting(ref frames));
+            Assert.False(newer.KeepWaiting(ref frames));
+            Assert.Equal(CompanyReportWriterLink.RowWriter.Contracted, newer.DecideRowWriter(true));
+            Assert.Contains(warnings, w => w.Contains("protocol is 2, MelvoDex supports 1"));
         }
     }
 }

@@ -89,13 +89,14 @@ namespace MelvoDex.Tests
             Host.Load();
             Directory.CreateDirectory(PlayerLevelStore.FolderPath);
             File.WriteAllLines(Path.Combine(PlayerLevelStore.FolderPath, "LCSaveFile6.txt"),
-                new[] { "tokens=0", "level=shadow_step=3", "level=quota_guard=2", "level=Field Mechanic=1" });
+                new[] { "tokens=0", "level=Shadow Step=3", "level=quota_guard=2", "level=Field Mechanic=1", "unique=turret_hacker=2", "unique=better_scanner=1" });
             GameWorld.Start(saveFile: "LCSaveFile6");
             try
             {
-                Assert.Equal(11 + 9, ProgressionApi.AvailableTokens);
+                Assert.Equal(11 + 9 + 3 + 1, ProgressionApi.AvailableTokens);
                 Assert.Equal(1, ZENRIRIXUpgradeManager.GetLevel("shadow_step"));
-                Assert.Equal(1, ZENRIRIXUpgradeManager.GetLevel("turret_hacker"));
+                Assert.Equal(2, ZENRIRIXUpgradeManager.GetLevel("turret_hacker"));
+                Assert.False(PlayerLevelStore.Get().uniqueLevels.ContainsKey("turret_hacker"));
                 Assert.Equal(0, ZENRIRIXUpgradeManager.GetLevel("quota_guard"));
             }
             finally { GameWorld.Stop(); }

@@ -1,6 +1,6 @@
 /*
  * The crew run: a counter the host keeps in its save and raises each time the crew is fired and the
- * save wiped. It reaches the clients with the save identity (HostSaveIdentity). A client compares
+ * save wiped, when the host's own progress for that save is wiped too. It reaches the clients with the save identity (HostSaveIdentity). A client compares
  * it with the last run its ledger saw for that host key: a run that moved forward means the crew
  * it played with was fired, so the client wipes its progress for that save and shows a notice once
  * the HUD can show it; otherwise the run is adopted into the ledger.
@@ -42,6 +42,8 @@ namespace MelvoDex.Patches
             string slot = _resetSlot;
             _resetSlot = null;
             if (slot == null) return;
+            PlayerLevelStore.Delete(slot);
+            SaveIdentityApi.RaiseStoresRepointed();
             if (!FiredCrewResetPolicy.TryRaiseRun((string key, out int value) => TryReadRun(slot, key, out value),
                     (key, value) => TryWriteRun(slot, key, value), out int run, out string failedStep))
             {

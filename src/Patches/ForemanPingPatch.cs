@@ -39,11 +39,12 @@ namespace MelvoDex.Patches
             messages.RegisterNamedMessageHandler(MsgGestureClient, OnGestureClientRpc);
         }
 
-        internal static bool HasGestureToCancel(PlayerControllerB player) => ForemanGesturePack.IsActive(player);
+        internal static bool HasGestureToCancel(PlayerControllerB player) => ForemanGesturePack.IsActive(player) || (player != null && VanillaPoints.ContainsKey(player));
 
         internal static void CancelGestureForOtherAnimation(PlayerControllerB player)
         {
             ForemanGesturePack.Stop(player);
+            StopVanillaPoint(player);
             if (GameNetworkManager.Instance != null && player == GameNetworkManager.Instance.localPlayerController) Send(Gesture.Cancel, 0);
         }
 
@@ -53,7 +54,8 @@ namespace MelvoDex.Patches
             EaseVanillaPoints();
             var local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (local == null || !local.isPlayerControlled || local.isPlayerDead || Plugin.Keybinds == null) return;
-            if (UpgradeRuntime.UpgradeInput.WasPressed(Plugin.Keybinds.ForemanPing) && ZENRIRIXUpgradeManager.GetLevel("ping") >= 1 && ForemanGesturePack.CanStart(local))
+            if (UpgradeRuntime.UpgradeInput.WasPressed(Plugin.Keybinds.ForemanPing) && ZENRIRIXUpgradeManager.GetLevel("ping") >= 1
+                && (!ForemanGesturePack.IsRegistered || ForemanGesturePack.CanStart(local)))
             {
                 Play(local, Gesture.Point);
                 Send(Gesture.Point, ZENRIRIXUpgradeManager.GetLevel("ping"));
@@ -77,6 +79,7 @@ namespace MelvoDex.Patches
                     break;
                 default:
                     ForemanGesturePack.Stop(player);
+                    StopVanillaPoint(player);
                     break;
             }
         }
@@ -170,7 +173,14 @@ namespace MelvoDex.Patches
         internal static void Reset()
         {
             ForemanGesturePack.StopAll();
-            VanillaPoints.Clear();
+            foreach (var player in new List<PlayerControllerB>(VanillaPoints.Keys)) StopVanillaPoint(player);
+        }
+
+        /// <summary>Ends a vanilla point at once, its arm layer back to 0.</summary>
+        private static void StopVanillaPoint(PlayerControllerB player)
+        {
+            if (player != null && VanillaPoints.Remove(player) && player.playerBodyAnimator != null)
+                player.playerBodyAnimator.SetLayerWeight(VanillaPointLayer, 0f);
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Registers the coins with the game the way an item library would: each network prefab with the
- * network manager, and each scrap item in the game's item list and in every moon's interior scrap
+ * network manager as the game's network manager starts, and each scrap item in the game's item list and in every moon's interior scrap
  * pool at its weight, before the round spawns its scrap. Prefab audio is routed to the game's own sound
  * mixer group, taken from the players' item audio.
  */
@@ -26,6 +26,15 @@ internal static class DawnLibCompat
 	}
 
 	internal static void RegisterScrapItem(string id, Item item, int weight) => ScrapItems.Add((id, item, weight));
+
+	/// <summary>Every machine adds the network prefabs when the game's network manager starts, before any lobby's network.</summary>
+	[HarmonyPatch(typeof(GameNetworkManager), "Start")]
+	[HarmonyPostfix]
+	private static void AfterGameNetworkManagerStart()
+	{
+		foreach (GameObject prefab in Prefabs) NetworkManager.Singleton?.AddNetworkPrefab(prefab);
+		Plugin.Log?.LogInfo($"[MelvoDex.TokenCoins] {Prefabs.Count} network prefabs added.");
+	}
 
 	[HarmonyPatch(typeof(RoundManager), "SpawnScrapInLevel")]
 	[HarmonyPrefix]

@@ -3,8 +3,8 @@
  * settings (the host's once they arrived) and is rebuilt whenever those settings or the upgrades
  * change. Levels are the current save's (PlayerLevelStore). Purchase checks, in order, the guard's
  * refusals, the last rank, the tree gate and requirements, the quoted price and the balance, then
- * pays and applies the rank. When a save is loaded its stored ids are resolved to catalog ids and
- * the ranks 2.0.0 removed are refunded once.
+ * pays and applies the rank. When a save is loaded its stored ids are resolved to catalog ids, Field
+ * Mechanic's unique rank is carried over and the ranks 2.0.0 removed are refunded once.
  */
 using System;
 using System.Collections.Generic;
@@ -74,20 +74,28 @@ namespace MelvoDex.Upgrades
         internal static void MigrateCurrentSave()
         {
             if (!SaveKey.TryGetCurrent(out _)) return;
+            EnsurePass();
             PlayerLevelData data = PlayerLevelStore.Get();
             bool changed = false;
-            foreach (RemovedRankRefunds.Grant grant in RemovedRankRefunds.Plan(data.levels, null))
+            var stored = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, int> level in data.levels)
+            {
+                string id = UpgradeIdLookup.Resolve(level.Key, Definitions, _ => null, key => UpgradeCatalogTable.TryGet(key, out _));
+                changed |= id != level.Key;
+                if (!stored.TryGetValue(id, out int kept) || kept < level.Value) stored[id] = level.Value;
+            }
+            changed |= RemovedRankRefunds.CarryOverFieldMechanicUniqueRank(stored, data.uniqueLevels);
+            foreach (RemovedRankRefunds.Grant grant in RemovedRankRefunds.Plan(stored, data.uniqueLevels))
             {
                 if (ProgressionApi.TryApplyGrant(grant.GrantId, grant.Tokens))
                     Plugin.Log?.LogInfo($"[Upgrades] {grant.DisplayName} {grant.Detail} was removed; {grant.Tokens} tokens refunded.");
             }
             var resolved = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, int> level in data.levels)
+            foreach (KeyValuePair<string, int> level in stored)
             {
-                string id = UpgradeIdLookup.Resolve(level.Key, Definitions, _ => null, key => UpgradeCatalogTable.TryGet(key, out _));
-                int ranks = UpgradeCatalogTable.TryGet(id, out UpgradeCatalogTable.Entry entry) ? Math.Min(level.Value, entry.MaxTier) : 0;
-                changed |= id != level.Key || ranks != level.Value;
-                if (ranks > 0 && (!resolved.TryGetValue(id, out int kept) || kept < ranks)) resolved[id] = ranks;
+                int ranks = UpgradeCatalogTable.TryGet(level.Key, out UpgradeCatalogTable.Entry entry) ? Math.Min(level.Value, entry.MaxTier) : 0;
+                changed |= ranks != level.Value;
+                if (ranks > 0) resolved[level.Key] = ranks;
             }
             if (!changed) return;
             data.levels = resolved;

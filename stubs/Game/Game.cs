@@ -123,7 +123,6 @@ namespace GameNetcodeStuff
         /// <summary>Host hook: the player picks <paramref name="item"/> up into the first free slot.</summary>
         public void GrabObject(GrabbableObject item)
         {
-            BeginGrabObject();
             int slot = Array.FindIndex(ItemSlots, s => s == null);
             if (slot < 0) return;
             item.playerHeldBy = this;
@@ -366,6 +365,10 @@ public class GameNetworkManager : MonoBehaviour
     public string currentSaveFileName = "LCSaveFile1";
     public ulong steamId;
     public int gameVersionNum = 73;
+
+    /// <summary>The game's network manager starting, before any lobby's network starts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
 
     /// <summary>The game's wipe of the hosted save's progress when the crew is fired.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
