@@ -28,7 +28,7 @@ namespace MelvoDex.Example
             foreach (string sprite in new[] { "icon-upgrades", "icon-augments", "icon-suits", "icon-cosmetics", "icon-emotes", "pip-filled", "pip-hollow" })
                 assets["sprites/" + sprite] = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
             assets["fonts/placeholder-sdf"] = new TMP_FontAsset { name = "placeholder-sdf" };
-            foreach (string sound in new[] { "menu01", "menu02", "click", "buy", "exit" }) assets[sound] = new AudioClip { name = sound };
+            foreach (string sound in new[] { "menu01", "menu02", "click", "buy", "exit", "refused" }) assets[sound] = new AudioClip { name = sound };
             AssetBundle.Files[path] = assets;
         }
 

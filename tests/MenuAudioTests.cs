@@ -24,7 +24,7 @@ namespace MelvoDex.Tests
                 MenuAudio.PlayNav();
                 MenuAudio.PlayPurchase();
                 MenuAudio.PlayDeny();
-                Assert.Equal(new[] { "buy", "menu01", "menu02" }, heard.OrderBy(name => name));
+                Assert.Equal(new[] { "buy", "menu01", "menu02", "refused" }, heard.OrderBy(name => name));
                 Assert.Equal("buy", heard[2]);
             }
             finally

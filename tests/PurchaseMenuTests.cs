@@ -33,6 +33,8 @@ namespace MelvoDex.Tests
                 Assert.Equal("showPlayerLevel", PurchaseMenu.location);
                 Assert.StartsWith("[W/A/S/D] MOVE", Text("Hint"));
                 Assert.Contains(Object.FindObjectsOfType<Button>(), b => b.gameObject.name == "CosCard_Suit_Green suit");
+                ButtonNamed("RailItem_suits").onClick.Invoke();
+                Assert.StartsWith("[LMB] SELECT", Text("Hint"));
                 Press("p");
                 Assert.False(MenuController.IsOpen);
                 EngineLoop.Tick();
@@ -47,13 +49,17 @@ namespace MelvoDex.Tests
         {
             InLobby("LCSaveFile11", () =>
             {
+                Ticks(60);
+                ProgressionApi.AddTokens(10 - ProgressionApi.AvailableTokens);
                 Press("p");
+                Assert.Equal("10 TOKENS", Text("Currency"));
                 ButtonNamed("RailItem_suits").onClick.Invoke();
                 ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
                 Assert.False(ButtonNamed("SuitAction").interactable);
 
-                ProgressionApi.AddTokens(75 - ProgressionApi.AvailableTokens);
-                ButtonNamed("CosCard_Suit_Green suit").onClick.Invoke();
+                ProgressionApi.AddTokens(65);
+                EngineLoop.Tick();
+                Assert.Equal("75 TOKENS", Text("Currency"));
                 ButtonNamed("SuitAction").onClick.Invoke();
                 Assert.Equal(0, ProgressionApi.AvailableTokens);
                 Assert.Equal("0 TOKENS", Text("Currency"));
@@ -116,10 +122,9 @@ namespace MelvoDex.Tests
         {
             InLobby("LCSaveFile14", () =>
             {
-                Ticks(60);
                 Press("p");
                 ButtonNamed("RailItem_suits").onClick.Invoke();
-                Ticks(5);
+                Ticks(10);
                 Texture[] pictures = Object.FindObjectsOfType<RawImage>().Where(i => i.gameObject.name == "Icon" && i.transform.parent.parent.name.StartsWith("CosCard_Suit_")).Select(i => i.texture).ToArray();
                 Assert.Equal(4, pictures.Distinct().Count(t => t is RenderTexture));
 
@@ -136,6 +141,12 @@ namespace MelvoDex.Tests
                 LcInputActions.PressPath("<Keyboard>/c", false);
                 EngineLoop.Tick();
                 Assert.Equal("Hazard suit", PreviewSuit().name);
+                ButtonNamed("CosCard_Suit_Orange suit").onClick.Invoke();
+                LcInputActions.PressPath("<Keyboard>/c");
+                EngineLoop.Tick();
+                LcInputActions.PressPath("<Keyboard>/c", false);
+                EngineLoop.Tick();
+                Assert.Equal("EQUIPPED", ButtonNamed("SuitAction").GetComponentInChildren<TextMeshProUGUI>().text);
 
                 ButtonNamed("RailItem_cosmetics").onClick.Invoke();
                 ButtonNamed("RailItem_suits").onClick.Invoke();

@@ -34,6 +34,8 @@ namespace MelvoDex.Tests
                 Assert.Equal(1f, ButtonNamed("TreeNode_extra_inventory_slot").transform.localScale.x);
                 Assert.Equal(1f, line.color.a);
                 Assert.InRange(Object.FindObjectsOfType<CanvasGroup>().Single(g => g.gameObject.name == "TierBarrierLock").alpha, 0.72f, 1f);
+                ButtonNamed("TreeTab_Ghost").onClick.Invoke();
+                Assert.Empty(Object.FindObjectsOfType<TierNodeInk>());
             });
         }
 

@@ -24,6 +24,13 @@ namespace MelvoDex.Tests
         }
 
         [Fact]
+        public void PerksShowUnderEveryLayoutUnlessTheNativeUpgradesAreHidden()
+        {
+            Assert.True(LguCatalogLayout.ClassTreesAvailable(false, LguUpgradeLayout.SingleTree));
+            Assert.False(LguCatalogLayout.ClassTreesAvailable(true, LguUpgradeLayout.ClassTrees));
+        }
+
+        [Fact]
         public void RequirementsAcrossTreesOrInLoopsAreDroppedWithANote()
         {
             UpgradeTreeResolution resolution = UpgradeTreeRules.Resolve(new[]

@@ -12,8 +12,9 @@ namespace MelvoDex.Gui
         internal static bool UsesFlatCatalog(LguUpgradeLayout layout, bool nativeCatalogHidden) =>
             layout == LguUpgradeLayout.FlatCatalog || nativeCatalogHidden;
 
+        /// <summary>The PERKS trees (the class trees, or the single tree under that layout) hold the native upgrades, so they are there unless those are hidden.</summary>
         internal static bool ClassTreesAvailable(bool nativeCatalogHidden, LguUpgradeLayout layout) =>
-            layout != LguUpgradeLayout.SingleTree;
+            !nativeCatalogHidden;
 
         internal static bool AugmentsAvailable(int flatCatalogNodes) => flatCatalogNodes > 0;
     }

@@ -121,9 +121,12 @@ internal static class PlayerMenuPrewarm
         Preview.Cancel();
         if (!Preparation.Ready)
             CountFrame();
-        bool ready = Preparation.CompleteForOpen(Palette.Fingerprint, out prewarmed);
-        prewarmed = prewarmed && !previewPending;
+        bool ready = Preparation.CompleteForOpen(Palette.Fingerprint, out bool wasReady);
+        prewarmed = wasReady && !previewPending;
         if (ready) LogCompleted();
+        // Opening skips the background-only steps, the preview's among them, and cancels a
+        // preview under way: the preview is then prepared over the next frames.
+        if (ready && (previewPending || !wasReady && Preparation.Build.Executed < Preparation.Build.Completed)) InvalidatePreview();
         return ready;
     }
 

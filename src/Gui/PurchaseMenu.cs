@@ -277,6 +277,13 @@ namespace MelvoDex.Gui
         internal static void TickAppearanceState()
         {
             if (_suitCompare != null) _suitCompare.Tick();
+            // A balance changed outside the menu (a grant, a refund, a wipe) redraws the header
+            // and the shown view, so the inspected item's action follows it.
+            if (_root != null && _currencyText != null && SafeCurrency() != _shownCurrency)
+            {
+                RefreshCurrencyDisplay();
+                _activeView?.Invoke();
+            }
             // The throttle check comes after the compare tick, so the hint animates every call
             // while the heavier capture runs at most every 0.5 s. For example, a call at 10.2 with
             // a deadline of 10.0 captures state and moves the deadline to 10.7.
@@ -433,6 +440,8 @@ namespace MelvoDex.Gui
                 _suitCompare = message.GetComponent<SuitCompareHint>() ?? message.gameObject.AddComponent<SuitCompareHint>();
                 _suitCompare.Bind(_inspector);
             }
+            // The worn suit has nothing to compare: the previous suit's comparison goes with it.
+            else if (_suitCompare != null) UnityEngine.Object.Destroy(_suitCompare);
             FinalizeInspectorLayout(InspectorLayoutMode.ExpandPreview);
         }
 

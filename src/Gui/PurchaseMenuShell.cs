@@ -118,6 +118,7 @@ namespace MelvoDex.Gui
                 item.Label.text = section.Label;
                 item.RootButton.onClick.AddListener(() =>
                 {
+                    if (!_invokingFocusedButton) SetActiveInputDevice(PlayerMenuInputDevice.Mouse);
                     MenuAudio.PlayClick();
                     captured.Show();
                 });
@@ -159,6 +160,7 @@ namespace MelvoDex.Gui
             _root.SetActive(true);
             _panelFit = FittedMenuScale(_root.GetComponent<RectTransform>(), _shell.Panel);
             RebuildModeRail();
+            RefreshCurrencyDisplay();
             SectionDef section = _visibleSections.Find(s => s.IsActive(_activeSectionView)) ?? (_visibleSections.Count > 0 ? _visibleSections[0] : null);
             if (section != null) section.Show();
             else showEmployeeFile();
@@ -282,10 +284,13 @@ namespace MelvoDex.Gui
 
         // ---------------------------------------------------------------- header, footer and input
 
+        /// <summary>The balance the header shows; the open menu redraws when the balance moves off it.</summary>
+        private static int _shownCurrency;
+
         private static void RefreshCurrencyDisplay()
         {
             if (_currencyText == null) return;
-            int amount = SafeCurrency();
+            int amount = _shownCurrency = SafeCurrency();
             _currencyText.text = amount.ToString(CultureInfo.InvariantCulture) + " " + (amount == 1 ? CurrencySingular : CurrencyPlural);
         }
 

@@ -23,6 +23,8 @@ namespace MelvoDex.Gui
         private static void ReturnUpgradeViews()
         {
             _treeTabPool.ReturnUnder(_shell.TreeTabs);
+            // A node goes back to the pool without the tier opening's ink, so its next use draws plain.
+            foreach (TierNodeInk ink in TreeNodeParent.GetComponentsInChildren<TierNodeInk>(true)) UnityEngine.Object.Destroy(ink);
             _treeNodeLargePool.ReturnUnder(TreeNodeParent);
             _treeNodeLargePool.ReturnUnder(_shell.UpgradesContent);
             _dimLines.Show(0, t => new TreeLineView(t, null));
