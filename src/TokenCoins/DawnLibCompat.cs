@@ -50,10 +50,8 @@ internal static class DawnLibCompat
 
 	internal static void Apply(StartOfRound round)
 	{
-		NetworkManager network = NetworkManager.Singleton;
 		foreach (GameObject prefab in Prefabs)
 		{
-			network?.AddNetworkPrefab(prefab);
 			foreach (AudioSource audio in prefab.GetComponentsInChildren<AudioSource>(true))
 				if (audio.outputAudioMixerGroup == null) audio.outputAudioMixerGroup = GameMixerGroup(round);
 		}
