@@ -288,7 +288,10 @@ namespace MelvoDex.Gui
                 // asset-loading call below.
                 Component probe = probeObject.AddComponent(replacementType);
                 if (probe == null)
+                {
+                    UnityEngine.Object.Destroy(probeObject);
                     return false;
+                }
 
                 // Set before loading so the loader sees the target suit. A null name is passed as
                 // an empty string.
@@ -303,7 +306,10 @@ namespace MelvoDex.Gui
                 // counts as failure.
                 sourcePrefab = _mrapiLoadAssetsMethod.Invoke(probe, null) as GameObject;
                 if (sourcePrefab == null)
+                {
+                    UnityEngine.Object.Destroy(probeObject);
                     return false;
+                }
 
                 // The preview always works on this copy, never on what the loader returned.
                 cloneRoot = UnityEngine.Object.Instantiate(sourcePrefab);

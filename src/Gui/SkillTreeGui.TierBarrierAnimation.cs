@@ -115,10 +115,10 @@ internal sealed class TierBarrierAnimation
         get { return FinalTier ? 0f : Reduced ? 1f : Ramp(Elapsed, 0.82f, Duration); }
     }
 
-    /// <summary>The rail: full, except on the final tier, where it fades out at the end.</summary>
+    /// <summary>The rail: full, except on the final tier, where it fades out at the end (none under reduced motion).</summary>
     internal float Rail
     {
-        get { return FinalTier ? 1f - Ramp(Elapsed, 0.82f, Duration) : 1f; }
+        get { return FinalTier ? Reduced ? 0f : 1f - Ramp(Elapsed, 0.82f, Duration) : 1f; }
     }
 
     internal static float Ramp(float time, float start, float end)

@@ -94,7 +94,7 @@ internal sealed class TierNodeInk:BaseMeshEffect {
     /// Removing the handler before adding it keeps a single subscription when the component is
     /// enabled more than once.
     /// </summary>
-    public override void OnEnable(){base.OnEnable();text=GetComponent<TMP_Text>();if(text!=null){text.OnPreRenderText-=InkText;text.OnPreRenderText+=InkText;}}
-    public override void OnDestroy(){if(text!=null)text.OnPreRenderText-=InkText;base.OnDestroy();}
+    protected override void OnEnable(){base.OnEnable();text=GetComponent<TMP_Text>();if(text!=null){text.OnPreRenderText-=InkText;text.OnPreRenderText+=InkText;}}
+    protected override void OnDestroy(){if(text!=null)text.OnPreRenderText-=InkText;base.OnDestroy();}
 }
 }

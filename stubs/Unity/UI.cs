@@ -45,8 +45,8 @@ namespace UnityEngine.EventSystems
 
     public class UIBehaviour : MonoBehaviour
     {
-        public virtual void OnEnable() { }
-        public virtual void OnDestroy() { }
+        protected virtual void OnEnable() { }
+        protected virtual void OnDestroy() { }
         public bool IsActive() => isActiveAndEnabled;
     }
 
