@@ -48,7 +48,7 @@ internal static class RemovedRankRefunds
         }
 
         // One unique rank carries over as level 2; two or more as level 3.
-        int carryRank = FieldMechanicUniqueMilestones[System.Math.Min(owned, FieldMechanicUniqueMilestones.Length) - 1];
+        int carryRank = FieldMechanicUniqueMilestones[Math.Min(owned, FieldMechanicUniqueMilestones.Length) - 1];
         // A save that already has this level or a higher one keeps it, so the carry-over can only
         // raise the level.
         if (!levels.TryGetValue(FieldMechanicId, out int existing) || existing < carryRank)

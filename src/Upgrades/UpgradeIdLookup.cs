@@ -43,10 +43,10 @@ internal static class UpgradeIdLookup
             }
         }
 
-        string old = migrationTargetOf != null ? migrationTargetOf(normalized) : null;
-        if (!string.IsNullOrWhiteSpace(old))
+        string migrated = migrationTargetOf != null ? migrationTargetOf(normalized) : null;
+        if (!string.IsNullOrWhiteSpace(migrated))
         {
-            return old;
+            return migrated;
         }
 
         if (!stableCatalogId && definitions != null)

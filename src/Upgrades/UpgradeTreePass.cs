@@ -254,9 +254,8 @@ internal static class UpgradeTreePass
         // any other native row uses the maximum tier.
         if (!facts.IsBridged(entry.Id))
         {
-            NativeUpgradeFamily family;
             levels = facts.Policy.ModeOf(entry.Id) == NativeFamilyMode.UniqueOnly &&
-                     NativeUpgradeFamilies.TryGet(entry.Id, out family) && family.UniqueVariant != null
+                     NativeUpgradeFamilies.TryGet(entry.Id, out NativeUpgradeFamily family) && family.UniqueVariant != null
                 ? family.UniqueVariant.RankCount
                 : entry.MaxTier;
             return true;

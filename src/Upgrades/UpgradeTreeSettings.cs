@@ -77,8 +77,7 @@ namespace MelvoDex.Upgrades
             // by id.
             foreach (var pair in _rows)
             {
-                UpgradeRowSettings counterpart;
-                if (!other._rows.TryGetValue(pair.Key, out counterpart) || !pair.Value.ContentEquals(counterpart))
+                if (!other._rows.TryGetValue(pair.Key, out UpgradeRowSettings counterpart) || !pair.Value.ContentEquals(counterpart))
                 {
                     return false;
                 }
@@ -164,14 +163,13 @@ namespace MelvoDex.Upgrades
                     int rowCount = reader.ReadUInt16();
                     if (rowCount > MaxRows)
                     {
-                        error = "" + rowCount + " rows is more than " + MaxRows;
+                        error = rowCount + " rows is more than " + MaxRows;
                         return false;
                     }
                     var order = new List<KeyValuePair<string, UpgradeRowSettings>>(rowCount);
                     for (int i = 0; i < rowCount; i++)
                     {
-                        string id;
-                        if (!TryReadWireId(reader, out id))
+                        if (!TryReadWireId(reader, out string id))
                         {
                             error = "row " + i + " has an invalid id";
                             return false;
@@ -197,8 +195,7 @@ namespace MelvoDex.Upgrades
                         var requires = new string[requireCount];
                         for (int r = 0; r < requireCount; r++)
                         {
-                            string required;
-                            if (!TryReadWireId(reader, out required))
+                            if (!TryReadWireId(reader, out string required))
                             {
                                 error = id + " lists an invalid requirement id";
                                 return false;
