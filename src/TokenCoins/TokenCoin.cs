@@ -89,7 +89,7 @@ internal sealed class TokenCoin : MonoBehaviour
 
     internal static bool Is(GrabbableObject item)
     {
-        return item != null && item.TryGetComponent(out TokenCoin coin);
+        return item != null && item.TryGetComponent(out TokenCoin _);
     }
 
     private void OnDestroy()

@@ -93,15 +93,15 @@ internal static class TokenCoinDropOff
     {
         // The HUD is forgotten even when nothing is owned, so the next QueuePopUp adopts whatever
         // HUD it finds.
-        HUDManager local = _queueHud;
+        HUDManager previousHud = _queueHud;
         _queueHud = null;
         // nothing of ours to release
         if (Owned.Count == 0) return;
 
         // Entries are pulled from the old queue only if that HUD and its list still exist; either
         // way they are destroyed below.
-        if (local != null && local.itemsToBeDisplayed != null)
-            TokenCoinDropOffQueue.RemoveOwned(local.itemsToBeDisplayed, IsOwned);
+        if (previousHud != null && previousHud.itemsToBeDisplayed != null)
+            TokenCoinDropOffQueue.RemoveOwned(previousHud.itemsToBeDisplayed, IsOwned);
         Released.AddRange(Owned);
         Owned.Clear();
         DestroyReleased();

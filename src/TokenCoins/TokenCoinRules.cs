@@ -113,8 +113,8 @@ internal static class TokenCoinRules
 	{
 		// With a grab distance of 3 the limit is 5 + 4 = 9; with 7 it is 11; with NaN or infinity
 		// it is 9.
-		var baseReach = float.IsNaN(grabDistance) || float.IsInfinity(grabDistance) ? 5f : Math.Max(grabDistance, 5f);
-		return baseReach + 4f;
+		var baseReach = float.IsNaN(grabDistance) || float.IsInfinity(grabDistance) ? VanillaGrabDistance : Math.Max(grabDistance, VanillaGrabDistance);
+		return baseReach + ReachSlackMeters;
 	}
 
 	/// <summary>
@@ -172,10 +172,7 @@ internal static class TokenCoinRules
 		       Guid.TryParseExact(grantId.Substring(GrantIdPrefix.Length), "N", out _);
 	}
 
-	/// <summary>
-	/// ReachLimit writes its floor and slack as the literals 5 and 4, which equal
-	/// VanillaGrabDistance and ReachSlackMeters.
-	/// </summary>
+	/// <summary>The floor and the slack of ReachLimit.</summary>
 	internal const float VanillaGrabDistance = 5f;
 	internal const float ReachSlackMeters = 4f;
 	internal const float DebounceSeconds = 0.2f;

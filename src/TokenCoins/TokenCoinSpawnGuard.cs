@@ -130,7 +130,7 @@ internal static class TokenCoinSpawnGuard
 			case LocalBuilder builder: return builder.LocalIndex;
 			case byte small: return small;
 			case short signed: return signed;
-			case ushort neutral: return neutral;
+			case ushort unsigned: return unsigned;
 			case int wide: return wide;
 			// -1 marks an operand this cannot read, and the transpiler then gives up.
 			default: return -1;

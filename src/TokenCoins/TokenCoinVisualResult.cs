@@ -2,11 +2,7 @@
  * Carries a built coin's renderer and local bounds, which the registry turns into the pickup
  * collider's centre and size and the prop's main renderer.
  */
-using System;
 using UnityEngine;
-using Material = UnityEngine.Material;
-using Mesh = UnityEngine.Mesh;
-using Object = UnityEngine.Object;
 
 namespace MelvoDex.TokenCoins;
 
