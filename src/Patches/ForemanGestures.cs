@@ -403,7 +403,7 @@ namespace MelvoDex.Patches {
         /// Starts at the same 1.3 s as InspireDurationDefaultSeconds. Initialize overwrites it from
         /// the inspire manifest, or with that default, before any bundle check.
         /// </summary>
-        internal static float InspireDurationSeconds { get; private set; } = 1.3f;
+        internal static float InspireDurationSeconds { get; private set; } = InspireDurationDefaultSeconds;
 
         /// <summary>
         /// The JSON shape read by JsonUtility; a null body or fields left at zero or empty fall

@@ -15,7 +15,6 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using UnityEngine;
 using ZENRIRIXInteractions.InteractionAnimationApi;
-using Object = UnityEngine.Object;
 
 namespace MelvoDex.Patches;
 
@@ -101,39 +100,39 @@ internal static class SupervisorWalkiePose
 	{
 		// Covers the current players and any longer track array, so slots past the end of the
 		// player list still get ended.
-		int num = Math.Max(players?.Length ?? 0, _tracks.Length);
-		if (_tracks.Length < num)
+		int slotCount = Math.Max(players?.Length ?? 0, _tracks.Length);
+		if (_tracks.Length < slotCount)
 		{
-			Array.Resize(ref _tracks, num);
+			Array.Resize(ref _tracks, slotCount);
 		}
-		PlayerControllerB val = ((Object)(object)GameNetworkManager.Instance != (Object)null) ? GameNetworkManager.Instance.localPlayerController : null;
-		for (int i = 0; i < num; i++)
+		PlayerControllerB localPlayer = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+		for (int i = 0; i < slotCount; i++)
 		{
-			bool flag = i < transmitting.Length && transmitting[i];
+			bool transmits = i < transmitting.Length && transmitting[i];
 			// A slot that is neither transmitting nor holding an interaction needs no work.
-			if (!flag && !_tracks[i].Handle.IsValid)
+			if (!transmits && !_tracks[i].Handle.IsValid)
 			{
 				continue;
 			}
-			PlayerControllerB val2 = ((players != null && i < players.Length) ? players[i] : null);
-			Animator val3 = (((Object)(object)val2 != (Object)null) ? val2.playerBodyAnimator : null);
+			PlayerControllerB player = players != null && i < players.Length ? players[i] : null;
+			Animator animator = player != null ? player.playerBodyAnimator : null;
 			// A missing player or body animator ends the slot's interaction, if it has one.
-			if ((Object)(object)val3 == (Object)null)
+			if (animator == null)
 			{
 				End(ref _tracks[i]);
 				continue;
 			}
-			bool flag2 = val2.isPlayerControlled && !val2.isPlayerDead;
+			bool playing = player.isPlayerControlled && !player.isPlayerDead;
 			// Arm use is only looked up for a live, controlled, transmitting player. In every
 			// other case the raise rules return false anyway.
-			WalkieArmUse use = ((flag & flag2) ? ArmUse(val2) : WalkieArmUse.Free);
-			bool bodyRaises = SupervisorWalkiePoseRules.BodyRaises(flag, flag2, use);
-			bool flag3 = (Object)(object)val2 == (Object)(object)val;
+			WalkieArmUse use = transmits & playing ? ArmUse(player) : WalkieArmUse.Free;
+			bool bodyRaises = SupervisorWalkiePoseRules.BodyRaises(transmits, playing, use);
+			bool isLocal = player == localPlayer;
 			// Only the local transmitting player is asked whether the body is drawn in first
 			// person. When it is, the first-person layer stays down.
-			bool bodyDrawnInFirstPerson = flag && flag3 && MelvoDex.Effects.SlideAnimationBridge.IsFirstPersonViewLocalBodyShown();
-			bool fpRaises = SupervisorWalkiePoseRules.FirstPersonRaises(flag, flag2, flag3, bodyDrawnInFirstPerson, use);
-			Drive(ref _tracks[i], val2, val3, bodyRaises, fpRaises);
+			bool bodyDrawnInFirstPerson = transmits && isLocal && MelvoDex.Effects.SlideAnimationBridge.IsFirstPersonViewLocalBodyShown();
+			bool fpRaises = SupervisorWalkiePoseRules.FirstPersonRaises(transmits, playing, isLocal, bodyDrawnInFirstPerson, use);
+			Drive(ref _tracks[i], player, animator, bodyRaises, fpRaises);
 		}
 	}
 
@@ -143,10 +142,10 @@ internal static class SupervisorWalkiePose
 	/// </summary>
 	internal static void Clear()
 	{
-		for (int num = 0; num < _tracks.Length; num++)
+		for (int i = 0; i < _tracks.Length; i++)
 		{
-			EndGuarded(ref _tracks[num]);
-			_tracks[num].RigLacksKeyedPath = false;
+			EndGuarded(ref _tracks[i]);
+			_tracks[i].RigLacksKeyedPath = false;
 		}
 	}
 
@@ -170,7 +169,7 @@ internal static class SupervisorWalkiePose
 		if (!_failed)
 		{
 			_failed = true;
-			Plugin.Log?.LogWarning((object)("[Command Net] the walkie hand pose failed and stays off until the game restarts; voice and clicks are not affected: " + e));
+			Plugin.Log?.LogWarning(("[Command Net] the walkie hand pose failed and stays off until the game restarts; voice and clicks are not affected: " + e));
 		}
 	}
 
@@ -202,44 +201,43 @@ internal static class SupervisorWalkiePose
 			}
 			// The body clip always plays as clip 0, so its paths are always required. The
 			// first-person paths only matter when that layer will raise.
-			if (!HasAllKeyedPaths(((Component)animator).transform, _body.KeyedPaths))
+			if (!HasAllKeyedPaths(animator.transform, _body.KeyedPaths))
 			{
 				track.RigLacksKeyedPath = true;
 				if (!_layerFailureLogged)
 				{
 					_layerFailureLogged = true;
-					Plugin.Log?.LogWarning((object)("[Command Net] walkie pose " + ((Object)_body.Clip).name + " keys a transform this player rig lacks; that pose is not shown."));
+					Plugin.Log?.LogWarning(("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown."));
 				}
 				return;
 			}
-			if (fpRaises && !HasAllKeyedPaths(((Component)animator).transform, _firstPerson.KeyedPaths))
+			if (fpRaises && !HasAllKeyedPaths(animator.transform, _firstPerson.KeyedPaths))
 			{
 				track.RigLacksKeyedPath = true;
 				if (!_layerFailureLogged)
 				{
 					_layerFailureLogged = true;
-					Plugin.Log?.LogWarning((object)("[Command Net] walkie pose " + ((Object)_body.Clip).name + " keys a transform this player rig lacks; that pose is not shown."));
+					Plugin.Log?.LogWarning(("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown."));
 				}
 				return;
 			}
 			// With playback speed zero the clips do not advance on their own. The time and weight
 			// of each layer are set every frame below.
-			PlayClipOptions val = new PlayClipOptions();
-			val.Clips = new AnimationClip[2] { _body.Clip, _firstPerson.Clip };
-			val.Mask = (InteractionBodyMask)0;
-			val.CustomBonePaths = _combinedKeyedPaths;
-			val.Loop = true;
-			val.FadeInSeconds = 0f;
-			val.FadeOutSeconds = 0f;
-			val.PlaybackSpeed = 0f;
-			val.StopOnVanillaSpecialAnimation = true;
-			val.Priority = (InteractionAnimationPriority)100;
-			val.ConflictPolicy = (InteractionAnimationConflictPolicy)0;
-			PlayClipOptions options = val;
-			InteractionAnimationHandle handle = default(InteractionAnimationHandle);
-			string error = default(string);
+			PlayClipOptions options = new PlayClipOptions
+			{
+				Clips = new[] { _body.Clip, _firstPerson.Clip },
+				Mask = (InteractionBodyMask)0,
+				CustomBonePaths = _combinedKeyedPaths,
+				Loop = true,
+				FadeInSeconds = 0f,
+				FadeOutSeconds = 0f,
+				PlaybackSpeed = 0f,
+				StopOnVanillaSpecialAnimation = true,
+				Priority = (InteractionAnimationPriority)100,
+				ConflictPolicy = (InteractionAnimationConflictPolicy)0
+			};
 			// If the start is refused, the slot stays empty and the next frame tries again.
-			if (!LCInteractionAnimationAPI.TryPlayClip(player, options, out handle, out error))
+			if (!LCInteractionAnimationAPI.TryPlayClip(player, options, out InteractionAnimationHandle handle, out _))
 			{
 				return;
 			}
@@ -250,11 +248,11 @@ internal static class SupervisorWalkiePose
 		}
 		// Lowering uses the clip's tail. With lower start 1.0 s and length 1.5 s, a full lower
 		// lasts 0.5 s.
-		float num = _lengthSeconds - _lowerStartSeconds;
+		float lowerSeconds = _lengthSeconds - _lowerStartSeconds;
 		// Both ramps move every frame, and raising takes the raise-end span. With raise end 0.4 s
 		// and 0.02 s frames, each frame adds 0.05.
-		track.BodyRaised = SupervisorWalkiePoseRules.Step(track.BodyRaised, bodyRaises, Time.deltaTime, _raiseEndSeconds, num);
-		track.FirstPersonRaised = SupervisorWalkiePoseRules.Step(track.FirstPersonRaised, fpRaises, Time.deltaTime, _raiseEndSeconds, num);
+		track.BodyRaised = SupervisorWalkiePoseRules.Step(track.BodyRaised, bodyRaises, Time.deltaTime, _raiseEndSeconds, lowerSeconds);
+		track.FirstPersonRaised = SupervisorWalkiePoseRules.Step(track.FirstPersonRaised, fpRaises, Time.deltaTime, _raiseEndSeconds, lowerSeconds);
 		// The interaction ends only once neither layer wants to raise and both ramps have reached
 		// zero.
 		if (!bodyRaises && !fpRaises && track.BodyRaised <= 0f && track.FirstPersonRaised <= 0f)
@@ -264,14 +262,14 @@ internal static class SupervisorWalkiePose
 		}
 		// Layer 0 is the body and layer 1 the first-person rig, matching the clip order given at
 		// start.
-		float seconds = SupervisorWalkiePoseRules.ClipSeconds(track.BodyRaised, bodyRaises, _raiseEndSeconds, _lowerStartSeconds, _lengthSeconds);
-		float weight = SupervisorWalkiePoseRules.Weight(track.BodyRaised);
-		LCInteractionAnimationAPI.TrySetOverlayClipTime(track.Handle, seconds, 0);
-		LCInteractionAnimationAPI.TrySetOverlayLayerWeight(track.Handle, 0, weight);
-		float seconds2 = SupervisorWalkiePoseRules.ClipSeconds(track.FirstPersonRaised, fpRaises, _raiseEndSeconds, _lowerStartSeconds, _lengthSeconds);
-		float weight2 = SupervisorWalkiePoseRules.Weight(track.FirstPersonRaised);
-		LCInteractionAnimationAPI.TrySetOverlayClipTime(track.Handle, seconds2, 1);
-		LCInteractionAnimationAPI.TrySetOverlayLayerWeight(track.Handle, 1, weight2);
+		float bodySeconds = SupervisorWalkiePoseRules.ClipSeconds(track.BodyRaised, bodyRaises, _raiseEndSeconds, _lowerStartSeconds, _lengthSeconds);
+		float bodyWeight = SupervisorWalkiePoseRules.Weight(track.BodyRaised);
+		LCInteractionAnimationAPI.TrySetOverlayClipTime(track.Handle, bodySeconds, BodyLayerIndex);
+		LCInteractionAnimationAPI.TrySetOverlayLayerWeight(track.Handle, BodyLayerIndex, bodyWeight);
+		float firstPersonSeconds = SupervisorWalkiePoseRules.ClipSeconds(track.FirstPersonRaised, fpRaises, _raiseEndSeconds, _lowerStartSeconds, _lengthSeconds);
+		float firstPersonWeight = SupervisorWalkiePoseRules.Weight(track.FirstPersonRaised);
+		LCInteractionAnimationAPI.TrySetOverlayClipTime(track.Handle, firstPersonSeconds, FirstPersonLayerIndex);
+		LCInteractionAnimationAPI.TrySetOverlayLayerWeight(track.Handle, FirstPersonLayerIndex, firstPersonWeight);
 	}
 
 	private static void End(ref SlotTrack track)
@@ -302,13 +300,13 @@ internal static class SupervisorWalkiePose
 	/// </summary>
 	private static bool HasAllKeyedPaths(Transform? root, string[]? keyedPaths)
 	{
-		if ((Object)(object)root == (Object)null || keyedPaths == null)
+		if (root == null || keyedPaths == null)
 		{
 			return false;
 		}
 		for (int i = 0; i < keyedPaths.Length; i++)
 		{
-			if ((Object)(object)root.Find(keyedPaths[i]) == (Object)null)
+			if (root.Find(keyedPaths[i]) == null)
 			{
 				return false;
 			}
@@ -318,11 +316,9 @@ internal static class SupervisorWalkiePose
 
 	private static WalkieArmUse ArmUse(PlayerControllerB player)
 	{
-		// Scratch output for the two session queries, of which only the bool results are passed
-		// on. The query with kind 1 fills the bodySession parameter and the one with kind 0 fills
-		// firstPersonSession.
-		InteractionAnimationHandle handle = default(InteractionAnimationHandle);
-		return SupervisorWalkiePoseRules.ArmUse(player.twoHanded, player.twoHandedAnimation, player.inShockingMinigame, FieldOperationsTabletPatch.IsTabletActiveForPlayer(player), player.isClimbingLadder, CommandNetPatch.IsTransmittingOnRealWalkie(player), player.performingEmote, player.doingUpperBodyEmote > 0f, ForemanGesturePack.IsActive(player), MelvoDex.Effects.SlideAnimationBridge.IsActive(player), player.inSpecialInteractAnimation, (Object)player.inAnimationWithEnemy != (Object)null, player.inVehicleAnimation, LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)1, out handle), LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)0, out handle));
+		// Only the bool results of the two session queries are passed on. The query with kind 1
+		// fills the bodySession parameter and the one with kind 0 fills firstPersonSession.
+		return SupervisorWalkiePoseRules.ArmUse(player.twoHanded, player.twoHandedAnimation, player.inShockingMinigame, FieldOperationsTabletPatch.IsTabletActiveForPlayer(player), player.isClimbingLadder, CommandNetPatch.IsTransmittingOnRealWalkie(player), player.performingEmote, player.doingUpperBodyEmote > 0f, ForemanGesturePack.IsActive(player), MelvoDex.Effects.SlideAnimationBridge.IsActive(player), player.inSpecialInteractAnimation, player.inAnimationWithEnemy != null, player.inVehicleAnimation, LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)1, out _), LCInteractionAnimationAPI.TryGetActiveInteraction(player, (InteractionAnimationPresentationKind)0, out _));
 	}
 
 	private static bool EnsureLoaded()
@@ -336,53 +332,53 @@ internal static class SupervisorWalkiePose
 		_loadAttempted = true;
 		try
 		{
-			string text = Path.GetDirectoryName(typeof(Plugin).Assembly.Location) ?? string.Empty;
-			string path = Path.Combine(text, "zenririx-supervisor-walkie.manifest.json");
+			string folder = Path.GetDirectoryName(typeof(Plugin).Assembly.Location) ?? string.Empty;
+			string path = Path.Combine(folder, ManifestFile);
 			if (!File.Exists(path))
 			{
-				Plugin.Log?.LogWarning((object)("[Command Net] zenririx-supervisor-walkie.manifest.json is missing beside the DLL; the walkie shows no pose."));
+				Plugin.Log?.LogWarning(("[Command Net] zenririx-supervisor-walkie.manifest.json is missing beside the DLL; the walkie shows no pose."));
 				return false;
 			}
-			ManifestShape manifestShape = JsonUtility.FromJson<ManifestShape>(File.ReadAllText(path));
+			ManifestShape manifest = JsonUtility.FromJson<ManifestShape>(File.ReadAllText(path));
 			// The negated comparisons also reject NaN times. For example, 0.4, 1.0, 1.5 passes,
 			// while 0.4, 0.3, 1.5 fails because lowering would start before raising ends.
-			if (manifestShape == null || !(0f < manifestShape.raiseEndSeconds) || !(manifestShape.raiseEndSeconds <= manifestShape.lowerStartSeconds) || !(manifestShape.lowerStartSeconds < manifestShape.lengthSeconds))
+			if (manifest == null || !(0f < manifest.raiseEndSeconds) || !(manifest.raiseEndSeconds <= manifest.lowerStartSeconds) || !(manifest.lowerStartSeconds < manifest.lengthSeconds))
 			{
-				Plugin.Log?.LogWarning((object)"[Command Net] zenririx-supervisor-walkie.manifest.json has no usable raise, hold and lower times; the walkie shows no pose.");
+				Plugin.Log?.LogWarning("[Command Net] zenririx-supervisor-walkie.manifest.json has no usable raise, hold and lower times; the walkie shows no pose.");
 				return false;
 			}
-			AssetBundle val = AssetBundle.LoadFromFile(Path.Combine(text, manifestShape.bundle));
-			if ((Object)(object)val == (Object)null)
+			AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(folder, manifest.bundle));
+			if (bundle == null)
 			{
-				Plugin.Log?.LogWarning((object)("[Command Net] " + manifestShape.bundle + " could not be loaded beside the DLL; the walkie shows no pose."));
+				Plugin.Log?.LogWarning(("[Command Net] " + manifest.bundle + " could not be loaded beside the DLL; the walkie shows no pose."));
 				return false;
 			}
-			PoseClip poseClip = Resolve(val, manifestShape.body);
-			PoseClip poseClip2 = Resolve(val, manifestShape.firstPerson);
+			PoseClip body = Resolve(bundle, manifest.body);
+			PoseClip firstPerson = Resolve(bundle, manifest.firstPerson);
 			// Unloading with false frees the bundle but keeps the two clips already loaded from
 			// it.
-			val.Unload(false);
-			if (poseClip == null || poseClip2 == null)
+			bundle.Unload(false);
+			if (body == null || firstPerson == null)
 			{
-				Plugin.Log?.LogWarning((object)("[Command Net] " + manifestShape.bundle + " lacks a clip its manifest names; the walkie shows no pose."));
+				Plugin.Log?.LogWarning(("[Command Net] " + manifest.bundle + " lacks a clip its manifest names; the walkie shows no pose."));
 				return false;
 			}
-			List<string> list = new List<string>(poseClip.KeyedPaths.Length + poseClip2.KeyedPaths.Length);
-			list.AddRange(poseClip.KeyedPaths);
-			list.AddRange(poseClip2.KeyedPaths);
+			List<string> keyedPaths = new List<string>(body.KeyedPaths.Length + firstPerson.KeyedPaths.Length);
+			keyedPaths.AddRange(body.KeyedPaths);
+			keyedPaths.AddRange(firstPerson.KeyedPaths);
 			// The statics are written only after every check passes, so a failed load sets none of
 			// them.
-			_raiseEndSeconds = manifestShape.raiseEndSeconds;
-			_lowerStartSeconds = manifestShape.lowerStartSeconds;
-			_lengthSeconds = manifestShape.lengthSeconds;
-			_firstPerson = poseClip2;
-			_body = poseClip;
-			_combinedKeyedPaths = list.ToArray();
+			_raiseEndSeconds = manifest.raiseEndSeconds;
+			_lowerStartSeconds = manifest.lowerStartSeconds;
+			_lengthSeconds = manifest.lengthSeconds;
+			_firstPerson = firstPerson;
+			_body = body;
+			_combinedKeyedPaths = keyedPaths.ToArray();
 			return true;
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log?.LogWarning((object)("[Command Net] walkie pose assets could not be read: " + ex.Message + "; the walkie shows no pose."));
+			Plugin.Log?.LogWarning(("[Command Net] walkie pose assets could not be read: " + ex.Message + "; the walkie shows no pose."));
 			return false;
 		}
 	}
@@ -397,14 +393,14 @@ internal static class SupervisorWalkiePose
 		{
 			return null;
 		}
-		AnimationClip val = bundle.LoadAsset<AnimationClip>(shape.clip);
-		if ((Object)(object)val == (Object)null)
+		AnimationClip clip = bundle.LoadAsset<AnimationClip>(shape.clip);
+		if (clip == null)
 		{
 			return null;
 		}
 		return new PoseClip
 		{
-			Clip = val,
+			Clip = clip,
 			KeyedPaths = shape.keyedPaths
 		};
 	}

@@ -123,10 +123,9 @@ namespace MelvoDex.Patches
                             })
                         .Build();
 
-                string reason;
                 // An already registered pack is treated as success, so the cache still gets set
                 // when the pack outlived a reset.
-                if (!LCInteractionAnimationAPI.TryRegisterRuntimePack(pack, out reason)
+                if (!LCInteractionAnimationAPI.TryRegisterRuntimePack(pack, out string reason)
                     && !string.Equals(reason, "pack_already_registered", StringComparison.OrdinalIgnoreCase))
                 {
                     LogOnce("register:" + reason,
@@ -280,21 +279,21 @@ namespace MelvoDex.Patches
                 return null;
 
             // Cancel the hand's scale so the lamp keeps its own size and seat.
-            UnityEngine.Vector3 lossy = hand.lossyScale;
+            Vector3 lossy = hand.lossyScale;
             // With a hand lossyScale of (2,2,2), cancel is (0.5,0.5,0.5). The lamp is halved
             // locally and its seat offset is halved too, so its world size and offset stay
             // unscaled. A zero axis clamps to 0.0001 and gives 10000.
-            UnityEngine.Vector3 cancel =
-                new UnityEngine.Vector3(
-                    1f / UnityEngine.Mathf.Max(lossy.x, MinLossyScale),
-                    1f / UnityEngine.Mathf.Max(lossy.y, MinLossyScale),
-                    1f / UnityEngine.Mathf.Max(lossy.z, MinLossyScale));
+            Vector3 cancel =
+                new Vector3(
+                    1f / Mathf.Max(lossy.x, MinLossyScale),
+                    1f / Mathf.Max(lossy.y, MinLossyScale),
+                    1f / Mathf.Max(lossy.z, MinLossyScale));
 
-            Transform t = lamp.transform;
-            t.localPosition = UnityEngine.Vector3.Scale(HandSeatPosition, cancel);
+            Transform lampTransform = lamp.transform;
+            lampTransform.localPosition = Vector3.Scale(HandSeatPosition, cancel);
             // Rotation is unaffected by the scale cancel and is applied as is.
-            t.localEulerAngles = HandSeatEulerAngles;
-            t.localScale = cancel;
+            lampTransform.localEulerAngles = HandSeatEulerAngles;
+            lampTransform.localScale = cancel;
 
             // Render the lamp on the body's layer.
             int bodyLayer = player.thisPlayerModel != null
@@ -339,8 +338,7 @@ namespace MelvoDex.Patches
                     && !string.Equals(args.PackId, "y4ngz.upgrades.worklight_beacon", StringComparison.Ordinal)))
                 return;
 
-            GameObject lamp;
-            if (!HandLamps.TryGetValue(args.Handle, out lamp))
+            if (!HandLamps.TryGetValue(args.Handle, out GameObject lamp))
                 return;
             // The entry is removed before the lamp is released, so a later end event for the same
             // handle does nothing.

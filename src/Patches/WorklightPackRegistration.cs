@@ -107,8 +107,7 @@ internal sealed class WorklightPackRegistration
             },
         };
 
-        string reason;
-        if (!LCInteractionAnimationAPI.TryRegisterInteractionPack(pack, out reason))
+        if (!LCInteractionAnimationAPI.TryRegisterInteractionPack(pack, out string reason))
         {
             if (string.Equals(reason, "pack_already_registered", StringComparison.OrdinalIgnoreCase))
             {
