@@ -387,10 +387,9 @@ namespace MelvoDex
             {
                 return false;
             }
-            List<KeyValuePair<string, int>> rows;
             // The write aborts when the read fails, because writing then would replace every
             // existing row with this single one.
-            if (!TryReadRows(path, out rows))
+            if (!TryReadRows(path, out List<KeyValuePair<string, int>> rows))
             {
                 return false;
             }

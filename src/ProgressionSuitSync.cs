@@ -369,14 +369,11 @@ internal static class ProgressionSuitSync
             // entries the buffer is 2 + 24 = 26 bytes.
             int entryCount = SuitsByPlayerSlot.Count;
             using FastBufferWriter writer = new(sizeof(short) + sizeof(int) * 2 * entryCount, Allocator.Temp);
-            short countShort = (short)entryCount;
-            writer.WriteValueSafe(countShort);
+            writer.WriteValueSafe((short)entryCount);
             foreach (KeyValuePair<int, int> pair in SuitsByPlayerSlot)
             {
-                int slot = pair.Key;
-                int suit = pair.Value;
-                writer.WriteValueSafe(slot);
-                writer.WriteValueSafe(suit);
+                writer.WriteValueSafe(pair.Key);
+                writer.WriteValueSafe(pair.Value);
             }
 
             // Sent only to the client that asked.
@@ -463,9 +460,9 @@ internal static class ProgressionSuitSync
             // actually worn wins.
             if (slot < 0 || slot >= round.allPlayerScripts.Length) continue;
 
-            PlayerControllerB? pc = round.allPlayerScripts[slot];
-            if (pc != null && IsValidSuit(round, pc.currentSuitID))
-                SuitsByPlayerSlot[slot] = pc.currentSuitID;
+            PlayerControllerB? player = round.allPlayerScripts[slot];
+            if (player != null && IsValidSuit(round, player.currentSuitID))
+                SuitsByPlayerSlot[slot] = player.currentSuitID;
         }
     }
 
