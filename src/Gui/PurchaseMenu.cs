@@ -457,16 +457,16 @@ namespace MelvoDex.Gui
                 if (a.GetName().Name == "MoreCompany") { asm = a; break; }
             if (asm == null) return;
 
-            Type reg = asm.GetType("MoreCompany.Cosmetics.CosmeticRegistry");
-            if (reg == null) return;
+            Type registry = asm.GetType("MoreCompany.Cosmetics.CosmeticRegistry");
+            if (registry == null) return;
             // The selection-list field and the IsEquipped overload taking one string are the
             // pieces the selection helpers below depend on. The toggle, display, write and sync
             // handles are optional extras.
-            _mcInstancesField = reg.GetField("cosmeticInstances", BindingFlags.Public | BindingFlags.Static);
-            _mcSelectedField = reg.GetField("locallySelectedCosmetics", BindingFlags.Public | BindingFlags.Static);
-            _mcToggleMethod = reg.GetMethod("ToggleCosmetic", BindingFlags.Public | BindingFlags.Static);
-            _mcIsEquippedMethod = reg.GetMethod("IsEquipped", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
-            _mcDisplayGuyAppField = reg.GetField("displayGuyCosmeticApplication", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            _mcInstancesField = registry.GetField("cosmeticInstances", BindingFlags.Public | BindingFlags.Static);
+            _mcSelectedField = registry.GetField("locallySelectedCosmetics", BindingFlags.Public | BindingFlags.Static);
+            _mcToggleMethod = registry.GetMethod("ToggleCosmetic", BindingFlags.Public | BindingFlags.Static);
+            _mcIsEquippedMethod = registry.GetMethod("IsEquipped", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
+            _mcDisplayGuyAppField = registry.GetField("displayGuyCosmeticApplication", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
 
             Type main = asm.GetType("MoreCompany.MainClass");
             if (main != null)
@@ -483,24 +483,24 @@ namespace MelvoDex.Gui
                     new[] { typeof(int), typeof(List<string>) }, null);
             }
 
-            Type ci = asm.GetType("MoreCompany.Cosmetics.CosmeticInstance");
-            if (ci != null)
+            Type instanceType = asm.GetType("MoreCompany.Cosmetics.CosmeticInstance");
+            if (instanceType != null)
             {
-                _mcCosmeticIdField = ci.GetField("cosmeticId", BindingFlags.Public | BindingFlags.Instance);
-                _mcIconField = ci.GetField("icon", BindingFlags.Public | BindingFlags.Instance);
-                _mcCosmeticTypeField = ci.GetField("cosmeticType", BindingFlags.Public | BindingFlags.Instance);
+                _mcCosmeticIdField = instanceType.GetField("cosmeticId", BindingFlags.Public | BindingFlags.Instance);
+                _mcIconField = instanceType.GetField("icon", BindingFlags.Public | BindingFlags.Instance);
+                _mcCosmeticTypeField = instanceType.GetField("cosmeticType", BindingFlags.Public | BindingFlags.Instance);
             }
 
-            Type ca = asm.GetType("MoreCompany.Cosmetics.CosmeticApplication");
-            if (ca != null)
+            Type applicationType = asm.GetType("MoreCompany.Cosmetics.CosmeticApplication");
+            if (applicationType != null)
             {
-                _mcCosmeticApplicationType = ca;
+                _mcCosmeticApplicationType = applicationType;
                 // Public instance methods only: ApplyCosmetic(string, bool) and a parameterless
                 // ClearCosmetics.
-                _mcApplyCosmeticMethod = ca.GetMethod("ApplyCosmetic", new[] { typeof(string), typeof(bool) });
-                _mcClearCosmeticsMethod = ca.GetMethod("ClearCosmetics", Type.EmptyTypes);
-                _mcParentTypeField = ca.GetField("parentType", BindingFlags.Public | BindingFlags.Instance);
-                _mcSpawnedCosmeticsField = ca.GetField("spawnedCosmetics", BindingFlags.Public | BindingFlags.Instance);
+                _mcApplyCosmeticMethod = applicationType.GetMethod("ApplyCosmetic", new[] { typeof(string), typeof(bool) });
+                _mcClearCosmeticsMethod = applicationType.GetMethod("ClearCosmetics", Type.EmptyTypes);
+                _mcParentTypeField = applicationType.GetField("parentType", BindingFlags.Public | BindingFlags.Instance);
+                _mcSpawnedCosmeticsField = applicationType.GetField("spawnedCosmetics", BindingFlags.Public | BindingFlags.Instance);
             }
 
             Type parentType = asm.GetType("MoreCompany.Cosmetics.ParentType");

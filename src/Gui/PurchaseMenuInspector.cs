@@ -80,9 +80,9 @@ namespace MelvoDex.Gui
 
         private static Color PurchaseButtonBg(bool canAct) => canAct ? Palette.BtnActive : Palette.Alpha(Palette.Neutral, FillMuted);
 
-        private static string FormatInspectorCost(int price) => price <= 0 ? "FREE" : FormatBxpPrice(price);
+        private static string FormatInspectorCost(int price) => price <= 0 ? "FREE" : FormatCurrencyPrice(price);
 
-        private static string FormatBxpPrice(int price) =>
+        private static string FormatCurrencyPrice(int price) =>
             price == int.MaxValue ? "-" : price.ToString(CultureInfo.InvariantCulture) + " " + (price == 1 ? CurrencySingular : CurrencyPlural);
 
         /// <summary>The inspector's one action button, focusable as "inspector:" plus the id.</summary>

@@ -343,7 +343,7 @@ namespace MelvoDex.Gui
 
             PlayerLevelData data = PlayerLevelStore.Get();
             int suitPrice = ResolvePurchasePrice(Plugin.SuitPrice.Value);
-            int suitBxp = SafeCurrency();
+            int suitWallet = SafeCurrency();
             string suitPriceLabel = FormatPurchasePrice(suitPrice);
             // With no local player, -1 is used, which matches no list index, so no card shows as
             // equipped.
@@ -372,7 +372,7 @@ namespace MelvoDex.Gui
                     suitOwned,
                     suitEquipped,
                     _selectedSuitId == unlockableId,
-                    suitOwned || !(suitBxp < suitPrice),
+                    suitOwned || !(suitWallet < suitPrice),
                     suitPriceLabel,
                     pictureReady);
                 // The lambda captures the loop-local unlockableId, so each card selects its own
@@ -418,7 +418,7 @@ namespace MelvoDex.Gui
             }
 
             int cosmeticPrice = ResolvePurchasePrice(Plugin.CosmeticPrice.Value);
-            int cosmeticBxp = SafeCurrency();
+            int cosmeticWallet = SafeCurrency();
 
             List<(string Id, string Label, string Type, Texture2D Icon, bool Owned, bool Equipped,
                   bool Selected)> rows =
@@ -525,7 +525,7 @@ namespace MelvoDex.Gui
                     row.Owned,
                     row.Equipped,
                     row.Selected,
-                    row.Owned || !(cosmeticBxp < cosmeticPrice),
+                    row.Owned || !(cosmeticWallet < cosmeticPrice),
                     cosPriceLabel,
                     row.Icon != null);
                 cosmeticCards.Add(BindPlayerMenuCard(face, row.Icon, () =>
@@ -714,7 +714,7 @@ namespace MelvoDex.Gui
                 return;
             }
 
-            int bxp = SafeCurrency();
+            int wallet = SafeCurrency();
 
             int focusRow = 0;
             // Discovered tiers are preferred. Otherwise tiers come from the distinct rarity and
@@ -763,7 +763,7 @@ namespace MelvoDex.Gui
 
                     bool owned = TmeIsEmoteUnlocked(emoteObj);
                     // Selection uses reference equality on the emote object.
-                    bool is_selected = _selectedEmoteForPurchase != null
+                    bool isSelected = _selectedEmoteForPurchase != null
                                        && _selectedEmoteForPurchase == emoteObj;
 
                     string right = "[OWNED]";
@@ -773,7 +773,7 @@ namespace MelvoDex.Gui
                         right,
                         price,
                         owned,
-                        bxp,
+                        wallet,
                         () =>
                         {
                             // Clicking selects the emote for purchase and as the preview. It keeps
@@ -785,7 +785,7 @@ namespace MelvoDex.Gui
                             PlayEmotePreview(emoteObj);
                             showPlayerLevel();
                         },
-                        selected: is_selected);
+                        selected: isSelected);
                     // Unowned emote names take their rarity colour, overriding the primary colour
                     // BindOwnableRow set; owned ones stay primary.
                     if (!owned)
@@ -806,14 +806,14 @@ namespace MelvoDex.Gui
         // A purchasable row - name left, a gold "[OWNED]" or the price right. Used by the
         // Emotes section; Suits and Cosmetics use cards.
         private static ListRowView BindOwnableRow(string name, string nameLabel,
-            string ownedRight, int price, bool owned, int bxp, UnityAction onClick,
+            string ownedRight, int price, bool owned, int wallet, UnityAction onClick,
             bool selected)
         {
             ListRowView row = RentPlayerLevelRow(name);
 
             // A row counts as buyable when it is owned or the currency is not below the price. For
             // example, 300 against 300 is buyable, but 299 is not.
-            bool canBuy = owned || !(bxp < price);
+            bool canBuy = owned || !(wallet < price);
 
             Color rowColor;
             Color whiteColor;

@@ -178,9 +178,9 @@ public partial class PurchaseMenu
             IReadOnlyList<LevelRowView> visibleRanks = _levelRowList.Show(levels.Count, row => new LevelRowView(row));
             for (int index = 0; index < visibleRanks.Count; index++)
             {
-                UpgradeLevelDetail lvl = levels[index];
-                _levelRowList.Name(index, lvl.Tier.ToString());
-                BindRankRow(visibleRanks[index], lvl, form == UpgradeRankFormKind.Single, accent, locked, canAfford);
+                UpgradeLevelDetail level = levels[index];
+                _levelRowList.Name(index, level.Tier.ToString());
+                BindRankRow(visibleRanks[index], level, form == UpgradeRankFormKind.Single, accent, locked, canAfford);
                 // While waiting for the host, the cost column is switched off after BindRankRow
                 // may have turned it on.
                 if (waitingForHost) visibleRanks[index].LevelCost.gameObject.SetActive(false);
@@ -271,7 +271,7 @@ public partial class PurchaseMenu
             return;
         }
         // An owned rank returned above, so only ranks still to come reach the price.
-        row.LevelCost.text = FormatBxpPrice(detail.Price);
+        row.LevelCost.text = FormatCurrencyPrice(detail.Price);
         // Warning colour marks only the next available rank when it can't be afforded. Later ranks
         // keep their mark colour.
         row.LevelCost.color = available && !canAfford ? Palette.Warning : mark;
