@@ -100,14 +100,12 @@ namespace MelvoDex.Gui
 
         internal static GameObject Prefab(string address)
         {
-            GameObject prefab;
-            return address != null && Prefabs.TryGetValue(address, out prefab) ? prefab : null;
+            return address != null && Prefabs.TryGetValue(address, out GameObject prefab) ? prefab : null;
         }
 
         internal static Sprite Sprite(string address)
         {
-            Sprite sprite;
-            return address != null && Sprites.TryGetValue(address, out sprite) ? sprite : null;
+            return address != null && Sprites.TryGetValue(address, out Sprite sprite) ? sprite : null;
         }
 
         private static void Open()
