@@ -2,9 +2,10 @@
  * The purchase menu's player preview: a figure of the local player in the inspected suit, staged
  * far below the level with its own camera and light, rendered into a texture that the inspector
  * shows and that dragging turns. A model-replacement suit is built by
- * PurchaseMenuModelReplacement.cs; otherwise the figure copies the player's body mesh and wears the suit's material. Suit cards get pictures
- * of their suits through the same stage, one per due frame. Every step runs guarded: a failure
- * logs once and leaves the preview offline while the menu keeps working.
+ * PurchaseMenuModelReplacement.cs; otherwise the figure copies the player's body mesh and wears
+ * the suit's material. Suit cards get pictures of their suits through the same stage, one per due
+ * frame. Every step runs guarded: a failure logs once and leaves the preview offline while the
+ * menu keeps working.
  */
 using System;
 using System.Collections.Generic;

@@ -169,7 +169,7 @@ internal static class SupervisorWalkiePose
 		if (!_failed)
 		{
 			_failed = true;
-			Plugin.Log?.LogWarning(("[Command Net] the walkie hand pose failed and stays off until the game restarts; voice and clicks are not affected: " + e));
+			Plugin.Log?.LogWarning("[Command Net] the walkie hand pose failed and stays off until the game restarts; voice and clicks are not affected: " + e);
 		}
 	}
 
@@ -207,7 +207,7 @@ internal static class SupervisorWalkiePose
 				if (!_layerFailureLogged)
 				{
 					_layerFailureLogged = true;
-					Plugin.Log?.LogWarning(("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown."));
+					Plugin.Log?.LogWarning("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown.");
 				}
 				return;
 			}
@@ -217,7 +217,7 @@ internal static class SupervisorWalkiePose
 				if (!_layerFailureLogged)
 				{
 					_layerFailureLogged = true;
-					Plugin.Log?.LogWarning(("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown."));
+					Plugin.Log?.LogWarning("[Command Net] walkie pose " + _body.Clip.name + " keys a transform this player rig lacks; that pose is not shown.");
 				}
 				return;
 			}
@@ -336,7 +336,7 @@ internal static class SupervisorWalkiePose
 			string path = Path.Combine(folder, ManifestFile);
 			if (!File.Exists(path))
 			{
-				Plugin.Log?.LogWarning(("[Command Net] zenririx-supervisor-walkie.manifest.json is missing beside the DLL; the walkie shows no pose."));
+				Plugin.Log?.LogWarning("[Command Net] zenririx-supervisor-walkie.manifest.json is missing beside the DLL; the walkie shows no pose.");
 				return false;
 			}
 			ManifestShape manifest = JsonUtility.FromJson<ManifestShape>(File.ReadAllText(path));
@@ -350,7 +350,7 @@ internal static class SupervisorWalkiePose
 			AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(folder, manifest.bundle));
 			if (bundle == null)
 			{
-				Plugin.Log?.LogWarning(("[Command Net] " + manifest.bundle + " could not be loaded beside the DLL; the walkie shows no pose."));
+				Plugin.Log?.LogWarning("[Command Net] " + manifest.bundle + " could not be loaded beside the DLL; the walkie shows no pose.");
 				return false;
 			}
 			PoseClip body = Resolve(bundle, manifest.body);
@@ -360,7 +360,7 @@ internal static class SupervisorWalkiePose
 			bundle.Unload(false);
 			if (body == null || firstPerson == null)
 			{
-				Plugin.Log?.LogWarning(("[Command Net] " + manifest.bundle + " lacks a clip its manifest names; the walkie shows no pose."));
+				Plugin.Log?.LogWarning("[Command Net] " + manifest.bundle + " lacks a clip its manifest names; the walkie shows no pose.");
 				return false;
 			}
 			List<string> keyedPaths = new List<string>(body.KeyedPaths.Length + firstPerson.KeyedPaths.Length);
@@ -378,7 +378,7 @@ internal static class SupervisorWalkiePose
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log?.LogWarning(("[Command Net] walkie pose assets could not be read: " + ex.Message + "; the walkie shows no pose."));
+			Plugin.Log?.LogWarning("[Command Net] walkie pose assets could not be read: " + ex.Message + "; the walkie shows no pose.");
 			return false;
 		}
 	}
